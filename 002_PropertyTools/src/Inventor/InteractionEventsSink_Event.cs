@@ -1,0 +1,15 @@
+using System.Runtime.InteropServices;
+
+namespace Inventor {
+    /// <summary>
+    /// Connects the OnTerminate event to the COM source interface, so subscribing sets up the
+    /// connection point.
+    /// </summary>
+    [ComEventInterface(typeof(InteractionEventsSink), typeof(InteractionEventsSink))]
+    [ComImport]
+    [TypeIdentifier("D98A091D-3A0F-4C3E-B36E-61F62068D488", "Inventor.InteractionEventsSink_Event")]
+    public interface InteractionEventsSink_Event {
+
+        event InteractionEventsSink_OnTerminateEventHandler OnTerminate;
+    }
+}
