@@ -14,7 +14,7 @@ namespace Inventor
     [Guid("29F0D465-C114-11D2-B77F-0060B0F159EF")]
     [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [TypeIdentifier]
-    public interface AssemblyDocument
+    public interface AssemblyDocument : _Document
     {
         [DispId(0)]
         ObjectTypeEnum Type

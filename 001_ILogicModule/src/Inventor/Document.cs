@@ -68,5 +68,23 @@ namespace Inventor
             [return: MarshalAs(UnmanagedType.Interface)]
             get;
         }
+
+        // Members the code calls that the declaration above left out.
+        string DisplayName { get; set; }
+        bool Dirty { get; set; }
+        HighlightSets HighlightSets { get; }
+        string InternalName { get; }
+        Application Parent { get; }
+        ReferenceKeyManager ReferenceKeyManager { get; }
+        bool RequiresUpdate { get; }
+        SelectSet SelectSet { get; }
+        stdole.IPictureDisp Thumbnail { get; }
+        UnitsOfMeasure UnitsOfMeasure { get; }
+        string FullDocumentName { get; }
+        HighlightSet CreateHighlightSet();
+        void Update();
+        void Save();
+        void Close(bool SkipSave = false);
+        void SaveAs(string FileName, bool SaveCopyAs);
     }
 }

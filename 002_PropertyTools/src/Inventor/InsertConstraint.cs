@@ -9,7 +9,7 @@ namespace Inventor {
     [ComImport]
     [InterfaceType(ComInterfaceType.InterfaceIsDual)]
     [TypeIdentifier]
-    public interface InsertConstraint {
+    public interface InsertConstraint : AssemblyConstraint {
 
         [DispId(100665346)]
         bool AxesOpposed { get; }

@@ -6,7 +6,6 @@ namespace Inventor {
     /// connection point.
     /// </summary>
     [ComEventInterface(typeof(InteractionEventsSink), typeof(InteractionEventsSink))]
-    [ComImport]
     [TypeIdentifier("D98A091D-3A0F-4C3E-B36E-61F62068D488", "Inventor.InteractionEventsSink_Event")]
     public interface InteractionEventsSink_Event {
 

@@ -31,7 +31,7 @@ namespace Inventor
     [TypeIdentifier]
     [Guid("9048CE40-F6A5-422D-A816-CBE5E03B28D6")]
     [ComImport, InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
-    public interface AngleConstraint
+    public interface AngleConstraint : AssemblyConstraint
     {
         [DispId(0x06000701)]
         Parameter Angle { [DispId(0x06000701), MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)] [return: MarshalAs(UnmanagedType.Interface)] get; }
@@ -84,6 +84,7 @@ namespace Inventor
         _Document ActiveEditDocument { [DispId(0x0300017B), MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)] [return: MarshalAs(UnmanagedType.Interface)] get; }
         [DispId(0x03000106)]
         View ActiveView { [DispId(0x03000106), MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)] [return: MarshalAs(UnmanagedType.Interface)] get; }
+        Documents Documents { get; }
         /// <summary>
         /// The window handle arrives as a 32-bit int. Wrap it with new IntPtr(value) before using
         /// it as a Windows Forms owner or passing it to Win32 calls.

@@ -9,7 +9,7 @@ namespace Inventor {
     [ComImport]
     [InterfaceType(ComInterfaceType.InterfaceIsDual)]
     [TypeIdentifier]
-    public interface MateConstraint {
+    public interface MateConstraint : AssemblyConstraint {
 
         [DispId(100665857)]
         Parameter Offset {

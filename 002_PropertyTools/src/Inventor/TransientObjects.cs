@@ -17,4 +17,6 @@ public interface TransientObjects
     [PreserveSig()]
     [return: MarshalAs(UnmanagedType.Interface)]
     ObjectCollection CreateObjectCollection([In(), Optional(), MarshalAs(UnmanagedType.Struct)] object ObjectsEnumerator);
+
+    Color CreateColor(byte Red, byte Green, byte Blue, double Opacity = 1);
 }

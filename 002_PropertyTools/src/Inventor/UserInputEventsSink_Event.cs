@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 /// This has no Guid of its own; TypeIdentifier's scope and name identify it, and its events bind to
 /// UserInputEventsSink.
 /// </summary>
-[ComImport()]
 [ComEventInterface(typeof(UserInputEventsSink), typeof(UserInputEventsSink))]
 [TypeIdentifier("D98A091D-3A0F-4C3E-B36E-61F62068D488", "Inventor.UserInputEventsSink_Event")]
 public interface UserInputEventsSink_Event

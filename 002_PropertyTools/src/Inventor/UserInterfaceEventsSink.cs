@@ -25,7 +25,6 @@ public interface UserInterfaceEventsSink
 /// method of the same name.
 /// </summary>
 [TypeIdentifier("D98A091D-3A0F-4C3E-B36E-61F62068D488", "Inventor.UserInterfaceEventsSink_Event")]
-[ComImport()]
 [ComEventInterface(typeof(UserInterfaceEventsSink), typeof(UserInterfaceEventsSink))]
 public interface UserInterfaceEventsSink_Event
 {

@@ -1,4 +1,3 @@
-using ModulesFoundation;
 using PropertyTools.Modules;
 using System.Windows.Forms;
 

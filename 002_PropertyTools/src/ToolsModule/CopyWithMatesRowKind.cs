@@ -1,4 +1,3 @@
-using ModulesFoundation;
 using PropertyTools.Configuration;
 using PropertyTools.Modules;
 using PropertyTools.UI;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Reflection;
 using Inventor;
+using Application = Inventor.Application;
 
 namespace ToolsModule;
 
@@ -102,7 +103,7 @@ internal static partial class CopyWithMatesService
             log?.Invoke("CopyWithMates: inserted constraint-free copy (no mates could be recreated).");
 
             return new CopyWithMatesResult(
-                Occurrence: copy,
+                NewOccurrence: copy,
                 ConstraintsRecreated: 0,
                 ConstraintsSkipped: 0,
                 JointsRecreated: 0,
@@ -214,7 +215,7 @@ internal static partial class CopyWithMatesService
             operationCommitted = true;
 
             return new CopyWithMatesResult(
-                Occurrence: copy,
+                NewOccurrence: copy,
                 ConstraintsRecreated: cr,
                 ConstraintsSkipped: cs,
                 JointsRecreated: jr,
@@ -355,8 +356,8 @@ internal static partial class CopyWithMatesService
         // stays active.
         foreach (AssemblyConstraint rc in originals)
         {
-            ComponentOccurrence? rc1 = GetConstraintSideOccurrence(rc, twoSide: false, log: log);
-            ComponentOccurrence? rc2 = GetConstraintSideOccurrence(rc, twoSide: true, log: log);
+            ComponentOccurrence? rc1 = GetConstraintSideOccurrence(rc, sideTwo: false, log: log);
+            ComponentOccurrence? rc2 = GetConstraintSideOccurrence(rc, sideTwo: true, log: log);
             bool rSrc1 = SameOccurrence(rc1, source);
             bool rSrc2 = SameOccurrence(rc2, source);
             if (rSrc1 != rSrc2)
@@ -379,8 +380,8 @@ internal static partial class CopyWithMatesService
             CopyWithMatesRowKind recordedKind = CopyWithMatesRowKind.Other;
             try
             {
-                ComponentOccurrence? side1 = GetConstraintSideOccurrence(constraint, twoSide: false, log: log);
-                ComponentOccurrence? side2 = GetConstraintSideOccurrence(constraint, twoSide: true, log: log);
+                ComponentOccurrence? side1 = GetConstraintSideOccurrence(constraint, sideTwo: false, log: log);
+                ComponentOccurrence? side2 = GetConstraintSideOccurrence(constraint, sideTwo: true, log: log);
                 bool oneIsSource = SameOccurrence(side1, source);
                 bool twoIsSource = SameOccurrence(side2, source);
 
@@ -419,8 +420,8 @@ internal static partial class CopyWithMatesService
                     log($"Suppressing constraint '{constraint.Name}' — copy is grounded to main reference '{SafeName(groundReference)}'; constraint targets '{SafeName(partner)}'.");
                 }
 
-                object? entity1Raw = TryGetConstraintEntity(constraint, twoSide: false, log);
-                object? entity2Raw = TryGetConstraintEntity(constraint, twoSide: true, log);
+                object? entity1Raw = TryGetConstraintEntity(constraint, sideTwo: false, log);
+                object? entity2Raw = TryGetConstraintEntity(constraint, sideTwo: true, log);
 
                 // Both entities are required by every Add* call below, so a constraint with an
                 // unreadable side counts as skipped rather than failed.
@@ -640,12 +641,12 @@ internal static partial class CopyWithMatesService
                 SetCopiedName(added, constraint.Name ?? string.Empty, reservedNames, log);
 
                 CopyWithMatesRow addedRow = new CopyWithMatesRow(
-                    Name: added.Name,
-                    Kind: recordedKind,
-                    Constraint: added,
-                    Joint: null,
-                    ParameterName: addedParam,
-                    ParameterUnits: addedParamUnits);
+                    displayName: added.Name,
+                    kind: recordedKind,
+                    constraint: added,
+                    joint: null,
+                    offsetParameter: addedParam,
+                    unitsType: addedParamUnits);
                 // The row starts checked only when the new constraint is active, so a suppressed
                 // recreation is shown unticked.
                 addedRow.IsChecked = !added.Suppressed;
@@ -661,12 +662,12 @@ internal static partial class CopyWithMatesService
                 {
                     recreated++;
                     rows.Add(new CopyWithMatesRow(
-                        Name: constraint.Name ?? string.Empty,
-                        Kind: recordedKind,
-                        Constraint: added,
-                        Joint: null,
-                        ParameterName: addedParam,
-                        ParameterUnits: addedParamUnits)
+                        displayName: constraint.Name ?? string.Empty,
+                        kind: recordedKind,
+                        constraint: added,
+                        joint: null,
+                        offsetParameter: addedParam,
+                        unitsType: addedParamUnits)
                     {
                         IsChecked = false,
                         ReferenceKey = CaptureReferenceKey(assemblyDocument, added, log)
@@ -715,8 +716,8 @@ internal static partial class CopyWithMatesService
             try
             {
                 AssemblyJointDefinition def = joint.Definition;
-                ComponentOccurrence? side1 = GetJointSideOccurrence(joint, twoSide: false, log: log);
-                ComponentOccurrence? side2 = GetJointSideOccurrence(joint, twoSide: true, log: log);
+                ComponentOccurrence? side1 = GetJointSideOccurrence(joint, originTwo: false, log: log);
+                ComponentOccurrence? side2 = GetJointSideOccurrence(joint, originTwo: true, log: log);
                 bool oneIsSource = SameOccurrence(side1, source);
                 bool twoIsSource = SameOccurrence(side2, source);
 
@@ -781,12 +782,12 @@ internal static partial class CopyWithMatesService
                 SetCopiedName(newJoint, joint.Name, reservedNames, log);
 
                 CopyWithMatesRow jointRow = new CopyWithMatesRow(
-                    Name: newJoint.Name,
-                    Kind: CopyWithMatesRowKind.Joint,
-                    Constraint: null,
-                    Joint: newJoint,
-                    ParameterName: null,
-                    ParameterUnits: Inventor.UnitsTypeEnum.kDefaultDisplayLengthUnits);
+                    displayName: newJoint.Name,
+                    kind: CopyWithMatesRowKind.Joint,
+                    constraint: null,
+                    joint: newJoint,
+                    offsetParameter: null,
+                    unitsType: Inventor.UnitsTypeEnum.kDefaultDisplayLengthUnits);
                 // The row's checked state mirrors the original joint's suppression, not the new
                 // joint's. If setting Suppressed failed, the two can differ.
                 jointRow.IsChecked = !joint.Suppressed;

@@ -184,10 +184,10 @@ namespace ToolsModule
                 if (row.Constraint != null)
                 {
                     Inventor.AssemblyConstraint constraint = row.Constraint;
-                    Inventor.ComponentOccurrence? occOne = GetConstraintSideOccurrence(constraint, oneIsOther: false, null);
-                    Inventor.ComponentOccurrence? occTwo = GetConstraintSideOccurrence(constraint, oneIsOther: true, null);
-                    object? entityOne = TryGetConstraintEntity(constraint, oneIsOther: false, null);
-                    object? entityTwo = TryGetConstraintEntity(constraint, oneIsOther: true, null);
+                    Inventor.ComponentOccurrence? occOne = GetConstraintSideOccurrence(constraint, sideTwo: false, null);
+                    Inventor.ComponentOccurrence? occTwo = GetConstraintSideOccurrence(constraint, sideTwo: true, null);
+                    object? entityOne = TryGetConstraintEntity(constraint, sideTwo: false, null);
+                    object? entityTwo = TryGetConstraintEntity(constraint, sideTwo: true, null);
                     // Side two is checked first, so when both sides belong to other occurrences,
                     // entity two is the one returned.
                     if (occTwo != null && !SameOccurrence(occTwo, copiedOccurrence))
@@ -202,8 +202,8 @@ namespace ToolsModule
                 {
                     Inventor.AssemblyJoint joint = row.Joint;
                     Inventor.AssemblyJointDefinition def = joint.Definition;
-                    Inventor.ComponentOccurrence? occOne = GetJointSideOccurrence(joint, oneIsOther: false, null);
-                    Inventor.ComponentOccurrence? occTwo = GetJointSideOccurrence(joint, oneIsOther: true, null);
+                    Inventor.ComponentOccurrence? occOne = GetJointSideOccurrence(joint, originTwo: false, null);
+                    Inventor.ComponentOccurrence? occTwo = GetJointSideOccurrence(joint, originTwo: true, null);
                     if (occTwo != null && !SameOccurrence(occTwo, copiedOccurrence))
                     return def.OriginTwo?.Geometry;
                     if (occOne != null && !SameOccurrence(occOne, copiedOccurrence))
@@ -227,8 +227,8 @@ namespace ToolsModule
             {
                 if (row.Constraint != null)
                 {
-                    object? entityOne = TryGetConstraintEntity(row.Constraint, oneIsOther: false, null);
-                    object? entityTwo = TryGetConstraintEntity(row.Constraint, oneIsOther: true, null);
+                    object? entityOne = TryGetConstraintEntity(row.Constraint, sideTwo: false, null);
+                    object? entityTwo = TryGetConstraintEntity(row.Constraint, sideTwo: true, null);
                     AddDistinct(result, entityOne);
                     AddDistinct(result, entityTwo);
                 }
@@ -282,8 +282,8 @@ namespace ToolsModule
                 // deleted, then the constraint is recreated from that definition with the new
                 // other-side entity.
 
-                Inventor.ComponentOccurrence occOne = GetConstraintSideOccurrence(constraint, oneIsOther: false, log);
-                Inventor.ComponentOccurrence occTwo = GetConstraintSideOccurrence(constraint, oneIsOther: true, log);
+                Inventor.ComponentOccurrence occOne = GetConstraintSideOccurrence(constraint, sideTwo: false, log);
+                Inventor.ComponentOccurrence occTwo = GetConstraintSideOccurrence(constraint, sideTwo: true, log);
                 // When occOne is null or is a different occurrence from the copied one, side one
                 // counts as the other side; otherwise side two is replaced.
                 bool oneIsOther = !SameOccurrence(occOne, copiedOccurrence);
@@ -291,8 +291,8 @@ namespace ToolsModule
                 // The entity kept is the one on the copied side, which is the slot opposite to
                 // oneIsOther.
                 object? copiedSideEntity = oneIsOther
-                    ? TryGetConstraintEntity(constraint, oneIsOther: true, log)
-                    : TryGetConstraintEntity(constraint, oneIsOther: false, log);
+                    ? TryGetConstraintEntity(constraint, sideTwo: true, log)
+                    : TryGetConstraintEntity(constraint, sideTwo: false, log);
                 if (copiedSideEntity is null)
                 {
                     log?.Invoke($"SetOtherSideEntity: could not read the copied-side entity for '{constraint.Name}'.");
@@ -652,8 +652,8 @@ namespace ToolsModule
 
             foreach (Inventor.AssemblyConstraint constraint in assemblyDocument.ComponentDefinition.Constraints)
             {
-                Inventor.ComponentOccurrence? oneOcc = GetConstraintSideOccurrence(constraint, oneIsOther: false, log);
-                Inventor.ComponentOccurrence? twoOcc = GetConstraintSideOccurrence(constraint, oneIsOther: true, log);
+                Inventor.ComponentOccurrence? oneOcc = GetConstraintSideOccurrence(constraint, sideTwo: false, log);
+                Inventor.ComponentOccurrence? twoOcc = GetConstraintSideOccurrence(constraint, sideTwo: true, log);
                 // Only constraints that touch the given occurrence on at least one side are
                 // considered.
                 if (!SameOccurrence(oneOcc, occurrence) && !SameOccurrence(twoOcc, occurrence))
@@ -696,8 +696,8 @@ namespace ToolsModule
 
             foreach (Inventor.AssemblyJoint joint in assemblyDocument.ComponentDefinition.Joints)
             {
-                Inventor.ComponentOccurrence? oneOcc = GetJointSideOccurrence(joint, oneIsOther: false, log);
-                Inventor.ComponentOccurrence? twoOcc = GetJointSideOccurrence(joint, oneIsOther: true, log);
+                Inventor.ComponentOccurrence? oneOcc = GetJointSideOccurrence(joint, originTwo: false, log);
+                Inventor.ComponentOccurrence? twoOcc = GetJointSideOccurrence(joint, originTwo: true, log);
                 if (!SameOccurrence(oneOcc, occurrence) && !SameOccurrence(twoOcc, occurrence))
                 continue;
                 byte[] jointKey = System.Array.Empty<byte>();

@@ -40,8 +40,8 @@ internal static partial class CopyWithMatesService
             // A constraint is kept when either side resolves to the occurrence. Sides that cannot
             // be resolved return whatever GetConstraintSideOccurrence yields and simply fail the
             // comparison.
-            var oneOccurrence = GetConstraintSideOccurrence(constraint, second: false, log);
-            var twoOccurrence = GetConstraintSideOccurrence(constraint, second: true, log);
+            var oneOccurrence = GetConstraintSideOccurrence(constraint, sideTwo: false, log);
+            var twoOccurrence = GetConstraintSideOccurrence(constraint, sideTwo: true, log);
             if (!SameOccurrence(oneOccurrence, occurrence) &&
                 !SameOccurrence(twoOccurrence, occurrence))
                 continue;
@@ -60,8 +60,8 @@ internal static partial class CopyWithMatesService
         // overwrite each other in byName.
         foreach (Inventor.AssemblyJoint joint in assemblyDocument.ComponentDefinition.Joints)
         {
-            var oneOccurrence = GetJointSideOccurrence(joint, second: false, log);
-            var twoOccurrence = GetJointSideOccurrence(joint, second: true, log);
+            var oneOccurrence = GetJointSideOccurrence(joint, originTwo: false, log);
+            var twoOccurrence = GetJointSideOccurrence(joint, originTwo: true, log);
             if (!SameOccurrence(oneOccurrence, occurrence) &&
                 !SameOccurrence(twoOccurrence, occurrence))
                 continue;
@@ -267,27 +267,6 @@ internal static partial class CopyWithMatesService
         catch
         {
             return CopyWithMatesRowKind.Other;
-        }
-    }
-
-    private sealed class ConstraintReaddSpec
-    {
-        internal object? Offset;
-        internal Inventor.InferredTypeEnum EntityOneInferredType;
-        internal Inventor.InferredTypeEnum EntityTwoInferredType;
-        internal object? ReferenceVectorEntity;
-        internal bool AxesOpposed;
-        internal bool InsideTangency;
-        /// <summary>
-        /// Type.Missing stands for the optional COM argument left at its default when the spec is
-        /// replayed.
-        /// </summary>
-        internal object SolutionType = Type.Missing;
-        internal object LockRotation = Type.Missing;
-
-        internal ConstraintReaddSpec(object? offset)
-        {
-            Offset = offset;
         }
     }
 

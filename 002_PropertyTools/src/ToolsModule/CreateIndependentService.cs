@@ -7,6 +7,9 @@ using System.Reflection;
 using Inventor;
 using Msg = System.Windows.Forms.MessageBox;
 using MsgIcon = System.Windows.Forms.MessageBoxIcon;
+using Application = Inventor.Application;
+using Environment = System.Environment;
+using FileDialog = Inventor.FileDialog;
 
 namespace ToolsModule;
 

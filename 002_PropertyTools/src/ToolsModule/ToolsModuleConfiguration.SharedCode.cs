@@ -57,7 +57,7 @@ namespace ToolsModule
             // OnDirtySaveOnly reads back as false here; this getter is only meaningful for the two
             // modes the old flag could express.
             get { return UpdateOnSaveMode == AutoSizeUpdateOnSaveMode.OnEverySave; }
-            set { UpdateOnSaveMode = value ? AutoSizeUpdateOnSaveMode.OnEverySave : AutoSizeUpdateOnSaveMode.Disabled; }
+            set { UpdateOnSaveMode = value ? AutoSizeUpdateOnSaveMode.OnEverySave : AutoSizeUpdateOnSaveMode.Never; }
         }
 
         /// <summary>

@@ -34,8 +34,8 @@ internal sealed class AboutButton : CommandButton
 
         // 16 and 32 pixels are the standard and large ribbon icon sizes. The bitmaps are disposed
         // after conversion to IPictureDisp.
-        using var standardIcon = ThemeImageHelper.CreateThemedBitmap(source, 16, iconColor, preferLightResource: false);
-        using var largeIcon = ThemeImageHelper.CreateThemedBitmap(source, 32, iconColor, preferLightResource: false);
+        using var standardIcon = ThemeImageHelper.CreateThemedBitmap(source, 16, iconColor, forceOpaque: false);
+        using var largeIcon = ThemeImageHelper.CreateThemedBitmap(source, 32, iconColor, forceOpaque: false);
         ButtonDefinition.StandardIcon = PictureDispConverter.ToIPictureDisp(standardIcon);
         ButtonDefinition.LargeIcon = PictureDispConverter.ToIPictureDisp(largeIcon);
     }

@@ -1,5 +1,6 @@
 using Inventor;
 using PropertyTools.Utilities;
+using Application = Inventor.Application;
 
 namespace PropertyTools.Commands;
 

@@ -33,8 +33,8 @@ internal sealed class DonationButton : CommandButton
         if (source is null || ButtonDefinition is null)
             return;
 
-        using var standardIcon = ThemeImageHelper.CreateThemedBitmap(source, 16, iconColor, preferLightResource: false);
-        using var largeIcon = ThemeImageHelper.CreateThemedBitmap(source, 32, iconColor, preferLightResource: false);
+        using var standardIcon = ThemeImageHelper.CreateThemedBitmap(source, 16, iconColor, forceOpaque: false);
+        using var largeIcon = ThemeImageHelper.CreateThemedBitmap(source, 32, iconColor, forceOpaque: false);
         ButtonDefinition.StandardIcon = PictureDispConverter.ToIPictureDisp(standardIcon);
         ButtonDefinition.LargeIcon = PictureDispConverter.ToIPictureDisp(largeIcon);
     }

@@ -288,7 +288,7 @@ namespace PropertyTools.Commands
             ButtonDefinition.StandardIcon = PictureDispConverter.ToIPictureDisp(bitmap16);
             ButtonDefinition.LargeIcon = PictureDispConverter.ToIPictureDisp(bitmap32);
         }
-        protected override void OnUpdateTooltipPropertiesExtras(IReadOnlyList<(string PropertyName, string Label)> properties)
+        protected override void OnUpdateTooltipPropertiesExtras(IReadOnlyList<(string Header, string Value)> properties)
         {
             // When the configured properties change, the cached values and the last content key
             // become stale. Clearing them makes the next hover rebuild the text.

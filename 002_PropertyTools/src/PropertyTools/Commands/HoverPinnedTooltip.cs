@@ -1,6 +1,9 @@
 using System;
 using Inventor;
 using PropertyTools.Utilities;
+using Application = Inventor.Application;
+using Point = Inventor.Point;
+using View = Inventor.View;
 
 namespace PropertyTools.Commands
 {

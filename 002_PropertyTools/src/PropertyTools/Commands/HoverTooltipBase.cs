@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Inventor;
 using PropertyTools.Configuration;
 using PropertyTools.Utilities;
+using View = Inventor.View;
 
 namespace PropertyTools.Commands
 {

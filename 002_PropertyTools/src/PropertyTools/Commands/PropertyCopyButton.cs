@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using Inventor;
 using PropertyTools.UI;
 using PropertyTools.Utilities;
+using Application = Inventor.Application;
 
 namespace PropertyTools.Commands
 {

@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using PropertyTools.UI;
 using PropertyTools.Utilities;
 using Inventor;
+using Application = Inventor.Application;
 
 namespace PropertyTools.Commands
 {

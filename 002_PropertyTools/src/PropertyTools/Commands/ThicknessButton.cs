@@ -60,7 +60,7 @@ namespace PropertyTools.Commands
         /// sub-pixel jitter does not force an Erase+Update.
         /// </summary>
         private const double RayPointChangeToleranceCm = 0.005;
-        protected override void OnUpdateTooltipPropertiesExtras(IReadOnlyList<(string propName, string label)> properties) { }
+        protected override void OnUpdateTooltipPropertiesExtras(IReadOnlyList<(string Header, string Value)> properties) { }
         protected override void OnUpdateShowThumbnailExtras(bool showThumbnail) { }
         protected override void OnUpdateMassDisplayOptionsExtras(Configuration.MassDisplayUnitOption massUnit, Configuration.MassDisplayPrecisionOption massPrecision) { }
 

@@ -153,7 +153,7 @@ internal sealed partial class ModuleLoader : IDisposable
                     // m_modules, so they get no buttons or DocumentSaving calls.
                     if (loadSettingsForUnlicensedModules)
                     {
-                        var settingsOnlyHost = new ModuleHost(m_inventorApp, m_clientId, modulesDirectory, module.ModuleId, SuppressDocumentChangeEventsCallback, subscribeToInventorDocEvents: false);
+                        var settingsOnlyHost = new ModuleHost(m_inventorApp, m_clientId, modulesDirectory, module.ModuleId, SuppressDocumentChangeEventsCallback, isActivated: false);
                         module.Initialize(settingsOnlyHost);
                         m_settingsModules.Add(module);
                         m_settingsModuleHosts.Add(settingsOnlyHost);
@@ -176,7 +176,7 @@ internal sealed partial class ModuleLoader : IDisposable
 
                     if (loadSettingsForUnlicensedModules)
                     {
-                        var settingsOnlyHost = new ModuleHost(m_inventorApp, m_clientId, modulesDirectory, module.ModuleId, SuppressDocumentChangeEventsCallback, subscribeToInventorDocEvents: false);
+                        var settingsOnlyHost = new ModuleHost(m_inventorApp, m_clientId, modulesDirectory, module.ModuleId, SuppressDocumentChangeEventsCallback, isActivated: false);
                         module.Initialize(settingsOnlyHost);
                         m_settingsModules.Add(module);
                         m_settingsModuleHosts.Add(settingsOnlyHost);

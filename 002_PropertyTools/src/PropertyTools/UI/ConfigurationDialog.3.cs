@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using PropertyTools.Configuration;
-using PropertyTools.Localization;
 using PropertyTools.Utilities;
 
 namespace PropertyTools.UI

@@ -8,7 +8,6 @@ using Double = System.Double;
 using Exception = System.Exception;
 using Rectangle = System.Drawing.Rectangle;
 using PropertyTools.Modules;
-using PropertyTools.TaskPane;
 using PropertyTools.Utilities;
 using String = System.String;
 using Color = System.Drawing.Color;

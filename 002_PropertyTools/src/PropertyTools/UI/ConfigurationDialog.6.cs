@@ -11,6 +11,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Xml;
+using Color = System.Drawing.Color;
 
 namespace PropertyTools.UI
 {

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using static PropertyTools.Utilities.MarkdownRenderer;
-using Excel = Microsoft.Office.Interop.Excel;
 using Point = System.Drawing.Point;
 namespace PropertyTools.UI
 {

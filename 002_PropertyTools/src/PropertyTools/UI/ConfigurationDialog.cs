@@ -6,11 +6,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Windows.Forms;
 using PropertyTools.Configuration;
-using PropertyTools.DataTransfer;
-using PropertyTools.Executables;
-using PropertyTools.GitHubIssues;
 using PropertyTools.Modules;
-using PropertyTools.UI.FormBuilder;
 using PropertyTools.Utilities;
 
 namespace PropertyTools.UI;

@@ -5,8 +5,8 @@ using System.Linq;
 using System.Windows.Forms;
 
 
-using Excel = Microsoft.Office.Interop.Excel;
 using Point = System.Drawing.Point;
+using static PropertyTools.Utilities.MarkdownRenderer;
 namespace PropertyTools.UI
 {
     using Utilities;

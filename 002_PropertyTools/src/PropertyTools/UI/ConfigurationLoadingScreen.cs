@@ -8,7 +8,6 @@ using static PropertyTools.Utilities.MarkdownRenderer;
 namespace PropertyTools.UI
 {
     using Utilities;
-    using Excel = Microsoft.Office.Interop.Excel;
     using Point = System.Drawing.Point;
 
     // -----------------------------------------------------------------------

@@ -6,7 +6,6 @@ using System.Linq;
 namespace PropertyTools.UI
 {
     using Utilities;
-    using Excel = Microsoft.Office.Interop.Excel;
     using Point = System.Drawing.Point;
     // -----------------------------------------------------------------------
     // Theme palettes

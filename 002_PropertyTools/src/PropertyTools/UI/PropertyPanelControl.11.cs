@@ -10,12 +10,7 @@ using System.Text.Json;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Xml.XPath;
-using NSec.Cryptography;
 using PropertyTools.Configuration;
-using PropertyTools.Contracts;
-using PropertyTools.Catalogs;
-using PropertyTools.Models;
-using PropertyTools.Services;
 using PropertyTools.Utilities;
 
 namespace PropertyTools.UI

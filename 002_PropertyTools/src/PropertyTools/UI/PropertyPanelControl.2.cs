@@ -1,7 +1,5 @@
 using PropertyTools.Configuration;
-using PropertyTools.Dialogs;
 using PropertyTools.Utilities;
-using PropertyTools.Winforms;
 
 namespace PropertyTools.UI
 {

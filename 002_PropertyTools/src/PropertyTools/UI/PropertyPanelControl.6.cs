@@ -1,5 +1,4 @@
 using PropertyTools.Configuration;
-using PropertyTools.Supporting;
 using Control = System.Windows.Forms.Control;
 
 namespace PropertyTools.UI;

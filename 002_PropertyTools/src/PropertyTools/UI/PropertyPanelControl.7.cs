@@ -6,7 +6,6 @@ using System.Globalization;
 using System.IO;
 using System.Windows.Forms;
 using PropertyTools.Configuration;
-using PropertyTools.Services;
 using PropertyTools.Utilities;
 
 namespace PropertyTools.UI

@@ -4,8 +4,6 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using Inventor;
-using PropertyTools.Properties.Contracts;
-using PropertyTools.Properties.Services;
 using PropertyTools.Utilities;
 
 namespace PropertyTools.UI

@@ -1,7 +1,6 @@
 using Inventor;
 using PropertyTools.Properties;
 using System;
-using System.Buffers.Text;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Drawing;
@@ -13,40 +12,6 @@ namespace PropertyTools.UI;
 
 internal sealed partial class PropertyPanelManager : IDisposable
 {
-    private readonly partial struct PasteErrorEntry : IEquatable<PasteErrorEntry>
-    {
-        public override int GetHashCode()
-        {
-            // Combines the three fields with the multiplier -1521134295 in the same order Equals
-            // compares them, so entries that are equal always hash the same. Unchecked overflow
-            // wraps around silently instead of throwing.
-            return (EqualityComparer<string>.Default.GetHashCode(acv) * -1521134295
-                    + EqualityComparer<string>.Default.GetHashCode(acw)) * -1521134295
-                   + EqualityComparer<string>.Default.GetHashCode(acx);
-        }
-
-        public override bool Equals(object? obj)
-        {
-            return obj is PasteErrorEntry other && Equals(other);
-        }
-
-        public bool Equals(PasteErrorEntry other)
-        {
-            // Uses ordinal, case-sensitive string equality on all three fields, so "A.ipt" and
-            // "a.ipt" count as different entries.
-            return EqualityComparer<string>.Default.Equals(acv, other.acv)
-                && EqualityComparer<string>.Default.Equals(acw, other.acw)
-                && EqualityComparer<string>.Default.Equals(acx, other.acx);
-        }
-
-        public void Deconstruct(out string PropertyDisplayName, out string FileName, out string Message)
-        {
-            PropertyDisplayName = this.PropertyDisplayName;
-            FileName = this.FileName;
-            Message = this.Message;
-        }
-    }
-
     /// <summary>
     /// Read-only report shown after a properties paste. Lists written/skipped/blocked/errored
     /// property outcomes per file. Word-wrapped.

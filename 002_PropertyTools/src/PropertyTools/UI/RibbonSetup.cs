@@ -8,6 +8,7 @@ using PropertyTools.Commands;
 using PropertyTools.Configuration;
 using PropertyTools.Modules;
 using PropertyTools.Utilities;
+using Application = Inventor.Application;
 
 namespace PropertyTools.UI
 {

@@ -4,6 +4,7 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using PropertyTools.Utilities;
+using Timer = System.Windows.Forms.Timer;
 
 namespace PropertyTools.UI
 {

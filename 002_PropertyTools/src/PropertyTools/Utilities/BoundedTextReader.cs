@@ -47,7 +47,7 @@ namespace PropertyTools.Utilities
 
             Stream stream = await content.ReadAsStreamAsync(cancellationToken)
                 .ConfigureAwait(false);
-            await using (stream)
+            using (stream)
             {
                 return await ReadStreamAsync(stream, maxBytes, cancellationToken)
                     .ConfigureAwait(false);

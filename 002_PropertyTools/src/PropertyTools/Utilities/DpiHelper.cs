@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Runtime.InteropServices;
 using Inventor;
 using Point = System.Drawing.Point;
+using Application = Inventor.Application;
 
 namespace PropertyTools.Utilities
 {

@@ -4,6 +4,7 @@ using System.Text;
 using Inventor;
 using File = System.IO.File;
 using Path = System.IO.Path;
+using Application = Inventor.Application;
 
 namespace PropertyTools.Utilities
 {

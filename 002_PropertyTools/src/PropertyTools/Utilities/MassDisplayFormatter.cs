@@ -63,7 +63,7 @@ internal static class MassDisplayFormatter
     }
 
     /// <summary>
-    /// Does not consult a document, so DocumentSettings becomes kilograms and AsConfigured becomes
+    /// Does not consult a document, so a DocumentSettings unit becomes kilograms and a DocumentSettings precision becomes
     /// three digits.
     /// </summary>
     internal static string FormatKilograms(double massInKilograms, MassDisplayUnitOption unitOption,
@@ -276,7 +276,7 @@ internal static class MassDisplayFormatter
         // Only when both unit and precision come from the document does Inventor format with its
         // own default display units.
         bool useInventorDefaults = unitOption == MassDisplayUnitOption.DocumentSettings &&
-                                   precisionOption == MassDisplayPrecisionOption.AsConfigured;
+                                   precisionOption == MassDisplayPrecisionOption.DocumentSettings;
         if (useInventorDefaults)
         {
             string? inventorFormattedFromDocumentUnits = TryFormatWithInventor(document, massInKilograms,
@@ -289,7 +289,7 @@ internal static class MassDisplayFormatter
 
         // Inventor formatting is tried only for configured precision, because an explicit digit
         // count needs the manual path below.
-        if (precisionOption == MassDisplayPrecisionOption.AsConfigured)
+        if (precisionOption == MassDisplayPrecisionOption.DocumentSettings)
         {
             string? inventorFormatted = TryFormatWithInventor(document, massInKilograms,
                 GetInventorMassUnitName(unitOption));

@@ -4,6 +4,7 @@ using System;
 using System.Drawing;
 using System.Text.Json;
 using Application = Inventor.Application;
+using Color = System.Drawing.Color;
 
 namespace PropertyTools.Utilities
 {

@@ -1,6 +1,8 @@
 using System;
 using System.Drawing;
 using Inventor;
+using Application = Inventor.Application;
+using Color = System.Drawing.Color;
 
 namespace ToolsModule.UI;
 

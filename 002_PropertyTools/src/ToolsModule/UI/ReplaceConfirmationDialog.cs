@@ -2,6 +2,8 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using Inventor;
+using Application = Inventor.Application;
+using Point = System.Drawing.Point;
 
 namespace ToolsModule.UI;
 

@@ -5,7 +5,8 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using Inventor;
-using Flow;
+using Color = System.Drawing.Color;
+using Point = System.Drawing.Point;
 
 namespace ToolsModule.UI;
 
@@ -350,7 +351,7 @@ internal sealed class ReplaceWithSelectedDialog : Form
 
             // Any other outcome without Escape, such as a Space abort, leaves the existing target
             // unchanged.
-            if (result.Status == PickOccurrenceStatus.Picked && result.Occurrence != null)
+            if (result.Status == PickOccurrenceResultStatus.Selected && result.Occurrence != null)
             {
                 SetTargetOccurrence(result.Occurrence);
             }
@@ -389,7 +390,7 @@ internal sealed class ReplaceWithSelectedDialog : Form
                 _assemblyDocument,
                 "Select source component (replacement) - Press SPACE to return to dialog");
 
-            if (result.Status == PickOccurrenceStatus.Picked && result.Occurrence != null)
+            if (result.Status == PickOccurrenceResultStatus.Selected && result.Occurrence != null)
             {
                 SetSourceOccurrence(result.Occurrence);
             }
