@@ -298,6 +298,8 @@ namespace Inventor
     public interface CommandManager
     {
         ControlDefinitions ControlDefinitions { get; }
+        InteractionEvents CreateInteractionEvents();
+        UserInputEvents UserInputEvents { get; }
         object Pick(SelectionFilterEnum SelectionFilter, string Prompt);
         void StopActiveCommand();
     }
@@ -544,6 +546,9 @@ namespace Inventor
 
     public interface InteractionEvents : InteractionEventsSink_Event
     {
+        InteractionGraphics InteractionGraphics { get; }
+        MouseEvents MouseEvents { get; }
+        void Start();
         void Stop();
     }
 
@@ -557,6 +562,7 @@ namespace Inventor
 
     public interface MouseEvents : MouseEventsSink_Event
     {
+        bool MouseMoveEnabled { get; set; }
     }
 
     public interface MouseEventsSink_Event
@@ -789,6 +795,8 @@ namespace Inventor
 
     public interface SoftwareVersion
     {
+        string DisplayVersion { get; }
+        int BuildIdentifier { get; }
     }
 
     public enum SolutionNatureEnum

@@ -891,7 +891,7 @@ namespace PropertyTools
             {
                 try
                 {
-                    IntPtr hwnd = InventorApp.MainFrameHWND;
+                    IntPtr hwnd = new IntPtr(InventorApp.MainFrameHWND);
                     // A zero handle gives no owner window rather than a wrapper around an invalid
                     // HWND.
                     return hwnd == IntPtr.Zero ? null : new NativeWindowWrapper(hwnd);

@@ -350,6 +350,29 @@ namespace PropertyTools.Commands
             }
         }
 
+        private void StartHover()
+        {
+            // The counterpart of StopHover: everything created and subscribed here is detached
+            // and released there.
+            m_interactionEvents = CommandButton.InventorApplication.CommandManager.CreateInteractionEvents();
+            m_mouseEvents = m_interactionEvents.MouseEvents;
+            m_mouseEvents.MouseMoveEnabled = true;
+
+            m_terminateHandler = new InteractionEventsSink_OnTerminateEventHandler(OnTerminate);
+            m_mouseMoveHandler = new MouseEventsSink_OnMouseMoveEventHandler(OnMouseMove);
+            m_mouseClickHandler = new MouseEventsSink_OnMouseClickEventHandler(OnMouseClick);
+            m_interactionEvents.OnTerminate += m_terminateHandler;
+            m_mouseEvents.OnMouseMove += m_mouseMoveHandler;
+            m_mouseEvents.OnMouseClick += m_mouseClickHandler;
+
+            m_interactionEvents.Start();
+            m_isActive = true;
+            m_hasLastHoverQueryViewPosition = false;
+            m_lastHoverQueryTime = DateTime.MinValue;
+            ButtonDefinition.Pressed = true;
+            CommandButton.InventorApplication.StatusBarText = BuildHoverStatusText(CommandButton.InventorApplication.ActiveDocument);
+        }
+
         private void StopHover()
         {
             // The menu and tooltip are torn down even when no interaction is running. The rest

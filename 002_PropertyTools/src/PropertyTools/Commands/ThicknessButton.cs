@@ -125,6 +125,40 @@ namespace PropertyTools.Commands
             StartThickness();
         }
 
+        private void StartThickness()
+        {
+            // The counterpart of StopThickness: everything created and subscribed here is
+            // detached and released there.
+            m_interactionEvents = CommandButton.InventorApplication.CommandManager.CreateInteractionEvents();
+            m_mouseEvents = m_interactionEvents.MouseEvents;
+            m_mouseEvents.MouseMoveEnabled = true;
+            m_interactionGraphics = m_interactionEvents.InteractionGraphics;
+
+            m_terminateHandler = new InteractionEventsSink_OnTerminateEventHandler(OnTerminate);
+            m_mouseMoveHandler = new MouseEventsSink_OnMouseMoveEventHandler(OnMouseMove);
+            m_mouseClickHandler = new MouseEventsSink_OnMouseClickEventHandler(OnMouseClick);
+            m_interactionEvents.OnTerminate += m_terminateHandler;
+            m_mouseEvents.OnMouseMove += m_mouseMoveHandler;
+            m_mouseEvents.OnMouseClick += m_mouseClickHandler;
+
+            m_interactionEvents.Start();
+            m_isActive = true;
+            m_isFrozen = false;
+            m_lastRaycastTime = DateTime.MinValue;
+            ButtonDefinition.Pressed = true;
+            CommandButton.InventorApplication.StatusBarText = "Flow Thickness Active.";
+        }
+
+        /// <summary>
+        /// Takes the configuration's ThicknessShowRay / ThicknessRayLengthMm; the normal marker is
+        /// drawn in centimetres, so 30 mm becomes 3.0 cm.
+        /// </summary>
+        internal void UpdateRaySettings(bool showRay, double rayLengthMm)
+        {
+            m_showRay = showRay;
+            m_rayLengthCm = rayLengthMm / 10d;
+        }
+
         private void StopThickness()
         {
             DisposeContextMenu();

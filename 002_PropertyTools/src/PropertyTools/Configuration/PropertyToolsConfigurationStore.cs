@@ -1998,16 +1998,18 @@ internal static class PropertyToolsConfigurationStore
             }
 
             // The hide rule is written when a property name or id is set, or when the source type
-            // is "Document sub-type" with a value. Otherwise every HideIf attribute is left out,
-            // and reading gives "Is" and "Property".
+            // is "Document sub-type" or "Special" (the name the dialog writes) with a value; that
+            // source type is written as it is. Otherwise every HideIf attribute is left out, and
+            // reading gives "Is" and "Property".
+            bool hideIfSubType = definition.HideIfSourceType == "Document sub-type" || definition.HideIfSourceType == "Special";
             bool hideIfSet = !string.IsNullOrWhiteSpace(definition.HideIfPropertyName)
                 || (definition.HideIfPropertyId.HasValue)
-                || definition.HideIfSourceType == "Document sub-type" && !string.IsNullOrWhiteSpace(definition.HideIfValue);
+                || hideIfSubType && !string.IsNullOrWhiteSpace(definition.HideIfValue);
             if (hideIfSet)
             {
-                if (definition.HideIfSourceType == "Document sub-type")
+                if (hideIfSubType)
                 {
-                    propertyElement.Add(new XAttribute("HideIfSourceType", "Document sub-type"));
+                    propertyElement.Add(new XAttribute("HideIfSourceType", definition.HideIfSourceType));
                 }
 
                 if (definition.HideIfPropertyId.HasValue)

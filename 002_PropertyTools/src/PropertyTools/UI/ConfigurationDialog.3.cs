@@ -342,21 +342,35 @@ namespace PropertyTools.UI
             {
                 PropertyPanelListDefinition leftList = left[index];
                 PropertyPanelListDefinition rightList = right[index];
-                // Only Values are compared, not Items, so changes to category structure are not
-                // seen by this check.
+                // Values and Items are both compared, so a change to the category structure alone
+                // (category flag or nesting) also counts as a change.
                 if (leftList == null || rightList == null
                     || leftList.Id != rightList.Id
                     || !string.Equals(leftList.Name, rightList.Name, StringComparison.Ordinal)
                     || leftList.ListOnly != rightList.ListOnly
                     || leftList.AllowBlank != rightList.AllowBlank
                     || leftList.SortOrder != rightList.SortOrder
-                    || leftList.Values.Count != rightList.Values.Count)
+                    || leftList.Values.Count != rightList.Values.Count
+                    || leftList.Items.Count != rightList.Items.Count)
                 {
                     return false;
                 }
                 for (int valueIndex = 0; valueIndex < leftList.Values.Count; valueIndex++)
                 {
                     if (!string.Equals(leftList.Values[valueIndex], rightList.Values[valueIndex], StringComparison.Ordinal))
+                    {
+                        return false;
+                    }
+                }
+                for (int itemIndex = 0; itemIndex < leftList.Items.Count; itemIndex++)
+                {
+                    PropertyPanelListItemDefinition leftItem = leftList.Items[itemIndex];
+                    PropertyPanelListItemDefinition rightItem = rightList.Items[itemIndex];
+                    if (leftItem == null || rightItem == null
+                        || leftItem.Id != rightItem.Id
+                        || !string.Equals(leftItem.Value, rightItem.Value, StringComparison.Ordinal)
+                        || leftItem.IsCategory != rightItem.IsCategory
+                        || leftItem.ParentCategoryId != rightItem.ParentCategoryId)
                     {
                         return false;
                     }
@@ -845,7 +859,7 @@ namespace PropertyTools.UI
         }
         private void SaveListButton_Click(object? sender, EventArgs e)
         {
-            TryCommitListEdits(showValidationMessage: true);
+            TryCommitListEdits(showSavedMessage: true);
         }
         private void CancelListButton_Click(object? sender, EventArgs e)
         {

@@ -42,9 +42,15 @@ namespace PropertyTools.UI
                 return;
             }
 
-            // Pending edits in the property editor are committed before anything is collected. If
-            // that fails, the save stops with nothing written.
+            // Pending edits in the property editor, then in the list editor, are committed before
+            // anything is collected. If either fails, the save stops with nothing written. The
+            // property editor goes first because committing a list reloads the open property.
             if (!TryCommitPropertyEdits(false))
+            {
+                return;
+            }
+
+            if (HasPendingListChanges() && !TryCommitListEdits(false))
             {
                 return;
             }
@@ -163,7 +169,7 @@ namespace PropertyTools.UI
                 // stored, and this happens even when no main change was detected.
                 foreach (var moduleTab in m_moduleTabs)
                 {
-                    if (moduleTab.Control is IModuleSettingsPage modulePage)
+                    if (moduleTab.Content is IModuleSettingsPage modulePage)
                     {
                         modulePage.Save();
                     }
@@ -553,8 +559,8 @@ namespace PropertyTools.UI
             {
                 m_docCategoryControl.SetAvailableProperties(m_propertyDefinitions);
                 m_docCategoryControl.SetDisplayMode(string.Equals(tabKey, GroupsTabKey, StringComparison.Ordinal)
-                    ? DocCategoryControl.DisplayMode.Groups
-                    : DocCategoryControl.DisplayMode.Categories);
+                    ? DocCategoryControl.DisplayMode.GroupsOnly
+                    : DocCategoryControl.DisplayMode.CategoriesOnly);
             }
 
             m_generalTabPage.Visible = string.Equals(tabKey, GeneralTabKey, StringComparison.Ordinal);
@@ -577,11 +583,11 @@ namespace PropertyTools.UI
             // comes to the front for a given key.
             foreach (var moduleTab in m_moduleTabs)
             {
-                var isVisible = string.Equals(tabKey, moduleTab.Key, StringComparison.Ordinal);
-                moduleTab.Panel.Visible = isVisible;
+                var isVisible = string.Equals(tabKey, moduleTab.TabKey, StringComparison.Ordinal);
+                moduleTab.Page.Visible = isVisible;
                 if (isVisible)
                 {
-                    moduleTab.Panel.BringToFront();
+                    moduleTab.Page.BringToFront();
                 }
             }
             UpdateTabButtonAppearance();

@@ -30,7 +30,7 @@ namespace PropertyTools.UI
             // fixed tabs.
             foreach (var tab in m_moduleTabs)
             {
-                string key = tab.Key;
+                string key = tab.TabKey;
                 Button button = tab.Button;
                 bool isActive = string.Equals(m_activeTabKey, key, StringComparison.Ordinal);
                 ApplyTabButtonTheme(button, isActive);

@@ -132,7 +132,7 @@ namespace PropertyTools.UI
             // Id is being tracked, and the list selection is left as it is.
             if (!m_selectedPropertyId.HasValue)
             {
-                ClearPropertyEditor(clearSelection: false);
+                ClearPropertyEditor(clearListSelection: false);
             }
         }
 
@@ -321,7 +321,7 @@ namespace PropertyTools.UI
             CleanUpOrphanReferences(deletedPropertyId, deletedPropertyName);
 
             RefreshPropertyList();
-            ClearPropertyEditor(clearSelection: true);
+            ClearPropertyEditor(clearListSelection: true);
         }
 
         private void CleanUpOrphanReferences(int deletedPropertyId, string deletedPropertyName)
@@ -432,7 +432,7 @@ namespace PropertyTools.UI
                 sourceImage,
                 16,
                 strongColor,
-                tintAllVisiblePixels: true);
+                forceOpaque: true);
             try
             {
                 if (bmp != null)

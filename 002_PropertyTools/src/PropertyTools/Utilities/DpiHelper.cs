@@ -14,7 +14,7 @@ namespace PropertyTools.Utilities
 
         public static int GetDpiForWindow(nint hwnd)
         {
-            if (hwnd == nint.Zero)
+            if (hwnd == 0)
             {
                 // 96 DPI is the 100% scale baseline and is the fallback for a null handle or a
                 // failed call.

@@ -1,0 +1,6 @@
+namespace PropertyTools.UI;
+
+internal class ScrollbarVisibilityPanel : Panel
+{
+    public bool HideScrollbar { get; set; }
+}

@@ -1,0 +1,5 @@
+namespace PropertyTools.UI;
+
+internal class ThemedCheckBox : CheckBox
+{
+}

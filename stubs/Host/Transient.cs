@@ -1,0 +1,490 @@
+// Part of the stand-in for the CAD host (which can't be had here). Stands in for the host's transient objects:
+// TransientGeometry (points, vectors, unit vectors, matrices, boxes), TransientObjects (colours, object
+// collections, name-value maps) and the TransactionManager. Lengths are in centimetres, the host's database unit.
+using System.Collections;
+using Inventor;
+
+namespace StandInHost;
+
+public class HostPoint : Point
+{
+    public HostPoint(double x = 0, double y = 0, double z = 0)
+    {
+        X = x;
+        Y = y;
+        Z = z;
+    }
+
+    public double X { get; set; }
+    public double Y { get; set; }
+    public double Z { get; set; }
+
+    public Point Copy() => new HostPoint(X, Y, Z);
+
+    public double DistanceTo(Point Point) => VectorTo(Point).Length;
+
+    public void TranslateBy(Vector Vector)
+    {
+        X += Vector.X;
+        Y += Vector.Y;
+        Z += Vector.Z;
+    }
+
+    public Vector VectorTo(Point Point) => new HostVector(Point.X - X, Point.Y - Y, Point.Z - Z);
+
+    /// <summary>Applies the matrix to this point (rotation and translation).</summary>
+    public void TransformBy(Matrix Matrix)
+    {
+        double[] m = HostMatrix.Cells(Matrix);
+        double x = X, y = Y, z = Z;
+        X = m[0] * x + m[1] * y + m[2] * z + m[3];
+        Y = m[4] * x + m[5] * y + m[6] * z + m[7];
+        Z = m[8] * x + m[9] * y + m[10] * z + m[11];
+    }
+
+    public override string ToString() => FormattableString.Invariant($"({X:0.###}, {Y:0.###}, {Z:0.###})");
+}
+
+public class HostPoint2d : Point2d
+{
+    public HostPoint2d(double x = 0, double y = 0)
+    {
+        X = x;
+        Y = y;
+    }
+
+    public double X { get; set; }
+    public double Y { get; set; }
+}
+
+public class HostVector : Vector
+{
+    public HostVector(double x = 0, double y = 0, double z = 0)
+    {
+        X = x;
+        Y = y;
+        Z = z;
+    }
+
+    public double X { get; set; }
+    public double Y { get; set; }
+    public double Z { get; set; }
+
+    public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
+
+    public UnitVector AsUnitVector() => new HostUnitVector(X, Y, Z);
+
+    public Vector Copy() => new HostVector(X, Y, Z);
+
+    public void ScaleBy(double Scale)
+    {
+        X *= Scale;
+        Y *= Scale;
+        Z *= Scale;
+    }
+
+    public void AddVector(Vector Vector)
+    {
+        X += Vector.X;
+        Y += Vector.Y;
+        Z += Vector.Z;
+    }
+
+    public double DotProduct(Vector Vector) => X * Vector.X + Y * Vector.Y + Z * Vector.Z;
+
+    public Vector CrossProduct(Vector Vector) =>
+        new HostVector(Y * Vector.Z - Z * Vector.Y, Z * Vector.X - X * Vector.Z, X * Vector.Y - Y * Vector.X);
+
+    /// <summary>Applies the matrix's rotation (a vector has no position).</summary>
+    public void TransformBy(Matrix Matrix)
+    {
+        double[] m = HostMatrix.Cells(Matrix);
+        double x = X, y = Y, z = Z;
+        X = m[0] * x + m[1] * y + m[2] * z;
+        Y = m[4] * x + m[5] * y + m[6] * z;
+        Z = m[8] * x + m[9] * y + m[10] * z;
+    }
+}
+
+public class HostUnitVector : UnitVector
+{
+    public HostUnitVector(double x, double y, double z)
+    {
+        double length = Math.Sqrt(x * x + y * y + z * z);
+        if (length < 1e-12)
+        {
+            throw HostErrors.InvalidArgument("A unit vector cannot have zero length.");
+        }
+
+        X = x / length;
+        Y = y / length;
+        Z = z / length;
+    }
+
+    public double X { get; private set; }
+    public double Y { get; private set; }
+    public double Z { get; private set; }
+
+    public void GetUnitVectorData(ref double[] Coords) => Coords = new[] { X, Y, Z };
+
+    public Vector AsVector() => new HostVector(X, Y, Z);
+
+    public double DotProduct(UnitVector Vector)
+    {
+        Vector other = Vector.AsVector();
+        return X * other.X + Y * other.Y + Z * other.Z;
+    }
+}
+
+/// <summary>A 4x4 transformation matrix, row-major cells; the translation is the fourth column.</summary>
+public class HostMatrix : Matrix
+{
+    private double[] m_cells = Identity();
+
+    public HostMatrix()
+    {
+    }
+
+    public HostMatrix(double[] cells)
+    {
+        PutMatrixData(cells);
+    }
+
+    internal static double[] Identity() => new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
+
+    internal static double[] Cells(Matrix matrix)
+    {
+        double[] cells = new double[16];
+        matrix.GetMatrixData(ref cells);
+        return cells;
+    }
+
+    public static HostMatrix Translation3(double x, double y, double z)
+    {
+        var matrix = new HostMatrix();
+        matrix.m_cells[3] = x;
+        matrix.m_cells[7] = y;
+        matrix.m_cells[11] = z;
+        return matrix;
+    }
+
+    public void GetMatrixData(ref double[] Cells) => Cells = (double[])m_cells.Clone();
+
+    public void PutMatrixData(double[] Cells)
+    {
+        if (Cells == null || Cells.Length != 16)
+        {
+            throw HostErrors.InvalidArgument("A matrix takes 16 cells.");
+        }
+
+        m_cells = (double[])Cells.Clone();
+    }
+
+    public Vector Translation => new HostVector(m_cells[3], m_cells[7], m_cells[11]);
+
+    public void SetTranslation(Vector Translation, bool ResetRotation = false)
+    {
+        if (ResetRotation)
+        {
+            m_cells = Identity();
+        }
+
+        m_cells[3] = Translation.X;
+        m_cells[7] = Translation.Y;
+        m_cells[11] = Translation.Z;
+    }
+
+    public Matrix Copy() => new HostMatrix(m_cells);
+
+    /// <summary>1-based row and column, like the host.</summary>
+    public double Cell(int Row, int Column) => m_cells[(Row - 1) * 4 + Column - 1];
+
+    public void SetCell(int Row, int Column, double Value) => m_cells[(Row - 1) * 4 + Column - 1] = Value;
+
+    public void SetToIdentity() => m_cells = Identity();
+
+    public bool IsIdentity => m_cells.Zip(Identity(), (a, b) => Math.Abs(a - b) < 1e-12).All(same => same);
+
+    /// <summary>This matrix becomes Matrix x this: first this transformation, then the given one.</summary>
+    public void TransformBy(Matrix Matrix)
+    {
+        double[] a = Cells(Matrix);
+        double[] b = m_cells;
+        double[] result = new double[16];
+        for (int row = 0; row < 4; row++)
+        {
+            for (int column = 0; column < 4; column++)
+            {
+                double sum = 0;
+                for (int k = 0; k < 4; k++)
+                {
+                    sum += a[row * 4 + k] * b[k * 4 + column];
+                }
+
+                result[row * 4 + column] = sum;
+            }
+        }
+
+        m_cells = result;
+    }
+
+    /// <summary>Inverts a rigid transformation (rotation and translation).</summary>
+    public void Invert()
+    {
+        double[] m = m_cells;
+        double[] result = Identity();
+        for (int row = 0; row < 3; row++)
+        {
+            for (int column = 0; column < 3; column++)
+            {
+                result[row * 4 + column] = m[column * 4 + row];
+            }
+        }
+
+        for (int row = 0; row < 3; row++)
+        {
+            result[row * 4 + 3] = -(result[row * 4] * m[3] + result[row * 4 + 1] * m[7] + result[row * 4 + 2] * m[11]);
+        }
+
+        m_cells = result;
+    }
+}
+
+public class HostBox : Box
+{
+    public HostBox(Point minPoint, Point maxPoint)
+    {
+        MinPoint = minPoint;
+        MaxPoint = maxPoint;
+    }
+
+    public Point MinPoint { get; private set; }
+    public Point MaxPoint { get; private set; }
+
+    public void Extend(Point Point)
+    {
+        MinPoint = new HostPoint(Math.Min(MinPoint.X, Point.X), Math.Min(MinPoint.Y, Point.Y), Math.Min(MinPoint.Z, Point.Z));
+        MaxPoint = new HostPoint(Math.Max(MaxPoint.X, Point.X), Math.Max(MaxPoint.Y, Point.Y), Math.Max(MaxPoint.Z, Point.Z));
+    }
+
+    public bool Contains(Point Point) =>
+        Point.X >= MinPoint.X && Point.X <= MaxPoint.X &&
+        Point.Y >= MinPoint.Y && Point.Y <= MaxPoint.Y &&
+        Point.Z >= MinPoint.Z && Point.Z <= MaxPoint.Z;
+
+    public Box Copy() => new HostBox(MinPoint.Copy(), MaxPoint.Copy());
+}
+
+public class HostColor : Inventor.Color
+{
+    public HostColor(byte red, byte green, byte blue, double opacity = 1)
+    {
+        Red = red;
+        Green = green;
+        Blue = blue;
+        Opacity = opacity;
+    }
+
+    public byte Red { get; set; }
+    public byte Green { get; set; }
+    public byte Blue { get; set; }
+    public double Opacity { get; set; }
+
+    public System.Drawing.Color ToDrawingColor() =>
+        System.Drawing.Color.FromArgb((int)Math.Round(Math.Max(0, Math.Min(1, Opacity)) * 255), Red, Green, Blue);
+
+    public override string ToString() => $"RGB({Red}, {Green}, {Blue})";
+}
+
+/// <summary>The host's NameValueMap: ordered name/value pairs; Item by 1-based number or by name.</summary>
+public class HostNameValueMap : NameValueMap, IEnumerable
+{
+    private readonly List<KeyValuePair<string, object?>> m_pairs = new();
+
+    public int Count => m_pairs.Count;
+
+    public void Add(string Name, object? Value)
+    {
+        if (m_pairs.Any(pair => string.Equals(pair.Key, Name, StringComparison.OrdinalIgnoreCase)))
+        {
+            throw HostErrors.InvalidArgument($"The map already holds '{Name}'.");
+        }
+
+        m_pairs.Add(new KeyValuePair<string, object?>(Name, Value));
+    }
+
+    public object? this[object Index]
+    {
+        get => m_pairs[IndexOf(Index, true)].Value;
+        set
+        {
+            int index = IndexOf(Index, false);
+            if (index < 0)
+            {
+                m_pairs.Add(new KeyValuePair<string, object?>(Index.ToString(), value));
+            }
+            else
+            {
+                m_pairs[index] = new KeyValuePair<string, object?>(m_pairs[index].Key, value);
+            }
+        }
+    }
+
+    public string Name(int Index) => m_pairs[IndexOf(Index, true)].Key;
+
+    public object? Value(string Name) => this[Name];
+
+    public bool Contains(string Name) => IndexOf(Name, false) >= 0;
+
+    public void Remove(object Index) => m_pairs.RemoveAt(IndexOf(Index, true));
+
+    public void Clear() => m_pairs.Clear();
+
+    public IEnumerator GetEnumerator() => m_pairs.ToList().GetEnumerator();
+
+    private int IndexOf(object index, bool mustExist)
+    {
+        int found = index is int number
+            ? (number >= 1 && number <= m_pairs.Count ? number - 1 : -1)
+            : m_pairs.FindIndex(pair => string.Equals(pair.Key, index?.ToString(), StringComparison.OrdinalIgnoreCase));
+        if (found < 0 && mustExist)
+        {
+            throw HostErrors.InvalidArgument($"The map holds no item '{index}'.");
+        }
+
+        return found;
+    }
+}
+
+public class HostObjectCollection : ObjectCollection
+{
+    private readonly List<object> m_items = new();
+
+    public int Count => m_items.Count;
+
+    public object this[int Index] => m_items[Index - 1];
+
+    public void Add(object Entity) => m_items.Add(Entity);
+
+    public void Remove(int Index) => m_items.RemoveAt(Index - 1);
+
+    public void Clear() => m_items.Clear();
+
+    public IEnumerator GetEnumerator() => m_items.ToList().GetEnumerator();
+}
+
+public class HostObjectsEnumerator : HostList<object>, ObjectsEnumerator
+{
+    public HostObjectsEnumerator(IEnumerable<object> items)
+        : base(items)
+    {
+    }
+}
+
+public class HostTransientGeometry : TransientGeometry
+{
+    public Vector CreateVector(double XCoord = 0, double YCoord = 0, double ZCoord = 0) => new HostVector(XCoord, YCoord, ZCoord);
+
+    public Point CreatePoint(double XCoord = 0, double YCoord = 0, double ZCoord = 0) => new HostPoint(XCoord, YCoord, ZCoord);
+
+    public Point2d CreatePoint2d(double XCoord = 0, double YCoord = 0) => new HostPoint2d(XCoord, YCoord);
+
+    public UnitVector CreateUnitVector(double XCoord = 1, double YCoord = 0, double ZCoord = 0) => new HostUnitVector(XCoord, YCoord, ZCoord);
+
+    public Matrix CreateMatrix() => new HostMatrix();
+
+    public Box CreateBox() => new HostBox(new HostPoint(), new HostPoint());
+}
+
+public class HostTransientObjects : TransientObjects
+{
+    public ObjectCollection CreateObjectCollection(object ObjectsEnumerator)
+    {
+        var collection = new HostObjectCollection();
+        if (!HostErrors.IsMissing(ObjectsEnumerator) && ObjectsEnumerator is IEnumerable items)
+        {
+            foreach (object item in items)
+            {
+                collection.Add(item);
+            }
+        }
+
+        return collection;
+    }
+
+    public Inventor.Color CreateColor(byte Red, byte Green, byte Blue, double Opacity = 1) => new HostColor(Red, Green, Blue, Opacity);
+
+    public NameValueMap CreateNameValueMap() => new HostNameValueMap();
+}
+
+/// <summary>Records transactions; Abort does not roll changes back (the stand-in keeps no undo history).</summary>
+public class HostTransactionManager : TransactionManager
+{
+    private readonly HostApplication m_application;
+
+    internal HostTransactionManager(HostApplication application)
+    {
+        m_application = application;
+    }
+
+    public ObjectTypeEnum Type => HostErrors.Named<ObjectTypeEnum>("kTransactionManagerObject");
+
+    /// <summary>Every transaction started, in order, with its final state.</summary>
+    public List<HostTransaction> Transactions { get; } = new();
+
+    public HostTransaction? CurrentTransaction => Transactions.LastOrDefault(transaction => transaction.State == "Open");
+
+    public Transaction StartTransaction(_Document Document, string DisplayName)
+    {
+        var transaction = new HostTransaction(this, Document, DisplayName);
+        Transactions.Add(transaction);
+        return transaction;
+    }
+
+    internal void Finish(HostTransaction transaction)
+    {
+        // Changes inside a transaction are announced once, when it ends.
+        if (transaction.State == "Ended" && transaction.Document is HostDocument document && CurrentTransaction == null)
+        {
+            var context = new HostNameValueMap();
+            context.Add("DisplayName", transaction.DisplayName);
+            m_application.Events.RaiseDocumentChange(document, EventTimingEnum.kAfter, CommandTypesEnum.kShapeEditCmdType, context);
+        }
+    }
+}
+
+public class HostTransaction : Transaction
+{
+    private readonly HostTransactionManager m_manager;
+
+    internal HostTransaction(HostTransactionManager manager, _Document document, string displayName)
+    {
+        m_manager = manager;
+        Document = document;
+        DisplayName = displayName;
+    }
+
+    public ObjectTypeEnum Type => HostErrors.Named<ObjectTypeEnum>("kTransactionObject");
+
+    public _Document Document { get; }
+
+    public string DisplayName { get; }
+
+    /// <summary>"Open", "Ended" or "Aborted".</summary>
+    public string State { get; private set; } = "Open";
+
+    public void End() => Close("Ended");
+
+    public void Abort() => Close("Aborted");
+
+    private void Close(string state)
+    {
+        if (State != "Open")
+        {
+            throw HostErrors.Failed($"Transaction '{DisplayName}' is already {State.ToLowerInvariant()}.");
+        }
+
+        State = state;
+        m_manager.Finish(this);
+    }
+}
