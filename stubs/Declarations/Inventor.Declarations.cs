@@ -184,6 +184,13 @@ namespace Inventor
 
     public enum BOMStructureEnum
     {
+        kDefaultBOMStructure = 51969,
+        kNormalBOMStructure = 51970,
+        kPhantomBOMStructure = 51971,
+        kReferenceBOMStructure = 51972,
+        kPurchasedBOMStructure = 51973,
+        kInseparableBOMStructure = 51974,
+        kVariesBOMStructure = 51975,
     }
 
     public interface BOMView

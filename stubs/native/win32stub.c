@@ -75,6 +75,12 @@ EXPORT intptr_t CallNextHookEx(HANDLE hhk, int nCode, uintptr_t wParam, intptr_t
     return 0;
 }
 
+EXPORT BOOL ShowScrollBar(HANDLE hWnd, int wBar, BOOL bShow)
+{
+    (void)hWnd; (void)wBar; (void)bShow;
+    return 1;
+}
+
 EXPORT HANDLE GetFocus(void)
 {
     return 0;

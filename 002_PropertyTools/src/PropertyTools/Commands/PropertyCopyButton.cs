@@ -36,6 +36,28 @@ namespace PropertyTools.Commands
         }
 
         /// <summary>
+        /// Creates the ribbon definition and subscribes OnExecute; Dispose removes the handler the
+        /// same way.
+        /// </summary>
+        private void CreateButtonDefinition()
+        {
+            m_buttonDefinition = m_inventorApp.CommandManager.ControlDefinitions.AddButtonDefinition(
+                "Properties Copy",
+                m_clientId + ":PropertyTools:PropertyCopyCmd",
+                CommandTypesEnum.kQueryOnlyCmdType,
+                m_clientId,
+                "Copies the configured properties of the active document or the selected component, to paste them into other documents with Properties Paste.",
+                "Copies the configured properties of the current document or component.",
+                null,
+                null,
+                ButtonDisplayEnum.kDisplayTextInLearningMode);
+
+            m_executeHandler = OnExecute;
+            var eventInfo = new ComAwareEventInfo(typeof(ButtonDefinitionSink_Event), "OnExecute");
+            eventInfo.AddEventHandler(m_buttonDefinition, m_executeHandler);
+        }
+
+        /// <summary>
         /// Rebuilds both ribbon icons tinted to the current theme color. Call it again after a
         /// theme change. Nothing happens if the resource or definition is missing.
         /// </summary>

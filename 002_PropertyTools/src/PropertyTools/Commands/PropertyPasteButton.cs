@@ -34,6 +34,28 @@ namespace PropertyTools.Commands
             UpdateAvailability(null);
         }
 
+        /// <summary>
+        /// Creates the ribbon definition and subscribes OnExecute; Dispose removes the handler the
+        /// same way.
+        /// </summary>
+        private void CreateButtonDefinition()
+        {
+            m_buttonDefinition = m_inventorApp.CommandManager.ControlDefinitions.AddButtonDefinition(
+                "Properties Paste",
+                m_clientId + ":PropertyTools:PropertyPasteCmd",
+                CommandTypesEnum.kQueryOnlyCmdType,
+                m_clientId,
+                "Pastes copied properties into the active document or every selected component; you choose which properties are written.",
+                "Pastes the copied properties into the current document or components.",
+                null,
+                null,
+                ButtonDisplayEnum.kDisplayTextInLearningMode);
+
+            m_executeHandler = OnExecute;
+            var eventInfo = new ComAwareEventInfo(typeof(ButtonDefinitionSink_Event), "OnExecute");
+            eventInfo.AddEventHandler(m_buttonDefinition, m_executeHandler);
+        }
+
         internal void RefreshAppearance()
         {
             var ribbonIconColor = ThemeHelper.GetRibbonIconColor(m_inventorApp);

@@ -353,6 +353,7 @@ namespace PropertyTools.UI
             m_propertiesTabPage.BackColor = m_currentColors.SurfaceBackground;
             m_listsTabPage.BackColor = m_currentColors.SurfaceBackground;
             m_docCategoryTabPage.BackColor = m_currentColors.SurfaceBackground;
+            m_otherTabPage.BackColor = m_currentColors.SurfaceBackground;
 
             // Property editor groupbox panel
             m_propertyEditorGroupBox.BackColor = m_currentColors.SurfaceBackground;
@@ -447,6 +448,7 @@ namespace PropertyTools.UI
                         || button == m_listsTabButton
                         || button == m_docCategoryTabButton
                         || button == m_groupsTabButton
+                        || button == m_otherTabButton
                         || m_moduleTabs.Exists(m => m.Button == button):
                         break;
                     case Button button:
@@ -569,6 +571,7 @@ namespace PropertyTools.UI
             m_listsTabPage.Visible = string.Equals(tabKey, ListsTabKey, StringComparison.Ordinal);
             m_docCategoryTabPage.Visible = string.Equals(tabKey, DocCategoryTabKey, StringComparison.Ordinal)
                 || string.Equals(tabKey, GroupsTabKey, StringComparison.Ordinal);
+            m_otherTabPage.Visible = string.Equals(tabKey, OtherTabKey, StringComparison.Ordinal);
             if (m_generalTabPage.Visible)
                 m_generalTabPage.BringToFront();
             if (m_colourTabPage.Visible)
@@ -579,6 +582,8 @@ namespace PropertyTools.UI
                 m_listsTabPage.BringToFront();
             if (m_docCategoryTabPage.Visible)
                 m_docCategoryTabPage.BringToFront();
+            if (m_otherTabPage.Visible)
+                m_otherTabPage.BringToFront();
             // Module panels are shown only when their key matches exactly, so at most one panel
             // comes to the front for a given key.
             foreach (var moduleTab in m_moduleTabs)

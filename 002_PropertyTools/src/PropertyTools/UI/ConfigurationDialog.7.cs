@@ -26,7 +26,8 @@ namespace PropertyTools.UI
             ApplyTabButtonTheme(m_listsTabButton, string.Equals(m_activeTabKey, ListsTabKey, StringComparison.Ordinal));
             ApplyTabButtonTheme(m_docCategoryTabButton, string.Equals(m_activeTabKey, DocCategoryTabKey, StringComparison.Ordinal));
             ApplyTabButtonTheme(m_groupsTabButton, string.Equals(m_activeTabKey, GroupsTabKey, StringComparison.Ordinal));
-            // Module tabs are added at runtime, so they are styled from m_moduleTabs after the six
+            ApplyTabButtonTheme(m_otherTabButton, string.Equals(m_activeTabKey, OtherTabKey, StringComparison.Ordinal));
+            // Module tabs are added at runtime, so they are styled from m_moduleTabs after the seven
             // fixed tabs.
             foreach (var tab in m_moduleTabs)
             {

@@ -810,6 +810,9 @@ internal sealed class DocCategoryControl : UserControl
     {
         m_displayMode = displayMode;
         UpdateDisplayMode();
+        // The section just shown may not have been laid out yet while the control stayed visible
+        // (Categories and Groups share it), so its splitter distance is applied again.
+        ApplySplitterDistances();
     }
 
     internal enum DisplayMode

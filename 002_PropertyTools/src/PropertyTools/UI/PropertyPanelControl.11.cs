@@ -158,7 +158,7 @@ namespace PropertyTools.UI
             // The toggle is nudged down 3 pixels when the group is expanded, to line up its
             // expanded arrow image.
             button.Top = expanded ? 5 : 2;
-            RefreshGroupButtonImage(button, expanded, isHovered: false);
+            RefreshGroupButtonImage(button, expanded, hovered: false);
         }
 
         /// <summary>

@@ -650,8 +650,8 @@ namespace PropertyTools.UI
                 // example, 0x00050002 gives a start of 2 and an end of 5.
                 nint currentSel = SendMessage(childHandle, EM_GETSEL,
                     System.IntPtr.Zero, System.IntPtr.Zero);
-                int selStart = (int)(currentSel.ToInt64() & 0xFFFF);
-                int selEnd = (int)((currentSel.ToInt64() >> 16) & 0xFFFF);
+                int selStart = (int)(((long)currentSel) & 0xFFFF);
+                int selEnd = (int)((((long)currentSel) >> 16) & 0xFFFF);
 
                 // An empty selection (end equal to start) is left alone, so an untouched caret is
                 // not moved.

@@ -25,6 +25,7 @@ namespace PropertyTools.UI
                 ApplyPropertyAreaBackgrounds();
                 m_hasUserEditedValues = false;
                 m_touchedConfiguredPropertyIds.Clear();
+                m_touchedDefinedYesNoPropertyIds.Clear();
                 ClearMandatoryAccents();
                 SetSelectedScope(values.Scope, false);
 

@@ -26,7 +26,7 @@ namespace PropertyTools.UI;
             PictureBox mandatoryBadge = CreateMandatoryIndicator();
             controlLabel.Controls.Add(mandatoryBadge);
             Control editorControl;
-            Control editorHost;
+            Panel editorHost;
             ApplyShortcutTextBox? textBox = null;
             CheckBox? checkBox = null;
             ApplyShortcutComboBox? comboBox = null;

@@ -185,7 +185,7 @@ namespace PropertyTools.UI
             // Screen coordinates are used because the handle moves while the column resizes, which
             // would shift client-relative coordinates during the drag.
             int deltaX = Cursor.Position.X - m_labelResizeStartScreenX;
-            SetLabelColumnWidth(m_labelResizeStartWidth + deltaX, raiseEvent: true);
+            SetLabelColumnWidth(m_labelResizeStartWidth + deltaX, persistOverride: true);
         }
 
         private void LabelResizeHandle_MouseDoubleClick(object sender, MouseEventArgs e)
@@ -219,13 +219,13 @@ namespace PropertyTools.UI
         {
             if (sender == m_group1ToggleButton)
             {
-                RefreshGroupButtonImage(m_group1ToggleButton, m_group1Expanded, isHover: true);
+                RefreshGroupButtonImage(m_group1ToggleButton, m_group1Expanded, hovered: true);
                 return;
             }
 
             if (sender == m_group2ToggleButton)
             {
-                RefreshGroupButtonImage(m_group2ToggleButton, m_group2Expanded, isHover: true);
+                RefreshGroupButtonImage(m_group2ToggleButton, m_group2Expanded, hovered: true);
             }
         }
 
@@ -233,13 +233,13 @@ namespace PropertyTools.UI
         {
             if (sender == m_group1ToggleButton)
             {
-                RefreshGroupButtonImage(m_group1ToggleButton, m_group1Expanded, isHover: false);
+                RefreshGroupButtonImage(m_group1ToggleButton, m_group1Expanded, hovered: false);
                 return;
             }
 
             if (sender == m_group2ToggleButton)
             {
-                RefreshGroupButtonImage(m_group2ToggleButton, m_group2Expanded, isHover: false);
+                RefreshGroupButtonImage(m_group2ToggleButton, m_group2Expanded, hovered: false);
             }
         }
 
@@ -250,7 +250,7 @@ namespace PropertyTools.UI
             {
                 m_hoveredPropertyLabels.Add(label);
                 bool isReadOnlyLabel;
-                ApplyLabelTheme(label, m_currentColors, m_propertyLabelReadOnlyStates.TryGetValue(label, out isReadOnlyLabel) && isReadOnlyLabel, isHover: true);
+                ApplyLabelTheme(label, m_currentColors, m_propertyLabelReadOnlyStates.TryGetValue(label, out isReadOnlyLabel) && isReadOnlyLabel, hovered: true);
                 label.Refresh();
             }
         }
@@ -335,7 +335,7 @@ namespace PropertyTools.UI
             {
                 m_hoveredPropertyLabels.Remove(label);
                 bool isReadOnlyLabel;
-                ApplyLabelTheme(label, m_currentColors, m_propertyLabelReadOnlyStates.TryGetValue(label, out isReadOnlyLabel) && isReadOnlyLabel, isHover: false);
+                ApplyLabelTheme(label, m_currentColors, m_propertyLabelReadOnlyStates.TryGetValue(label, out isReadOnlyLabel) && isReadOnlyLabel, hovered: false);
                 label.Refresh();
             }
         }
@@ -918,7 +918,7 @@ namespace PropertyTools.UI
             {
                 return false;
             }
-            ApplyPendingChanges();
+            ApplyRequested?.Invoke(this, EventArgs.Empty);
             return true;
         }
 

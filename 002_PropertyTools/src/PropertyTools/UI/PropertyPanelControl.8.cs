@@ -124,7 +124,7 @@ internal sealed partial class PropertyPanelControl : UserControl
             return;
         }
 
-        RefreshGroupButtonImage(button, m_configuredGroupExpandedStates[groupIndex], isHovered: true);
+        RefreshGroupButtonImage(button, m_configuredGroupExpandedStates[groupIndex], hovered: true);
     }
 
     private void ConfiguredGroupToggleButton_MouseLeave(object? sender, EventArgs e)
@@ -134,7 +134,7 @@ internal sealed partial class PropertyPanelControl : UserControl
             return;
         }
 
-        RefreshGroupButtonImage(button, m_configuredGroupExpandedStates[groupIndex], isHovered: false);
+        RefreshGroupButtonImage(button, m_configuredGroupExpandedStates[groupIndex], hovered: false);
     }
 
     private void ScopeToggle_SelectedScopeChanged(object? sender, EventArgs e)
@@ -878,7 +878,7 @@ internal sealed partial class PropertyPanelControl : UserControl
         scopeLabel = isMultiSelect ? "multiple components" : "the component";
 
         MandatoryRelaxMode mode = isMultiSelect ? m_relaxMandatoryOnMultiSelect : m_relaxMandatoryOnSingleComponent;
-        if (mode == MandatoryRelaxMode.NeverRelax)
+        if (mode == MandatoryRelaxMode.Strict)
         {
             return false;
         }

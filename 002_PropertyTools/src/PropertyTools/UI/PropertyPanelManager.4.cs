@@ -37,7 +37,7 @@ namespace PropertyTools.UI
             object firstVirtual = virtualDefinitions != null && virtualDefinitions.Count > 0 ? virtualDefinitions[0] : null;
             var readStopwatch = Stopwatch.StartNew();
             IReadOnlyList<PropertyPanelPropertyValue> firstValues =
-                ReadConfiguredPropertyValues(firstDocument, firstVirtual, skipMassRead: false, readContext, useList: true);
+                ReadConfiguredPropertyValues(firstDocument, firstVirtual, readContext: readContext, skipMassRead: false);
             readMilliseconds += readStopwatch.ElapsedMilliseconds;
 
             var documentValues = new List<IReadOnlyList<PropertyPanelPropertyValue>>(documents.Count) { firstValues };
@@ -53,9 +53,8 @@ namespace PropertyTools.UI
                     values = ReadConfiguredPropertyValues(
                         documents[i],
                         virtualDefinition,
-                        skipMassRead: false,
-                        readContext,
-                        useList: true);
+                        readContext: readContext,
+                        skipMassRead: false);
                 }
                 catch (Exception ex)
                 {
@@ -149,7 +148,7 @@ namespace PropertyTools.UI
                 string tooltip = MassDisplayFormatter.FormatAccumulatedTooltip(formattedKg, mass);
                 if (hasIncompleteMass)
                     tooltip += Environment.NewLine + "Mass needs updating - click Update mass";
-                tooltip += Environment.NewLine + MassDisplayFormatter.FormatMassConversions(mass.Kilograms, unitPrecision: 3);
+                tooltip += Environment.NewLine + MassDisplayFormatter.FormatMassConversions(mass.Kilograms, precisionDigits: 3);
                 massSummary = new MultiSelectMassSummary(
                     formattedKg,
                     tooltip,
@@ -344,7 +343,7 @@ namespace PropertyTools.UI
             // paths leave massInKg at 0 and add none.
             if (massInKg > 0)
             {
-                string suffix = MassDisplayFormatter.FormatMassConversions(massInKg, unitPrecision: 3);
+                string suffix = MassDisplayFormatter.FormatMassConversions(massInKg, precisionDigits: 3);
                 tooltip = string.IsNullOrEmpty(tooltip) ? suffix : tooltip + Environment.NewLine + suffix;
             }
 

@@ -350,11 +350,11 @@ internal sealed partial class PropertyPanelManager : IDisposable
     return new PropertyTargetContext(
         document,
         GetDocumentDisplayName(document),
-        isEditable: true,
-        targetKey: BuildTargetKey(document, modelStateInfo),
-        modelStateInfo: modelStateInfo,
-        isInteractive: false,
-        rightClickedItem: null);
+        CanEdit: true,
+        TargetKey: BuildTargetKey(document, modelStateInfo),
+        ModelStateInfo: modelStateInfo,
+        IsVirtual: false,
+        VirtualDefinition: null);
   }
 
   /// <summary>
@@ -370,7 +370,7 @@ internal sealed partial class PropertyPanelManager : IDisposable
       return documentKey;
     }
 
-    if (modelStateInfo == null || modelStateInfo.Scope == ModelStateDetectionScope.None)
+    if (modelStateInfo == null || modelStateInfo.Scope == ModelStateScope.None)
     {
       return string.IsNullOrWhiteSpace(selectionKey)
           ? documentKey
@@ -468,7 +468,7 @@ internal sealed partial class PropertyPanelManager : IDisposable
   /// </summary>
   private static string BuildDisplayName(string baseName, ModelStateInfo modelState, PropertyEditScope scope)
   {
-    if (string.IsNullOrWhiteSpace(baseName) || modelState.Scope == ModelStateDetectionScope.None)
+    if (string.IsNullOrWhiteSpace(baseName) || modelState.Scope == ModelStateScope.None)
     {
       return baseName;
     }

@@ -161,6 +161,7 @@ namespace PropertyTools.UI
             m_thicknessButton?.UpdateShowThumbnail(m_thicknessShowThumbnail);
             m_thicknessButton?.UpdateTooltipOpacity(m_thicknessTooltipOpacityPercent);
             m_thicknessButton?.UpdateMassDisplayOptions(m_massUnit, m_massPrecision);
+            m_thicknessButton?.UpdateRaySettings(m_thicknessShowRay, m_thicknessRayLengthMm);
         }
 
         internal void SetPropertyPasteButton(PropertyPasteButton propertyPasteButton)
@@ -193,6 +194,8 @@ namespace PropertyTools.UI
             m_thicknessTooltipGroupId = configuration.ThicknessPropertyGroupId;
             m_thicknessShowThumbnail = configuration.ThicknessShowThumbnail;
             m_thicknessTooltipOpacityPercent = configuration.ThicknessTooltipOpacityPercent;
+            m_thicknessShowRay = configuration.ThicknessShowRay;
+            m_thicknessRayLengthMm = configuration.ThicknessRayLengthMm;
             m_relaxMandatoryOnMultiSelect = configuration.RelaxMandatoryOnMultiSelect;
             m_relaxMandatoryOnSingleComponent = configuration.RelaxMandatoryOnSingleComponent;
             m_hoverButton?.UpdateTooltipProperties(
@@ -205,6 +208,7 @@ namespace PropertyTools.UI
             m_thicknessButton?.UpdateShowThumbnail(m_thicknessShowThumbnail);
             m_thicknessButton?.UpdateTooltipOpacity(m_thicknessTooltipOpacityPercent);
             m_thicknessButton?.UpdateMassDisplayOptions(m_massUnit, m_massPrecision);
+            m_thicknessButton?.UpdateRaySettings(m_thicknessShowRay, m_thicknessRayLengthMm);
 
             // Fields and tooltip buttons are updated even before the window exists; title, theme
             // and refresh need the window.
@@ -452,7 +456,7 @@ namespace PropertyTools.UI
                         m_lastMultiSelectInfo.VirtualDefinitions,
                         readContext,
                         m_lastMultiSelectInfo.OccurrenceCounts)
-                    : ReadConfiguredPropertyValues(target.Document, virtualDefinition: target.VirtualDefinition, computeMass: !partUpToDate, context: readContext);
+                    : ReadConfiguredPropertyValues(target.Document, virtualDefinition: target.VirtualDefinition, useStaleMassCache: partUpToDate, readContext: readContext);
                 if (isMultiSelect && multiMassSummary != null)
                 {
                     // For multi-select, the up-to-date flag comes from the merged summary, since
@@ -483,19 +487,19 @@ namespace PropertyTools.UI
                     displayName,
                     GetDocumentFilePath(target.Document),
                     ResolveDocumentCategory(target.Document, target.VirtualDefinition),
-                    hasDocument: target.Document != null,
-                    canEdit: target.CanEdit,
-                    isReadOnly: IsFileReadOnly(target.Document),
-                    description: ReadDescription(target.Document),
-                    author: ReadAuthor(target.Document),
-                    massDisplay: massDisplay,
-                    showMass: IsPartOrAssembly(target.Document),
-                    partUpToDate: partUpToDate,
-                    modelState: state,
-                    modelStateThumbnail: m_cachedThumbnail,
-                    definedProperties: definedPropertyValues,
-                    definedPropertyGroups: definedPropertyGroups,
-                    massTooltipText: tooltipText));
+                    HasDocument: target.Document != null,
+                    CanEdit: target.CanEdit,
+                    IsReadOnly: IsFileReadOnly(target.Document),
+                    Description: ReadDescription(target.Document),
+                    Author: ReadAuthor(target.Document),
+                    MassDisplay: massDisplay,
+                    IsPartOrAssembly: IsPartOrAssembly(target.Document),
+                    PhysicalPropertiesUpToDate: partUpToDate,
+                    ModelState: state,
+                    Thumbnail: m_cachedThumbnail,
+                    DefinedProperties: definedPropertyValues,
+                    DefinedPropertyGroups: definedPropertyGroups,
+                    MassConversions: tooltipText));
 
                 totalSw.Stop();
                 PropertyToolsLog.Write(
@@ -607,7 +611,7 @@ namespace PropertyTools.UI
                     {
                         PropertyToolsLog.Write(
                             "PropertyPanelManager",
-                            $"Target poll: resolved target changed after {m_sameTargetKeyPollStreak} consecutive polls on one key (approx {(m_sameTargetKeyPollStreak * TargetPollIntervalMs) / TargetPollIntervalMs}s) - previousKey={m_lastPollTargetKey}; newKey={currentKey}; activeDocumentIsNull={activeDocumentNull}.");
+                            $"Target poll: resolved target changed after {m_sameTargetKeyPollStreak} consecutive polls on one key (approx {(m_sameTargetKeyPollStreak * TargetPollIntervalMs) / 1000}s) - previousKey={m_lastPollTargetKey}; newKey={currentKey}; activeDocumentIsNull={activeDocumentNull}.");
                     }
 
                     m_lastPollTargetKey = currentKey;
