@@ -1,5 +1,3 @@
-using PropertyTools.Utilities;
-
 namespace PropertyTools.UI;
 
 /// <summary>
@@ -113,6 +111,9 @@ internal sealed partial class ConfigurationDialog : Form
         {
             page.Size = m_tabContentPanel.DisplayRectangle.Size;
         }
+        // Categories and Groups share one DocCategoryControl; at this size its category splitter gets
+        // its distance before LoadConfiguration selects the first category. ShowTab sets the mode
+        // again for the tab shown.
         m_docCategoryControl.SetDisplayMode(DocCategoryControl.DisplayMode.CategoriesOnly);
     }
 
@@ -564,7 +565,6 @@ internal sealed partial class ConfigurationDialog : Form
     {
         m_docCategoryControl.Dock = DockStyle.Fill;
         m_docCategoryControl.Margin = Padding.Empty;
-        m_docCategoryControl.SetDisplayMode(DocCategoryControl.DisplayMode.CategoriesOnly);
         foreach (Button button in new[]
         {
             m_docCategoryControl.MoveCategoryUpButton,
