@@ -857,6 +857,11 @@ namespace Inventor
         kDefaultDisplayAngularUnits = 1,
         kDefaultDisplayLengthUnits = 2,
         kRadianAngleUnits = 3,
+        kDefaultDisplayMassUnits = 4,
+        kKilogramMassUnits = 5,
+        kGramMassUnits = 6,
+        kLbMassMassUnits = 7,
+        kSlugMassUnits = 8,
     }
 
     public interface UserInputEvents : UserInputEventsSink_Event

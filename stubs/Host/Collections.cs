@@ -93,4 +93,8 @@ public static class HostErrors
         throw new NotSupportedException(
             $"The declarations' {typeof(TEnum).Name} has no member {memberName}; the stand-in cannot return it.");
     }
+
+    /// <summary>An enum member by name when the declarations have it, else the given stand-in value.</summary>
+    public static TEnum NamedOr<TEnum>(string memberName, TEnum fallback) where TEnum : struct =>
+        Enum.TryParse(memberName, false, out TEnum value) ? value : fallback;
 }

@@ -86,10 +86,11 @@ public class HostApplicationEvents : ApplicationEvents
             (ApplicationEventsSink_OnNewDocumentEventHandler handler, out HandlingCodeEnum code) =>
                 handler(document, timing, EventRaiser.Context(context), out code));
 
-    public HandlingCodeEnum RaiseOpenDocument(_Document document, EventTimingEnum timing, NameValueMap? context = null) =>
+    /// <summary>Before the open the document object is null (it doesn't exist yet); the file name is always given.</summary>
+    public HandlingCodeEnum RaiseOpenDocument(_Document document, string fullDocumentName, EventTimingEnum timing, NameValueMap? context = null) =>
         EventRaiser.Raise(m_application, OnOpenDocument,
             (ApplicationEventsSink_OnOpenDocumentEventHandler handler, out HandlingCodeEnum code) =>
-                handler(document, document.FullFileName, timing, EventRaiser.Context(context), out code));
+                handler(document, fullDocumentName, timing, EventRaiser.Context(context), out code));
 
     public HandlingCodeEnum RaiseActivateDocument(_Document document, EventTimingEnum timing, NameValueMap? context = null) =>
         EventRaiser.Raise(m_application, OnActivateDocument,

@@ -147,7 +147,7 @@ public class HostMatrix : Matrix
 
     public HostMatrix(double[] cells)
     {
-        PutMatrixData(cells);
+        PutMatrixData(ref cells);
     }
 
     internal static double[] Identity() => new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
@@ -159,7 +159,7 @@ public class HostMatrix : Matrix
         return cells;
     }
 
-    public static HostMatrix Translation3(double x, double y, double z)
+    public static HostMatrix FromTranslation(double x, double y, double z)
     {
         var matrix = new HostMatrix();
         matrix.m_cells[3] = x;
@@ -170,7 +170,7 @@ public class HostMatrix : Matrix
 
     public void GetMatrixData(ref double[] Cells) => Cells = (double[])m_cells.Clone();
 
-    public void PutMatrixData(double[] Cells)
+    public void PutMatrixData(ref double[] Cells)
     {
         if (Cells == null || Cells.Length != 16)
         {
@@ -197,9 +197,9 @@ public class HostMatrix : Matrix
     public Matrix Copy() => new HostMatrix(m_cells);
 
     /// <summary>1-based row and column, like the host.</summary>
-    public double Cell(int Row, int Column) => m_cells[(Row - 1) * 4 + Column - 1];
+    public double get_Cell(int Row, int Column) => m_cells[(Row - 1) * 4 + Column - 1];
 
-    public void SetCell(int Row, int Column, double Value) => m_cells[(Row - 1) * 4 + Column - 1] = Value;
+    public void set_Cell(int Row, int Column, double Value) => m_cells[(Row - 1) * 4 + Column - 1] = Value;
 
     public void SetToIdentity() => m_cells = Identity();
 

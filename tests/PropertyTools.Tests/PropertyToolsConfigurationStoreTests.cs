@@ -2,50 +2,17 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml.Linq;
 using PropertyTools.Configuration;
+using PropertyTools.Tests.StandIn;
 
 namespace PropertyTools.Tests;
 
-/// <summary>
-/// The store's add-in folder is the folder of PropertyTools.dll (beside the test assembly), and it
-/// keeps Flow_Global.xml and Flow_Brand.xml there. The test points Flow_Global.xml's
-/// ConfigurationFolderPath to a temporary folder, and puts both files back as they were afterwards.
-/// </summary>
 public sealed class PropertyToolsConfigurationStoreTests : IDisposable
 {
-    private readonly string m_configFolder =
-        Path.Combine(Path.GetTempPath(), "pt-config-" + Guid.NewGuid().ToString("N"));
-    private readonly Dictionary<string, byte[]?> m_addInFilesBefore = new();
+    private readonly TemporaryConfiguration m_configuration = new();
 
-    public PropertyToolsConfigurationStoreTests()
-    {
-        string addInDirectory = Path.GetDirectoryName(typeof(PropertyToolsConfigurationStore).Assembly.Location)!;
-        foreach (string name in new[] { "Flow_Global.xml", "Flow_Brand.xml" })
-        {
-            string path = Path.Combine(addInDirectory, name);
-            m_addInFilesBefore[path] = File.Exists(path) ? File.ReadAllBytes(path) : null;
-        }
+    private string m_configFolder => m_configuration.Folder;
 
-        Directory.CreateDirectory(m_configFolder);
-        new XDocument(new XElement("FlowGlobal",
-                new XElement("ConfigurationFolderPath", m_configFolder),
-                new XElement("LoggingEnabled", false)))
-            .Save(Path.Combine(addInDirectory, "Flow_Global.xml"));
-        PropertyToolsConfigurationStore.InvalidateCache();
-    }
-
-    public void Dispose()
-    {
-        foreach (KeyValuePair<string, byte[]?> file in m_addInFilesBefore)
-        {
-            if (file.Value is null)
-                File.Delete(file.Key);
-            else
-                File.WriteAllBytes(file.Key, file.Value);
-        }
-
-        PropertyToolsConfigurationStore.InvalidateCache();
-        Directory.Delete(m_configFolder, recursive: true);
-    }
+    public void Dispose() => m_configuration.Dispose();
 
     [Fact]
     public void SavedConfiguration_LoadsBack()

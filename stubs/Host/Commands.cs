@@ -1,0 +1,219 @@
+// Part of the stand-in for the CAD host (which can't be had here). Stands in for the host's CommandManager, its
+// ControlDefinitions and ButtonDefinitions (Execute raises OnExecute, as a click on the button does), picking, and
+// the UserInputEvents source.
+using System.Collections;
+using Inventor;
+
+namespace StandInHost;
+
+public class HostCommandManager : CommandManager
+{
+    private readonly HostApplication m_application;
+
+    internal HostCommandManager(HostApplication application)
+    {
+        m_application = application;
+        Definitions = new HostControlDefinitions(application);
+        InputEvents = new HostUserInputEvents(application);
+
+        // Host commands the add-in executes by name.
+        Definitions.AddHostDefinition("AppiPropertiesWrapperCmd", "iProperties", "Shows the iProperties of the selection or document.");
+    }
+
+    public HostControlDefinitions Definitions { get; }
+
+    public ControlDefinitions ControlDefinitions => Definitions;
+
+    public HostUserInputEvents InputEvents { get; }
+
+    public UserInputEvents UserInputEvents => InputEvents;
+
+    public InteractionEvents CreateInteractionEvents() =>
+        throw new NotSupportedException("The stand-in host has no graphics view for interaction events yet.");
+
+    /// <summary>
+    /// Answers Pick(filter, prompt): return the picked entity, or null when the user cancels. With no handler the
+    /// pick is cancelled at once (there is no graphics window to pick in).
+    /// </summary>
+    public Func<SelectionFilterEnum, string, object?>? PickHandler { get; set; }
+
+    public object Pick(SelectionFilterEnum SelectionFilter, string Prompt)
+    {
+        m_application.StatusBarText = Prompt;
+        try
+        {
+            return PickHandler?.Invoke(SelectionFilter, Prompt)!;
+        }
+        finally
+        {
+            m_application.StatusBarText = string.Empty;
+        }
+    }
+
+    /// <summary>Raised by StopActiveCommand; a running interactive command (Pick, interaction events) ends on it.</summary>
+    public event EventHandler? ActiveCommandStopped;
+
+    public void StopActiveCommand() => ActiveCommandStopped?.Invoke(this, EventArgs.Empty);
+}
+
+public class HostControlDefinitions : ControlDefinitions
+{
+    private readonly HostApplication m_application;
+    private readonly List<ControlDefinition> m_definitions = new();
+
+    internal HostControlDefinitions(HostApplication application)
+    {
+        m_application = application;
+    }
+
+    public int Count => m_definitions.Count;
+
+    /// <summary>By internal name, or 1-based number; throws when missing, like the host.</summary>
+    public ControlDefinition this[object Index] =>
+        HostErrors.Find(m_definitions, Index, definition => definition.InternalName, "ControlDefinitions");
+
+    public bool Contains(string internalName) =>
+        m_definitions.Any(definition => string.Equals(definition.InternalName, internalName, StringComparison.OrdinalIgnoreCase));
+
+    public ButtonDefinition AddButtonDefinition(string DisplayName, string InternalName, CommandTypesEnum Classification,
+        object ClientId = null!, string DescriptionText = "", string ToolTipText = "", object StandardIcon = null!,
+        object LargeIcon = null!, ButtonDisplayEnum ButtonDisplay = ButtonDisplayEnum.kDisplayTextInLearningMode)
+    {
+        if (string.IsNullOrWhiteSpace(InternalName))
+        {
+            throw HostErrors.InvalidArgument("A control definition needs an internal name.");
+        }
+
+        if (Contains(InternalName))
+        {
+            throw HostErrors.InvalidArgument($"A control definition named '{InternalName}' already exists.");
+        }
+
+        var definition = new HostButtonDefinition(m_application, DisplayName, InternalName, Classification,
+            HostErrors.IsMissing(ClientId) ? string.Empty : ClientId.ToString(), DescriptionText, ToolTipText,
+            StandardIcon as stdole.IPictureDisp, LargeIcon as stdole.IPictureDisp, ButtonDisplay);
+        m_definitions.Add(definition);
+        return definition;
+    }
+
+    internal HostButtonDefinition AddHostDefinition(string internalName, string displayName, string description)
+    {
+        var definition = (HostButtonDefinition)AddButtonDefinition(displayName, internalName, CommandTypesEnum.kQueryOnlyCmdType,
+            "StandInHost", description, description);
+        definition.IsHostCommand = true;
+        return definition;
+    }
+
+    internal void Remove(ControlDefinition definition) => m_definitions.Remove(definition);
+
+    public IEnumerator GetEnumerator() => m_definitions.ToList().GetEnumerator();
+}
+
+public class HostButtonDefinition : ButtonDefinition
+{
+    private readonly HostApplication m_application;
+    private bool m_enabled = true;
+    private bool m_pressed;
+
+    internal HostButtonDefinition(HostApplication application, string displayName, string internalName,
+        CommandTypesEnum classification, string clientId, string descriptionText, string toolTipText,
+        stdole.IPictureDisp? standardIcon, stdole.IPictureDisp? largeIcon, ButtonDisplayEnum buttonDisplay)
+    {
+        m_application = application;
+        DisplayName = displayName;
+        InternalName = internalName;
+        Classification = classification;
+        ClientId = clientId;
+        DescriptionText = descriptionText;
+        ToolTipText = toolTipText;
+        StandardIcon = standardIcon!;
+        LargeIcon = largeIcon!;
+        ButtonDisplay = buttonDisplay;
+    }
+
+    public event ButtonDefinitionSink_OnExecuteEventHandler? OnExecute;
+
+    public string DisplayName { get; set; }
+    public string InternalName { get; }
+    public CommandTypesEnum Classification { get; }
+    public string ClientId { get; }
+    public string DescriptionText { get; set; }
+    public string ToolTipText { get; set; }
+    public ButtonDisplayEnum ButtonDisplay { get; set; }
+    public stdole.IPictureDisp StandardIcon { get; set; }
+    public stdole.IPictureDisp LargeIcon { get; set; }
+
+    /// <summary>True for the host's own commands (e.g. AppiPropertiesWrapperCmd), false for add-in buttons.</summary>
+    public bool IsHostCommand { get; internal set; }
+
+    public bool IsDeleted { get; private set; }
+
+    /// <summary>How many times the command ran (Execute or a click).</summary>
+    public int ExecuteCount { get; private set; }
+
+    public bool Enabled
+    {
+        get => m_enabled;
+        set => Change(ref m_enabled, value);
+    }
+
+    public bool Pressed
+    {
+        get => m_pressed;
+        set => Change(ref m_pressed, value);
+    }
+
+    /// <summary>Raised when Enabled, Pressed, a text or an icon changes, so a ribbon view can redraw.</summary>
+    public event EventHandler? Changed;
+
+    /// <summary>Runs the command: raises OnExecute, whether or not the button is enabled (the ribbon checks that).</summary>
+    public void Execute()
+    {
+        if (IsDeleted)
+        {
+            throw HostErrors.Failed($"Control definition '{InternalName}' was deleted.");
+        }
+
+        ExecuteCount++;
+        var context = new HostNameValueMap();
+        EventRaiser.Raise(m_application, OnExecute, handler => handler(context));
+    }
+
+    /// <summary>A click on the ribbon: runs the command only when it is enabled.</summary>
+    public bool Click()
+    {
+        if (!Enabled)
+        {
+            return false;
+        }
+
+        Execute();
+        return true;
+    }
+
+    /// <summary>Removes the definition and every ribbon control that shows it.</summary>
+    public void Delete()
+    {
+        if (IsDeleted)
+        {
+            return;
+        }
+
+        IsDeleted = true;
+        m_application.Commands.Definitions.Remove(this);
+        m_application.UserInterface.RemoveControlsOf(this);
+    }
+
+    public void RaiseChanged() => Changed?.Invoke(this, EventArgs.Empty);
+
+    private void Change(ref bool field, bool value)
+    {
+        if (field != value)
+        {
+            field = value;
+            RaiseChanged();
+        }
+    }
+
+    public override string ToString() => InternalName;
+}
