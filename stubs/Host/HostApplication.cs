@@ -67,8 +67,11 @@ public class HostApplication : Inventor.Application
     /// <summary>The document being edited in place (a component opened for edit inside an assembly), else the active one.</summary>
     public _Document ActiveEditDocument => m_editDocument ?? ActiveDocument;
 
-    /// <summary>The stand-in has no graphics view yet.</summary>
-    public View ActiveView => null!;
+    /// <summary>The active document's view (camera, frame; see View.cs); null when no document is open.</summary>
+    public View ActiveView => Documents.Active is { } active ? HostView.Of(active) : null!;
+
+    /// <summary>The control that draws the active document's view (made on first use), for the main window to dock.</summary>
+    public HostGraphicsWindow GraphicsWindow => HostGraphicsWindow.Of(this);
 
     /// <summary>The handle of the main window the start program registers; 0 while there is none.</summary>
     public int MainFrameHWND => MainWindow != null && MainWindow.IsHandleCreated ? MainWindow.Handle.ToInt32() : 0;
@@ -164,6 +167,12 @@ public class HostApplicationAddIn : ApplicationAddIn
 /// <summary>The add-ins known to the stand-in (none unless someone registers one); the indexer throws for an unknown id.</summary>
 public class HostApplicationAddIns : HostList<ApplicationAddIn>, ApplicationAddIns
 {
+    /// <summary>The host comes with its iLogic add-in loaded.</summary>
+    public HostApplicationAddIns()
+    {
+        Items.Add(new HostILogicAddIn());
+    }
+
     public ApplicationAddIn this[string ClientId] =>
         Items.FirstOrDefault(addIn => SameClassId(addIn.ClassIdString, ClientId))
         ?? throw HostErrors.InvalidArgument($"No add-in with client id {ClientId}.");
