@@ -224,9 +224,9 @@ internal sealed partial class PropertyPanelManager : IDisposable
             int start = rtb.TextLength;
             rtb.AppendText(text + Environment.NewLine);
             rtb.Select(start, text.Length);
-            // The SelectionFont setter copies the font, so the temporary bold font can be disposed
-            // once it is applied.
-            using (Font boldFont = new Font(rtb.Font, FontStyle.Bold | FontStyle.Underline))
+            // The bold font is not disposed: not every SelectionFont setter copies the font (Mono's
+            // keeps drawing with it), so it lives as long as the dialog.
+            Font boldFont = new Font(rtb.Font, FontStyle.Bold | FontStyle.Underline);
             {
                 rtb.SelectionFont = boldFont;
                 // Collapsing to the end and restoring the base font stops later AppendText calls
@@ -241,7 +241,7 @@ internal sealed partial class PropertyPanelManager : IDisposable
             int start = rtb.TextLength;
             rtb.AppendText(text);
             rtb.Select(start, text.Length);
-            using (Font boldFont = new Font(rtb.Font, FontStyle.Bold))
+            Font boldFont = new Font(rtb.Font, FontStyle.Bold);
             {
                 rtb.SelectionFont = boldFont;
                 rtb.Select(rtb.TextLength, 0);
