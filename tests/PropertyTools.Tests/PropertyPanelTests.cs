@@ -425,6 +425,21 @@ internal sealed class PanelHarness : IDisposable
         Check();
     }
 
+    /// <summary>Stores these document categories through the configuration store and hands them to the panel.</summary>
+    public void ConfigureCategories(params DocumentCategoryDefinition[] categories)
+    {
+        PropertyToolsConfigurationData c = PropertyToolsConfigurationStore.Load();
+        PropertyToolsConfigurationData updated = PropertyToolsConfigurationStore.Save(
+            Session.ConfigurationFolder, c.PropertyPanelTitle ?? "Flow Properties", c.RibbonTabName ?? "Flow", c.AboutDialogLogoPath,
+            c.LoggingEnabled, c.OtherColor, c.AssemblyColor, c.PartColor, c.DrawingColor, c.ShowDebugPropertyPanelGroups,
+            c.AllowEditingReadOnlyFiles, c.RelaxMandatoryOnMultiSelect, c.RelaxMandatoryOnSingleComponent, c.MassUnit, c.MassPrecision,
+            c.PropertyDefinitions, c.ListDefinitions, categories, c.PropertyPanelGroups,
+            c.ThicknessShowRay, c.ThicknessRayLengthMm, c.HoverShowThumbnail, c.HoverTooltipOpacityPercent);
+        Manager.ApplyConfiguration(updated);
+        System.Windows.Forms.Application.DoEvents();
+        Check();
+    }
+
     public static PropertyPanelPropertyDefinition Text(int id, string name, bool custom = false, bool mandatory = false) => new()
     {
         Id = id,
