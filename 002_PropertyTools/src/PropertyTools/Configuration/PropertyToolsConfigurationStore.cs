@@ -749,7 +749,7 @@ internal static class PropertyToolsConfigurationStore
             return;
         }
 
-        debugGroupsElement.Value = showDebugPropertyPanelGroups.ToString();
+        debugGroupsElement.SetValue(showDebugPropertyPanelGroups);
     }
 
     private static bool ReadAllowEditingReadOnlyFiles(XDocument configurationDocument)
@@ -776,7 +776,7 @@ internal static class PropertyToolsConfigurationStore
             return;
         }
 
-        element.Value = allowEditingReadOnlyFiles.ToString();
+        element.SetValue(allowEditingReadOnlyFiles);
     }
 
     private static MandatoryRelaxMode ReadRelaxMandatoryOnMultiSelect(XDocument configurationDocument)
@@ -840,7 +840,7 @@ internal static class PropertyToolsConfigurationStore
             return;
         }
 
-        element.Value = showDocumentCategory.ToString();
+        element.SetValue(showDocumentCategory);
     }
 
     /// <summary>
@@ -1088,7 +1088,7 @@ internal static class PropertyToolsConfigurationStore
             return;
         }
 
-        element.Value = showThumbnail.ToString();
+        element.SetValue(showThumbnail);
     }
 
     /// <summary>
@@ -1226,7 +1226,7 @@ internal static class PropertyToolsConfigurationStore
             return;
         }
 
-        element.Value = showThumbnail.ToString();
+        element.SetValue(showThumbnail);
     }
 
     private static string ReadThicknessPropertyGroup(XDocument configurationDocument)
@@ -1290,7 +1290,7 @@ internal static class PropertyToolsConfigurationStore
             return;
         }
 
-        element.Value = showRay.ToString();
+        element.SetValue(showRay);
     }
 
     private static int ReadThicknessRayLengthMm(XDocument configurationDocument)

@@ -342,25 +342,18 @@ namespace PropertyTools.UI
             {
                 PropertyPanelListDefinition leftList = left[index];
                 PropertyPanelListDefinition rightList = right[index];
-                // Values and Items are both compared, so a change to the category structure alone
-                // (category flag or nesting) also counts as a change.
+                // Items are compared, so a change to the category structure alone (category flag or
+                // nesting) also counts as a change. Values are not: the store reads back only legacy
+                // values into them, so a saved list would always look changed.
                 if (leftList == null || rightList == null
                     || leftList.Id != rightList.Id
                     || !string.Equals(leftList.Name, rightList.Name, StringComparison.Ordinal)
                     || leftList.ListOnly != rightList.ListOnly
                     || leftList.AllowBlank != rightList.AllowBlank
                     || leftList.SortOrder != rightList.SortOrder
-                    || leftList.Values.Count != rightList.Values.Count
                     || leftList.Items.Count != rightList.Items.Count)
                 {
                     return false;
-                }
-                for (int valueIndex = 0; valueIndex < leftList.Values.Count; valueIndex++)
-                {
-                    if (!string.Equals(leftList.Values[valueIndex], rightList.Values[valueIndex], StringComparison.Ordinal))
-                    {
-                        return false;
-                    }
                 }
                 for (int itemIndex = 0; itemIndex < leftList.Items.Count; itemIndex++)
                 {
