@@ -1,7 +1,8 @@
 // Part of the stand-in for the CAD host (which can't be had here). Stands in for the host's assembly documents:
 // the assembly and weldment component definitions, occurrences (first level, and sub-occurrences seen through a
 // parent, with placement matrices), virtual components with their own property sets, mass (sum of the
-// unsuppressed components), range box, and empty constraint and joint collections.
+// unsuppressed components), range box, and empty constraint and joint collections. Ray casts through the
+// occurrences are in Geometry.cs, the BOM in Bom.cs.
 using System.Collections;
 using System.Xml.Linq;
 using Inventor;
@@ -116,6 +117,7 @@ public class HostAssemblyDocument : HostDocument, AssemblyDocument
 public class HostAssemblyComponentDefinition : AssemblyComponentDefinition
 {
     private BOMStructureEnum m_bomStructure;
+    private HostBOM? m_bom;
 
     internal HostAssemblyComponentDefinition(HostAssemblyDocument document)
     {
@@ -182,14 +184,22 @@ public class HostAssemblyComponentDefinition : AssemblyComponentDefinition
 
     public AssemblyJoints Joints { get; } = new HostAssemblyJoints();
 
-    public BOM BOM => throw new NotSupportedException("The stand-in host has no BOM model yet.");
+    /// <summary>The assembly's bill of materials (see Bom.cs); its views are off until enabled, as in the host.</summary>
+    public HostBOM BillOfMaterials => m_bom ??= new HostBOM(this);
+
+    public BOM BOM => BillOfMaterials;
 
     public GeometryIntent CreateGeometryIntent(object Geometry, object Intent = null!) =>
         throw new NotSupportedException("The stand-in host has no geometry intents (CreateGeometryIntent).");
 
+    /// <summary>
+    /// Face proxies of the part bodies the ray meets (through every unsuppressed occurrence at any depth, placed by its
+    /// transform; ContainingOccurrence is the part's occurrence), nearest first, with the points in this assembly's
+    /// coordinates.
+    /// </summary>
     public void FindUsingRay(Point RayStartPoint, UnitVector RayDirection, double Radius, out ObjectsEnumerator FoundEntities,
         out ObjectsEnumerator LocationPoints, bool FindFirstOnly = false) =>
-        throw new NotSupportedException("The stand-in host has no faces to cast rays on yet (FindUsingRay).");
+        HostRayCast.FindInAssembly(this, RayStartPoint, RayDirection, FindFirstOnly, out FoundEntities, out LocationPoints);
 
     internal HostOccurrence AddNative(string name, ComponentDefinition definition, HostMatrix transformation)
     {
@@ -537,8 +547,17 @@ public class HostOccurrence : ComponentOccurrence
         m_owner.AssemblyDocument.MarkChanged(requiresUpdate: true);
     }
 
-    public void CreateGeometryProxy(object Geometry, out object Result) =>
-        throw new NotSupportedException("The stand-in host has no geometry to make proxies of (CreateGeometryProxy).");
+    /// <summary>A part's face or body seen through this occurrence (in the top assembly's coordinates).</summary>
+    public void CreateGeometryProxy(object Geometry, out object Result)
+    {
+        HostPartComponentDefinition? part = Definition as HostPartComponentDefinition;
+        Result = Geometry switch
+        {
+            HostFace face when part != null && ReferenceEquals(face.Body, part.Body) => new HostFaceProxy(face, this),
+            HostSurfaceBody body when part != null && ReferenceEquals(body, part.Body) => new HostSurfaceBodyProxy(body, this),
+            _ => throw HostErrors.InvalidArgument($"{Name}: CreateGeometryProxy takes a face or body of this component's part."),
+        };
+    }
 
     public override string ToString() => Parent == null ? Name : Parent + "/" + Name;
 }

@@ -1,6 +1,6 @@
 // Part of the stand-in for the CAD host (which can't be had here). Stands in for the host's CommandManager, its
-// ControlDefinitions and ButtonDefinitions (Execute raises OnExecute, as a click on the button does), picking, and
-// the UserInputEvents source.
+// ControlDefinitions and ButtonDefinitions (Execute raises OnExecute, as a click on the button does), picking, the
+// UserInputEvents source, and the interaction events of interactive commands (Interaction.cs).
 using System.Collections;
 using Inventor;
 
@@ -28,8 +28,11 @@ public class HostCommandManager : CommandManager
 
     public UserInputEvents UserInputEvents => InputEvents;
 
-    public InteractionEvents CreateInteractionEvents() =>
-        throw new NotSupportedException("The stand-in host has no graphics view for interaction events yet.");
+    /// <summary>New interaction events for an interactive command (see Interaction.cs); they do nothing until started.</summary>
+    public InteractionEvents CreateInteractionEvents() => new HostInteractionEvents(m_application);
+
+    /// <summary>The interaction events started and not yet stopped (one at a time), or null.</summary>
+    public HostInteractionEvents? ActiveInteraction { get; internal set; }
 
     /// <summary>
     /// Answers Pick(filter, prompt): return the picked entity, or null when the user cancels. With no handler the
@@ -53,7 +56,11 @@ public class HostCommandManager : CommandManager
     /// <summary>Raised by StopActiveCommand; a running interactive command (Pick, interaction events) ends on it.</summary>
     public event EventHandler? ActiveCommandStopped;
 
-    public void StopActiveCommand() => ActiveCommandStopped?.Invoke(this, EventArgs.Empty);
+    public void StopActiveCommand()
+    {
+        ActiveCommandStopped?.Invoke(this, EventArgs.Empty);
+        ActiveInteraction?.Terminate();
+    }
 }
 
 public class HostControlDefinitions : ControlDefinitions

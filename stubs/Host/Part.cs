@@ -1,6 +1,7 @@
 // Part of the stand-in for the CAD host (which can't be had here). Stands in for the host's part documents: the
 // part and sheet metal component definitions (a box of a given size in cm, from the part origin to (x, y, z)),
-// material, BOM structure, mass properties (volume x material density, or an override), and parameters.
+// material, BOM structure, mass properties (volume x material density, or an override), and parameters. The box's
+// body, faces and ray casts are in Geometry.cs.
 using System.Xml.Linq;
 using Inventor;
 
@@ -172,6 +173,7 @@ public class HostPartComponentDefinition : PartComponentDefinition
     private HostVector m_boxSize = new(1, 1, 1);
     private BOMStructureEnum m_bomStructure;
     private HostMaterialAsset m_material = null!;
+    private HostSurfaceBody? m_body;
 
     internal HostPartComponentDefinition(HostPartDocument document)
     {
@@ -241,11 +243,15 @@ public class HostPartComponentDefinition : PartComponentDefinition
         }
     }
 
+    /// <summary>The part's one solid: its box (see Geometry.cs).</summary>
+    public HostSurfaceBody Body => m_body ??= new HostSurfaceBody(this);
+
+    /// <summary>Faces the ray meets on the part's body, nearest first, with the points where it meets them.</summary>
     public void FindUsingRay(Point RayStartPoint, UnitVector RayDirection, double Radius, out ObjectsEnumerator FoundEntities,
         out ObjectsEnumerator LocationPoints, bool FindFirstOnly = false) =>
-        throw new NotSupportedException("The stand-in host has no faces to cast rays on yet (FindUsingRay).");
+        Body.FindUsingRay(RayStartPoint, RayDirection, Radius, out FoundEntities, out LocationPoints, FindFirstOnly);
 
-    public SurfaceBodies SurfaceBodies => throw new NotSupportedException("The stand-in host has no B-rep bodies yet (SurfaceBodies).");
+    public SurfaceBodies SurfaceBodies => new HostSurfaceBodies(new SurfaceBody[] { Body });
 
     public WorkAxes WorkAxes => throw new NotSupportedException("The stand-in host has no work features (WorkAxes).");
 
