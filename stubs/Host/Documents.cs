@@ -31,6 +31,9 @@ public class HostDocuments : Inventor.Documents
 
     public IEnumerable<HostDocument> VisibleDocuments => m_documents.Where(document => document.Visible);
 
+    /// <summary>Raised after a document is opened, added, activated or closed, so the main window can follow.</summary>
+    public event EventHandler? Changed;
+
     /// <summary>The open document with this file name; throws when it is not open.</summary>
     public _Document ItemByName(string FullDocumentName) =>
         Find(FullDocumentName) ?? throw HostErrors.InvalidArgument($"{FullDocumentName} is not open.");
@@ -62,6 +65,7 @@ public class HostDocuments : Inventor.Documents
             document = SampleFormat.Read(m_application, full);
             m_documents.Add(document);
             m_application.Events.RaiseOpenDocument(document, full, EventTimingEnum.kAfter);
+            Changed?.Invoke(this, EventArgs.Empty);
         }
 
         if (OpenVisible)
@@ -84,6 +88,7 @@ public class HostDocuments : Inventor.Documents
         document.Visible = CreateVisible;
         m_documents.Add(document);
         m_application.Events.RaiseNewDocument(document, EventTimingEnum.kAfter);
+        Changed?.Invoke(this, EventArgs.Empty);
         if (CreateVisible)
         {
             Activate(document);
@@ -109,6 +114,7 @@ public class HostDocuments : Inventor.Documents
         Active = document;
         m_application.Events.RaiseActivateDocument(document, EventTimingEnum.kAfter);
         m_application.UserInterface.ActivateEnvironment(document.RibbonName);
+        Changed?.Invoke(this, EventArgs.Empty);
     }
 
     internal void Close(HostDocument document)
@@ -136,6 +142,8 @@ public class HostDocuments : Inventor.Documents
                 m_application.UserInterface.ActivateEnvironment("ZeroDoc");
             }
         }
+
+        Changed?.Invoke(this, EventArgs.Empty);
     }
 
     public IEnumerator GetEnumerator() => m_documents.ToList().GetEnumerator();

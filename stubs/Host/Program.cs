@@ -1,6 +1,11 @@
-// Part of the stand-in for the CAD host (which can't be had here). The stand-in's start program, for now without a
-// window: it opens a sample assembly (or the document given as argument) and prints its occurrences and properties.
+// Part of the stand-in for the CAD host (which can't be had here). The stand-in's start program does the host's part:
+// it creates the application and its main window, creates the add-in (AddInServer, from PropertyTools.dll beside
+// this exe) and activates it, opens the documents named on the command line (default: the samples Cart.idw and
+// Cart.iam), raises OnReady, runs the window, and deactivates the add-in when the window closes.
+// `--print [document]` prints a document instead (its occurrences and properties), without a window.
+using System.Windows.Forms;
 using Inventor;
+using PropertyTools;
 
 namespace StandInHost;
 
@@ -8,12 +13,57 @@ public static class Program
 {
     public static string SamplesFolder => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Samples");
 
+    [STAThread]
     public static int Main(string[] args)
     {
-        string path = args.Length > 0 ? args[0] : Path.Combine(SamplesFolder, "Cart.iam");
+        if (args.Length > 0 && args[0] == "--print")
+        {
+            string path = args.Length > 1 ? args[1] : Path.Combine(SamplesFolder, "Cart.iam");
+            Print((HostDocument)new HostApplication().Documents.Open(path));
+            return 0;
+        }
+
+        System.Windows.Forms.Application.EnableVisualStyles();
+        // An exception escaping a window's message handling is reported and the host keeps running (without a
+        // handler WinForms on Mono ends the application).
+        System.Windows.Forms.Application.ThreadException += (_, e) =>
+            Console.Error.WriteLine($"[stand-in host] unhandled exception in the user interface: {e.Exception}");
         var application = new HostApplication();
-        var document = (HostDocument)application.Documents.Open(path);
-        Print(document);
+        var mainWindow = new HostMainWindow(application);
+        application.MainWindow = mainWindow;
+        mainWindow.Show();
+
+        // The host loads its add-ins once its main window is up.
+        var addIn = new AddInServer();
+        addIn.Activate(new HostAddInSite(application), true);
+
+        string[] documents = args.Length > 0
+            ? args
+            : new[] { Path.Combine(SamplesFolder, "Cart.idw"), Path.Combine(SamplesFolder, "Cart.iam") };
+        foreach (string document in documents)
+        {
+            try
+            {
+                application.Documents.Open(document);
+            }
+            catch (Exception exception)
+            {
+                Console.Error.WriteLine($"[stand-in host] could not open {document}: {exception.Message}");
+            }
+        }
+
+        application.Events.RaiseReady(EventTimingEnum.kBefore);
+        application.Events.RaiseReady(EventTimingEnum.kAfter);
+        application.StatusBarText = "Ready";
+        try
+        {
+            System.Windows.Forms.Application.Run(mainWindow);
+        }
+        finally
+        {
+            addIn.Deactivate();
+        }
+
         return 0;
     }
 

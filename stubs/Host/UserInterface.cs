@@ -1,6 +1,7 @@
 // Part of the stand-in for the CAD host (which can't be had here). Stands in for the host's UserInterfaceManager:
 // the ribbon model (Ribbons, RibbonTabs, RibbonPanels, CommandControls with buttons and split buttons), the
-// environments and UserInterfaceEvents, and DockableWindows, which host the add-in's control in a real Form.
+// environments and UserInterfaceEvents, and DockableWindows, which host the add-in's control in a real Form (or, when
+// the main window offers a dock site, in a container docked inside the main window).
 using System.Collections;
 using Inventor;
 
@@ -76,8 +77,12 @@ public class HostUserInterfaceManager : UserInterfaceManager
 
         Events.RaiseEnvironmentChange(environment, EnvironmentStateEnum.kActivateEnvironmentState, EventTimingEnum.kBefore);
         ActiveEnvironment = environment;
+        ActiveEnvironmentChanged?.Invoke(this, EventArgs.Empty);
         Events.RaiseEnvironmentChange(environment, EnvironmentStateEnum.kActivateEnvironmentState, EventTimingEnum.kAfter);
     }
+
+    /// <summary>Raised when the active environment has changed (before the add-ins hear kAfter), so the ribbon view can switch.</summary>
+    public event EventHandler? ActiveEnvironmentChanged;
 
     /// <summary>Raises OnResetRibbonInterface, as the host does when the user resets the ribbon.</summary>
     public void ResetRibbonInterface() => Events.RaiseResetRibbonInterface();
@@ -440,6 +445,12 @@ public class HostDockableWindows : DockableWindows
     /// <summary>By internal name or 1-based number; throws when there is none, as the host does.</summary>
     public DockableWindow this[object Index] => HostErrors.Find(Items, Index, window => window.InternalName, "DockableWindows");
 
+    /// <summary>
+    /// Set by the main window: makes the container a dockable window's child is hosted in, already placed inside
+    /// the main window. While it is null (no main window, e.g. in tests) each window gets a floating Form.
+    /// </summary>
+    public Func<HostDockableWindow, System.Windows.Forms.Control>? DockSite { get; set; }
+
     public DockableWindow Add(string ClientId, string InternalName, string Title)
     {
         Placement.EnsureUnique(Items, window => window.InternalName, InternalName, "dockable window");
@@ -452,13 +463,14 @@ public class HostDockableWindows : DockableWindows
 }
 
 /// <summary>
-/// A dockable window: the child control whose handle AddChild receives is put in a real Form (made when the first
-/// child arrives); Visible shows or hides that form. A user's close hides it and sets UserClosed.
+/// A dockable window: the child control whose handle AddChild receives is put in a container made when the first
+/// child arrives: a real Form, or the main window's docked container when DockableWindows.DockSite is set. Visible
+/// shows or hides that container. A user's close hides it and sets UserClosed.
 /// </summary>
 public class HostDockableWindow : DockableWindow
 {
     private readonly HostApplication m_application;
-    private System.Windows.Forms.Form? m_form;
+    private System.Windows.Forms.Control? m_container;
     private string m_title;
     private string m_caption = string.Empty;
     private bool m_visible = true;
@@ -477,11 +489,17 @@ public class HostDockableWindow : DockableWindow
 
     public string InternalName { get; }
 
-    /// <summary>The Form the child is hosted in; null until AddChild.</summary>
-    public System.Windows.Forms.Form? Form => m_form;
+    /// <summary>The floating Form the child is hosted in; null until AddChild, and null while docked in the main window.</summary>
+    public System.Windows.Forms.Form? Form => m_container as System.Windows.Forms.Form;
+
+    /// <summary>The Form or docked container the child is hosted in; null until AddChild.</summary>
+    public System.Windows.Forms.Control? Container => m_container;
 
     /// <summary>The hosted child control; null until AddChild.</summary>
     public System.Windows.Forms.Control? Child { get; private set; }
+
+    /// <summary>The caption shown (Caption, else Title).</summary>
+    public string Text => string.IsNullOrEmpty(m_caption) ? m_title : m_caption;
 
     public string Title
     {
@@ -509,9 +527,10 @@ public class HostDockableWindow : DockableWindow
 
     public bool UserClosed { get; private set; }
 
+    /// <summary>A floating form answers for itself; a docked container answers with the state last set (its parent may be hidden).</summary>
     public bool Visible
     {
-        get => m_form?.Visible ?? m_visible;
+        get => m_container is System.Windows.Forms.Form form ? form.Visible : m_visible;
         set
         {
             m_visible = value;
@@ -520,46 +539,36 @@ public class HostDockableWindow : DockableWindow
                 UserClosed = false;
             }
 
-            if (m_form != null)
-            {
-                if (value)
-                {
-                    m_form.Show();
-                }
-                else
-                {
-                    m_form.Hide();
-                }
-            }
+            ShowContainer(value);
         }
     }
 
-    public int Left => m_form?.Left ?? 0;
+    public int Left => m_container?.Left ?? 0;
 
-    public int Top => m_form?.Top ?? 0;
+    public int Top => m_container?.Top ?? 0;
 
     public int Width
     {
-        get => m_form?.Width ?? m_size.Width;
+        get => m_container?.Width ?? m_size.Width;
         set
         {
             m_size.Width = value;
-            if (m_form != null)
+            if (m_container != null)
             {
-                m_form.Width = value;
+                m_container.Width = value;
             }
         }
     }
 
     public int Height
     {
-        get => m_form?.Height ?? m_size.Height;
+        get => m_container?.Height ?? m_size.Height;
         set
         {
             m_size.Height = value;
-            if (m_form != null)
+            if (m_container != null && m_container is System.Windows.Forms.Form)
             {
-                m_form.Height = value;
+                m_container.Height = value;
             }
         }
     }
@@ -568,52 +577,86 @@ public class HostDockableWindow : DockableWindow
     public void SetMinimumSize(int Height, int Width)
     {
         m_minimumSize = new System.Drawing.Size(Width, Height);
-        if (m_form != null)
+        if (m_container is System.Windows.Forms.Form form)
         {
-            m_form.MinimumSize = m_minimumSize;
+            form.MinimumSize = m_minimumSize;
+        }
+        else if (m_container != null && m_container.Width < Width)
+        {
+            m_container.Width = Width;
         }
     }
 
-    /// <summary>Hosts the control with this window handle (a control of this process) in the window's form.</summary>
+    /// <summary>Raised when the container is shown or hidden, or the caption changes, so the main window can lay out.</summary>
+    public event EventHandler? StateChanged;
+
+    /// <summary>Hosts the control with this window handle (a control of this process) in the window's container.</summary>
     public void AddChild(IntPtr HWND)
     {
         System.Windows.Forms.Control child = System.Windows.Forms.Control.FromHandle(HWND)
             ?? throw HostErrors.InvalidArgument($"No control of this process has the handle {HWND}.");
-        EnsureForm();
+        EnsureContainer();
         if (Child != null && !ReferenceEquals(Child, child))
         {
-            m_form!.Controls.Remove(Child);
+            m_container!.Controls.Remove(Child);
         }
 
         Child = child;
         child.Dock = System.Windows.Forms.DockStyle.Fill;
-        if (!m_form!.Controls.Contains(child))
+        if (!m_container!.Controls.Contains(child))
         {
-            m_form.Controls.Add(child);
+            m_container.Controls.Add(child);
+            child.BringToFront();
         }
 
-        if (m_visible && !m_form.Visible)
-        {
-            m_form.Show();
-        }
+        ShowContainer(m_visible);
     }
 
     /// <summary>Acts as the user's click on the window's close box.</summary>
     public void CloseByUser()
     {
-        m_form?.Hide();
         m_visible = false;
+        ShowContainer(false);
         UserClosed = true;
     }
 
-    private void EnsureForm()
+    private void ShowContainer(bool show)
     {
-        if (m_form != null)
+        if (m_container is System.Windows.Forms.Form form)
+        {
+            if (show && !form.Visible)
+            {
+                form.Show();
+            }
+            else if (!show && form.Visible)
+            {
+                form.Hide();
+            }
+        }
+        else if (m_container != null)
+        {
+            m_container.Visible = show;
+        }
+
+        StateChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    private void EnsureContainer()
+    {
+        if (m_container != null)
         {
             return;
         }
 
-        m_form = new System.Windows.Forms.Form
+        if (m_application.UserInterface.Windows.DockSite is { } dockSite)
+        {
+            m_container = dockSite(this);
+            m_container.Width = Math.Max(m_size.Width, m_minimumSize.Width);
+            UpdateText();
+            return;
+        }
+
+        var form = new System.Windows.Forms.Form
         {
             FormBorderStyle = System.Windows.Forms.FormBorderStyle.SizableToolWindow,
             ShowInTaskbar = false,
@@ -622,7 +665,7 @@ public class HostDockableWindow : DockableWindow
             MinimumSize = m_minimumSize,
             Owner = m_application.MainWindow,
         };
-        m_form.FormClosing += (_, e) =>
+        form.FormClosing += (_, e) =>
         {
             if (e.CloseReason == System.Windows.Forms.CloseReason.UserClosing)
             {
@@ -630,14 +673,17 @@ public class HostDockableWindow : DockableWindow
                 CloseByUser();
             }
         };
+        m_container = form;
         UpdateText();
     }
 
     private void UpdateText()
     {
-        if (m_form != null)
+        if (m_container != null)
         {
-            m_form.Text = string.IsNullOrEmpty(m_caption) ? m_title : m_caption;
+            m_container.Text = Text;
         }
+
+        StateChanged?.Invoke(this, EventArgs.Empty);
     }
 }

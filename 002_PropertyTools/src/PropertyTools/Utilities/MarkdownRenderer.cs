@@ -52,11 +52,13 @@ internal static class MarkdownRenderer
         string[] lines = markdown.Replace("\r\n", "\n", StringComparison.Ordinal).Split('\n');
         bool inCodeBlock = false;
 
-        using Font bodyFont = new("Segoe UI", 10f);
-        using Font codeFont = new("Consolas", 9.5f);
-        using Font headingOneFont = new("Segoe UI Semibold", 15f);
-        using Font headingTwoFont = new("Segoe UI Semibold", 12.5f);
-        using Font headingThreeFont = new("Segoe UI Semibold", 11f);
+        // The fonts are not disposed: a text box may keep drawing with the font it was given
+        // (Mono's does), so they live as long as the text box.
+        Font bodyFont = new("Segoe UI", 10f);
+        Font codeFont = new("Consolas", 9.5f);
+        Font headingOneFont = new("Segoe UI Semibold", 15f);
+        Font headingTwoFont = new("Segoe UI Semibold", 12.5f);
+        Font headingThreeFont = new("Segoe UI Semibold", 11f);
 
         foreach (string sourceLine in lines)
         {
@@ -198,10 +200,10 @@ internal static class MarkdownRenderer
 
             if (underlineLinks)
             {
-                // The underline font is disposed right after use. The selection then collapses to
-                // the end so the next append does not inherit the underline.
+                // The selection collapses to the end after the underline font is applied, so the
+                // next append does not inherit the underline.
                 textBox.Select(linkStart, linkText.Length);
-                using Font underlineFont = new(font, font.Style | FontStyle.Underline);
+                Font underlineFont = new(font, font.Style | FontStyle.Underline);
                 textBox.SelectionFont = underlineFont;
                 textBox.Select(textBox.TextLength, 0);
             }
