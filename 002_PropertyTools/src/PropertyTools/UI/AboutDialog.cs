@@ -220,6 +220,8 @@ internal sealed class AboutDialog : Form
 
             var palette = new MarkdownPalette(colors.ContentBackground, colors.ContentForeground, colors.FormBackground, Color.FromArgb(0, 120, 215));
             Render(markdownBox, File.ReadAllText(markdownPath), palette, (_, _, url) => OpenUrl(url));
+            markdownBox.Select(0, 0);
+            markdownBox.ScrollToCaret();
         }
         catch (Exception ex)
         {
