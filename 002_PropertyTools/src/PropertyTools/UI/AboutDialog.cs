@@ -89,7 +89,9 @@ internal sealed class AboutDialog : Form
             ForeColor = colors.ContentForeground
         };
         layout.Controls.Add(markdownBox, 0, 3);
-        RenderAboutMarkdown(markdownBox, colors);
+        // Rendered once the text box exists on screen; Mono's text layout fails on styled text
+        // added before its handle is created.
+        Shown += (_, _) => RenderAboutMarkdown(markdownBox, colors);
 
         var linkPanel = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight };
         linkPanel.Controls.Add(CreateLink("Website and manual", HelpUrls.About));
