@@ -1,8 +1,9 @@
 // Part of the stand-in for the CAD host (which can't be had here). Stands in for the host's assembly documents:
 // the assembly and weldment component definitions, occurrences (first level, and sub-occurrences seen through a
 // parent, with placement matrices), virtual components with their own property sets, mass (sum of the
-// unsuppressed components), range box, and empty constraint and joint collections. Ray casts through the
-// occurrences are in Geometry.cs, the BOM in Bom.cs.
+// unsuppressed components), range box, origin work planes, and geometry intents. Adding, replacing and deleting
+// occurrences is undone by an aborted transaction. Constraints and joints are in Constraints.cs, ray casts through
+// the occurrences in Geometry.cs, the BOM in Bom.cs.
 using System.Collections;
 using System.Xml.Linq;
 using Inventor;
@@ -35,10 +36,11 @@ public class HostAssemblyDocument : HostDocument, AssemblyDocument
 
     protected internal override void ReadBody(XElement root, string folder)
     {
+        using IDisposable reading = Definition.Transactions.Suspend();
         XElement assembly = root.Element("Assembly") ?? new XElement("Assembly");
         Definition.BOMStructure = BomStructures.FromName((string?)assembly.Attribute("bomStructure") ?? "Normal");
         Definition.MassProperties.Override = (double?)assembly.Attribute("massOverride");
-        foreach (XElement element in assembly.Elements())
+        foreach (XElement element in assembly.Elements().Where(e => e.Name == "Occurrence" || e.Name == "VirtualComponent"))
         {
             string name = (string?)element.Attribute("name") ?? throw HostErrors.Failed($"{FullFileName}: a component has no name.");
             HostOccurrence occurrence;
@@ -66,6 +68,15 @@ public class HostAssemblyDocument : HostDocument, AssemblyDocument
         }
 
         SampleFormat.ReadParameters(assembly, Definition.AllParameters);
+        foreach (XElement element in assembly.Elements("Constraint"))
+        {
+            Definition.AllConstraints.Read(element);
+        }
+
+        foreach (XElement element in assembly.Elements("Joint"))
+        {
+            Definition.AllJoints.Read(element);
+        }
     }
 
     protected internal override void WriteBody(XElement root, string folder)
@@ -110,6 +121,8 @@ public class HostAssemblyDocument : HostDocument, AssemblyDocument
         }
 
         SampleFormat.WriteParameters(assembly, Definition.AllParameters);
+        Definition.AllConstraints.Write(assembly);
+        Definition.AllJoints.Write(assembly);
         root.Add(assembly);
     }
 }
@@ -126,9 +139,15 @@ public class HostAssemblyComponentDefinition : AssemblyComponentDefinition
         AllParameters = new HostParameters(document);
         MassProperties = new HostMassProperties(ComputeMass, ComputeVolume, () => document.MarkChanged());
         m_bomStructure = BomStructures.FromName("Normal");
+        AllConstraints = new HostAssemblyConstraints(this);
+        AllJoints = new HostAssemblyJoints(this);
+        OriginPlanes = new HostWorkPlanes(this);
     }
 
     public HostAssemblyDocument AssemblyDocument { get; }
+
+    /// <summary>Where undoable changes are recorded.</summary>
+    internal HostTransactionManager Transactions => (HostTransactionManager)AssemblyDocument.Application.TransactionManager;
 
     public Document Document => AssemblyDocument;
 
@@ -180,17 +199,30 @@ public class HostAssemblyComponentDefinition : AssemblyComponentDefinition
         }
     }
 
-    public AssemblyConstraints Constraints { get; } = new HostAssemblyConstraints();
+    public HostAssemblyConstraints AllConstraints { get; }
 
-    public AssemblyJoints Joints { get; } = new HostAssemblyJoints();
+    public AssemblyConstraints Constraints => AllConstraints;
+
+    public HostAssemblyJoints AllJoints { get; }
+
+    public AssemblyJoints Joints => AllJoints;
+
+    /// <summary>The assembly's origin planes (read late-bound; the declarations give assemblies no WorkPlanes).</summary>
+    public HostWorkPlanes OriginPlanes { get; }
+
+    public WorkPlanes WorkPlanes => OriginPlanes;
 
     /// <summary>The assembly's bill of materials (see Bom.cs); its views are off until enabled, as in the host.</summary>
     public HostBOM BillOfMaterials => m_bom ??= new HostBOM(this);
 
     public BOM BOM => BillOfMaterials;
 
-    public GeometryIntent CreateGeometryIntent(object Geometry, object Intent = null!) =>
-        throw new NotSupportedException("The stand-in host has no geometry intents (CreateGeometryIntent).");
+    /// <summary>Geometry in this assembly's context (see Constraints.cs) with an optional intent.</summary>
+    public GeometryIntent CreateGeometryIntent(object Geometry, object Intent = null!)
+    {
+        AssemblyGeometry.OccurrenceOf(this, Geometry, "CreateGeometryIntent");
+        return new HostGeometryIntent(Geometry, Intent);
+    }
 
     /// <summary>
     /// Face proxies of the part bodies the ray meets (through every unsuppressed occurrence at any depth, placed by its
@@ -215,6 +247,7 @@ public class HostAssemblyComponentDefinition : AssemblyComponentDefinition
 
         var occurrence = new HostOccurrence(this, name, definition, transformation);
         Natives.Add(occurrence);
+        Transactions.Record($"add {name}", () => Natives.Remove(occurrence));
         return occurrence;
     }
 
@@ -523,6 +556,13 @@ public class HostOccurrence : ComponentOccurrence
         ComponentDefinition old = native.m_definition;
         foreach (HostOccurrence occurrence in ReplaceAll ? owner.Natives.Where(o => ReferenceEquals(o.m_definition, old)).ToList() : new List<HostOccurrence> { native })
         {
+            string oldName = occurrence.m_name;
+            owner.Transactions.Record($"replace {oldName}", () =>
+            {
+                occurrence.m_definition = old;
+                occurrence.m_name = oldName;
+                occurrence.m_subOccurrences.Clear();
+            });
             string oldBase = old is HostVirtualComponentDefinition ? string.Empty : Path.GetFileNameWithoutExtension(((HostDocument)old.Document).DisplayName) + ":";
             occurrence.m_definition = replacement;
             occurrence.m_subOccurrences.Clear();
@@ -543,11 +583,33 @@ public class HostOccurrence : ComponentOccurrence
             throw HostErrors.Failed("A component inside a sub-assembly is deleted in that sub-assembly.");
         }
 
-        m_owner!.Natives.Remove(this);
-        m_owner.AssemblyDocument.MarkChanged(requiresUpdate: true);
+        HostAssemblyComponentDefinition owner = m_owner!;
+        foreach (HostAssemblyConstraint constraint in owner.AllConstraints.Items.Cast<HostAssemblyConstraint>().ToList()
+            .Where(c => Uses(c.EntityOne) || Uses(c.EntityTwo)))
+        {
+            constraint.Delete();
+        }
+
+        foreach (HostAssemblyJoint joint in owner.AllJoints.Items.Cast<HostAssemblyJoint>().ToList()
+            .Where(j => Uses(j.Definition.OriginOne.Geometry) || Uses(j.Definition.OriginTwo.Geometry)))
+        {
+            joint.Delete();
+        }
+
+        int index = owner.Natives.IndexOf(this);
+        owner.Natives.Remove(this);
+        owner.Transactions.Record($"delete {Name}", () => owner.Natives.Insert(Math.Min(index, owner.Natives.Count), this));
+        owner.AssemblyDocument.MarkChanged(requiresUpdate: true);
     }
 
-    /// <summary>A part's face or body seen through this occurrence (in the top assembly's coordinates).</summary>
+    private bool Uses(object entity) => entity switch
+    {
+        HostFaceProxy face => ReferenceEquals(face.Occurrence, this),
+        HostWorkPlaneProxy plane => ReferenceEquals(plane.Occurrence, this),
+        _ => false,
+    };
+
+    /// <summary>A part's face, body or work plane seen through this occurrence (in the top assembly's coordinates).</summary>
     public void CreateGeometryProxy(object Geometry, out object Result)
     {
         HostPartComponentDefinition? part = Definition as HostPartComponentDefinition;
@@ -555,7 +617,8 @@ public class HostOccurrence : ComponentOccurrence
         {
             HostFace face when part != null && ReferenceEquals(face.Body, part.Body) => new HostFaceProxy(face, this),
             HostSurfaceBody body when part != null && ReferenceEquals(body, part.Body) => new HostSurfaceBodyProxy(body, this),
-            _ => throw HostErrors.InvalidArgument($"{Name}: CreateGeometryProxy takes a face or body of this component's part."),
+            HostWorkPlane plane when part != null && ReferenceEquals(plane.Owner, part) => new HostWorkPlaneProxy(plane, this),
+            _ => throw HostErrors.InvalidArgument($"{Name}: CreateGeometryProxy takes a face, body or work plane of this component's part."),
         };
     }
 
@@ -619,39 +682,4 @@ public class HostVirtualComponentDefinition : ComponentDefinition, VirtualCompon
     void IPropertyOwner.OnPropertyChanged(HostProperty? property) => Assembly.MarkChanged();
 
     public override string ToString() => DisplayName + " (virtual)";
-}
-
-public class HostAssemblyConstraints : HostList<AssemblyConstraint>, AssemblyConstraints
-{
-    private static NotSupportedException NoConstraints() =>
-        new("The stand-in host has no assembly constraint solver yet: constraints cannot be added.");
-
-    public MateConstraint AddMateConstraint(object EntityOne, object EntityTwo, object Offset, InferredTypeEnum EntityOneInferenceType = InferredTypeEnum.kNoInference,
-        InferredTypeEnum EntityTwoInferenceType = InferredTypeEnum.kNoInference, object BiasPointOne = null!, object BiasPointTwo = null!) => throw NoConstraints();
-
-    public MateConstraint AddMateConstraint2(object EntityOne, object EntityTwo, object Offset, InferredTypeEnum EntityOneInferenceType,
-        InferredTypeEnum EntityTwoInferenceType, MateConstraintSolutionTypeEnum SolutionType, object BiasPointOne = null!, object BiasPointTwo = null!) => throw NoConstraints();
-
-    public FlushConstraint AddFlushConstraint(object EntityOne, object EntityTwo, object Offset, object BiasPointOne = null!, object BiasPointTwo = null!) => throw NoConstraints();
-
-    public AngleConstraint AddAngleConstraint(object EntityOne, object EntityTwo, object Angle, AngleConstraintSolutionTypeEnum SolutionType,
-        object ReferenceVectorEntity = null!, object BiasPointOne = null!, object BiasPointTwo = null!) => throw NoConstraints();
-
-    public InsertConstraint AddInsertConstraint2(object EntityOne, object EntityTwo, bool AxesOpposed, object Distance, object LockRotation = null!,
-        object BiasPointOne = null!, object BiasPointTwo = null!) => throw NoConstraints();
-
-    public TangentConstraint AddTangentConstraint(object EntityOne, object EntityTwo, bool InsideTangency, object Offset, object BiasPointOne = null!,
-        object BiasPointTwo = null!) => throw NoConstraints();
-
-    public AssemblySymmetryConstraint AddSymmetryConstraint(object EntityOne, object EntityTwo, object SymmetryPlane, InferredTypeEnum EntityOneInferenceType,
-        InferredTypeEnum EntityTwoInferenceType, bool NormalsOpposed) => throw NoConstraints();
-}
-
-public class HostAssemblyJoints : HostList<AssemblyJoint>, AssemblyJoints
-{
-    public AssemblyJoint Add(AssemblyJointDefinition AssemblyJointDefinition) =>
-        throw new NotSupportedException("The stand-in host has no joint solver yet: joints cannot be added.");
-
-    public AssemblyJointDefinition CreateAssemblyJointDefinition(JointTypeEnum JointType, object OriginOne, object OriginTwo) =>
-        throw new NotSupportedException("The stand-in host has no joint solver yet: joint definitions cannot be made.");
 }

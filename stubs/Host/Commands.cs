@@ -1,5 +1,6 @@
 // Part of the stand-in for the CAD host (which can't be had here). Stands in for the host's CommandManager, its
-// ControlDefinitions and ButtonDefinitions (Execute raises OnExecute, as a click on the button does), picking, the
+// ControlDefinitions and ButtonDefinitions (Execute raises OnExecute, as a click on the button does), picking (in the
+// view or the browser, or answered by PickHandler), the
 // UserInputEvents source, and the interaction events of interactive commands (Interaction.cs).
 using System.Collections;
 using Inventor;
@@ -35,22 +36,93 @@ public class HostCommandManager : CommandManager
     public HostInteractionEvents? ActiveInteraction { get; internal set; }
 
     /// <summary>
-    /// Answers Pick(filter, prompt): return the picked entity, or null when the user cancels. With no handler the
-    /// pick is cancelled at once (there is no graphics window to pick in).
+    /// Answers Pick(filter, prompt) instead of the user: return the picked entity, or null when the user cancels.
     /// </summary>
     public Func<SelectionFilterEnum, string, object?>? PickHandler { get; set; }
 
+    /// <summary>
+    /// Waits for a pick: PickHandler's answer when set; otherwise, while the main window is shown, a click in the
+    /// view (the component under the cursor, as the ray cast finds it) or a selection in the browser (the document's
+    /// SelectSet), and null on Esc or StopActiveCommand. With neither, the pick is cancelled at once.
+    /// </summary>
     public object Pick(SelectionFilterEnum SelectionFilter, string Prompt)
     {
         m_application.StatusBarText = Prompt;
         try
         {
-            return PickHandler?.Invoke(SelectionFilter, Prompt)!;
+            return PickHandler != null ? PickHandler(SelectionFilter, Prompt)! : PickInWindow(SelectionFilter, Prompt)!;
         }
         finally
         {
             m_application.StatusBarText = string.Empty;
         }
+    }
+
+    private object? PickInWindow(SelectionFilterEnum filter, string prompt)
+    {
+        System.Windows.Forms.Form? window = m_application.MainWindow;
+        if (window == null || !window.Visible || m_application.Documents.Active is not HostDocument document)
+        {
+            return null;
+        }
+
+        object? picked = null;
+        bool stopped = false;
+        HostSelectSet selectSet = document.SelectionSet;
+        EventHandler selected = (_, _) => picked ??= selectSet.Cast<object>().FirstOrDefault(item => Passes(filter, item));
+        EventHandler stop = (_, _) => stopped = true;
+        var interaction = new HostInteractionEvents(m_application) { StatusBarText = prompt };
+        interaction.OnTerminate += () => stopped = true;
+        interaction.Mouse.OnMouseClick += (button, shiftKeys, modelPosition, viewPosition, view) =>
+        {
+            if (button == MouseButtonEnum.kLeftMouseButton && document is HostAssemblyDocument assembly && view is HostView hostView)
+            {
+                picked ??= ComponentAt(assembly, hostView, modelPosition);
+            }
+        };
+
+        selectSet.Changed += selected;
+        ActiveCommandStopped += stop;
+        interaction.Start();
+        try
+        {
+            while (picked == null && !stopped && !window.IsDisposed && window.Visible)
+            {
+                System.Windows.Forms.Application.DoEvents();
+                System.Threading.Thread.Sleep(15);
+            }
+        }
+        finally
+        {
+            interaction.Stop();
+            ActiveCommandStopped -= stop;
+            selectSet.Changed -= selected;
+        }
+
+        return stopped ? null : picked;
+    }
+
+    private static bool Passes(SelectionFilterEnum filter, object item) =>
+        filter != SelectionFilterEnum.kAssemblyOccurrenceFilter || item is ComponentOccurrence;
+
+    /// <summary>The first-level component whose part the view's line of sight through the click meets first.</summary>
+    private static ComponentOccurrence? ComponentAt(HostAssemblyDocument assembly, HostView view, Point modelPosition)
+    {
+        Camera camera = view.Camera;
+        Vector direction = camera.Perspective ? camera.Eye.VectorTo(modelPosition) : camera.Eye.VectorTo(camera.Target);
+        assembly.Definition.FindUsingRay(modelPosition, direction.AsUnitVector(), 0, out ObjectsEnumerator found, out _, FindFirstOnly: true);
+        if (found.Count == 0 || found[1] is not HostFaceProxy face)
+        {
+            return null;
+        }
+
+        ComponentOccurrence occurrence = face.Occurrence;
+        while (occurrence.ParentOccurrence is { } parent)
+        {
+            occurrence = parent;
+        }
+
+        return occurrence;
     }
 
     /// <summary>Raised by StopActiveCommand; a running interactive command (Pick, interaction events) ends on it.</summary>

@@ -53,8 +53,7 @@ public class HostApplication : Inventor.Application
 
     GeneralOptions Inventor.Application.GeneralOptions => GeneralOptions;
 
-    public TransientBRep TransientBRep =>
-        throw new NotSupportedException("The stand-in host has no B-rep modeller (TransientBRep).");
+    public TransientBRep TransientBRep { get; } = new HostTransientBRep();
 
     public AssetLibrary ActiveMaterialLibrary { get; set; }
 

@@ -115,6 +115,9 @@ public class HostParameter : Parameter, UserParameter
 
     public string Name { get; }
 
+    /// <summary>The Parameters collection the parameter belongs to.</summary>
+    internal HostParameters Owner => m_owner;
+
     public HostUnit Unit { get; }
 
     public string Units => Unit.Symbol;

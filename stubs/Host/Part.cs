@@ -1,7 +1,7 @@
 // Part of the stand-in for the CAD host (which can't be had here). Stands in for the host's part documents: the
 // part and sheet metal component definitions (a box of a given size in cm, from the part origin to (x, y, z)),
-// material, BOM structure, mass properties (volume x material density, or an override), and parameters. The box's
-// body, faces and ray casts are in Geometry.cs.
+// material, BOM structure, mass properties (volume x material density, or an override), parameters, the flat pattern
+// of a sheet metal part (its box's X by Y) and origin work planes. The box's body, faces and ray casts are in Geometry.cs.
 using System.Xml.Linq;
 using Inventor;
 
@@ -174,6 +174,7 @@ public class HostPartComponentDefinition : PartComponentDefinition
     private BOMStructureEnum m_bomStructure;
     private HostMaterialAsset m_material = null!;
     private HostSurfaceBody? m_body;
+    private HostWorkPlanes? m_planes;
 
     internal HostPartComponentDefinition(HostPartDocument document)
     {
@@ -253,11 +254,14 @@ public class HostPartComponentDefinition : PartComponentDefinition
 
     public SurfaceBodies SurfaceBodies => new HostSurfaceBodies(new SurfaceBody[] { Body });
 
-    public WorkAxes WorkAxes => throw new NotSupportedException("The stand-in host has no work features (WorkAxes).");
+    /// <summary>The origin planes (see Constraints.cs); origin axes and the centre point are not modelled.</summary>
+    public HostWorkPlanes OriginPlanes => m_planes ??= new HostWorkPlanes(this);
 
-    public WorkPlanes WorkPlanes => throw new NotSupportedException("The stand-in host has no work features (WorkPlanes).");
+    public WorkPlanes WorkPlanes => OriginPlanes;
 
-    public WorkPoints WorkPoints => throw new NotSupportedException("The stand-in host has no work features (WorkPoints).");
+    public WorkAxes WorkAxes { get; } = new HostWorkAxes();
+
+    public WorkPoints WorkPoints { get; } = new HostWorkPoints();
 }
 
 /// <summary>A sheet metal part: its Thickness parameter drives the box's Z size; the flat pattern is the box's X by Y.</summary>

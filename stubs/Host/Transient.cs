@@ -1,6 +1,7 @@
 // Part of the stand-in for the CAD host (which can't be had here). Stands in for the host's transient objects:
 // TransientGeometry (points, vectors, unit vectors, matrices, boxes), TransientObjects (colours, object
-// collections, name-value maps) and the TransactionManager. Lengths are in centimetres, the host's database unit.
+// collections, name-value maps), the TransactionManager (nested transactions; Abort undoes) and TransientBRep (box hulls).
+// Lengths are in centimetres, the host's database unit.
 using System.Collections;
 using Inventor;
 
@@ -417,10 +418,16 @@ public class HostTransientObjects : TransientObjects
     public NameValueMap CreateNameValueMap() => new HostNameValueMap();
 }
 
-/// <summary>Records transactions; Abort does not roll changes back (the stand-in keeps no undo history).</summary>
+/// <summary>
+/// Transactions, nested or not. The stand-in's undoable changes (occurrences added, replaced or deleted; constraints
+/// and joints added or deleted) are recorded in the innermost open transaction; Abort undoes them (and aborts any
+/// transaction still open inside it); End hands them to the enclosing transaction, so aborting that one undoes them
+/// too. Changes inside a transaction are announced once, when the outermost one ends.
+/// </summary>
 public class HostTransactionManager : TransactionManager
 {
     private readonly HostApplication m_application;
+    private readonly List<HostTransaction> m_open = new();
 
     internal HostTransactionManager(HostApplication application)
     {
@@ -432,24 +439,97 @@ public class HostTransactionManager : TransactionManager
     /// <summary>Every transaction started, in order, with its final state.</summary>
     public List<HostTransaction> Transactions { get; } = new();
 
-    public HostTransaction? CurrentTransaction => Transactions.LastOrDefault(transaction => transaction.State == "Open");
+    /// <summary>The innermost open transaction, or null.</summary>
+    public HostTransaction? CurrentTransaction => m_open.LastOrDefault();
+
+    /// <summary>
+    /// Asked as a transaction ends: an exception it returns is thrown from End and the transaction stays open, as
+    /// when the host cannot recompute the model at the end of a transaction. Null (the default) lets every End pass.
+    /// </summary>
+    public Func<HostTransaction, Exception?>? EndCheck { get; set; }
 
     public Transaction StartTransaction(_Document Document, string DisplayName)
     {
-        var transaction = new HostTransaction(this, Document, DisplayName);
+        var transaction = new HostTransaction(this, Document, DisplayName, CurrentTransaction);
         Transactions.Add(transaction);
+        m_open.Add(transaction);
         return transaction;
     }
 
-    internal void Finish(HostTransaction transaction)
+    private int m_suspended;
+
+    /// <summary>Keeps an undo step in the innermost open transaction; outside any transaction, or while a document is read, nothing is kept.</summary>
+    internal void Record(string what, Action undo)
     {
-        // Changes inside a transaction are announced once, when it ends.
-        if (transaction.State == "Ended" && transaction.Document is HostDocument document && CurrentTransaction == null)
+        if (m_suspended == 0)
+        {
+            CurrentTransaction?.Steps.Add((what, undo));
+        }
+    }
+
+    /// <summary>While a document is read from its file (during a transaction, e.g. one a Replace opens), its making is not undone step by step.</summary>
+    internal IDisposable Suspend()
+    {
+        m_suspended++;
+        return new Resume(this);
+    }
+
+    private sealed class Resume : IDisposable
+    {
+        private HostTransactionManager? m_manager;
+
+        public Resume(HostTransactionManager manager) => m_manager = manager;
+
+        public void Dispose()
+        {
+            if (m_manager != null)
+            {
+                m_manager.m_suspended--;
+                m_manager = null;
+            }
+        }
+    }
+
+    internal void End(HostTransaction transaction)
+    {
+        if (!ReferenceEquals(transaction, CurrentTransaction))
+        {
+            throw HostErrors.Failed($"Transaction '{transaction.DisplayName}' cannot end while a transaction inside it is open.");
+        }
+
+        if (EndCheck?.Invoke(transaction) is { } failure)
+        {
+            throw failure;
+        }
+
+        m_open.Remove(transaction);
+        transaction.Enclosing?.Steps.AddRange(transaction.Steps);
+        transaction.State = "Ended";
+        if (transaction.Document is HostDocument document && CurrentTransaction == null)
         {
             var context = new HostNameValueMap();
             context.Add("DisplayName", transaction.DisplayName);
             m_application.Events.RaiseDocumentChange(document, EventTimingEnum.kAfter, CommandTypesEnum.kShapeEditCmdType, context);
         }
+    }
+
+    internal void Abort(HostTransaction transaction)
+    {
+        int index = m_open.IndexOf(transaction);
+        for (int inner = m_open.Count - 1; inner > index; inner--)
+        {
+            Abort(m_open[inner]);
+        }
+
+        m_open.Remove(transaction);
+        for (int step = transaction.Steps.Count - 1; step >= 0; step--)
+        {
+            transaction.Steps[step].Undo();
+        }
+
+        transaction.Undone.AddRange(transaction.Steps.Select(step => step.What).Reverse());
+        transaction.Steps.Clear();
+        transaction.State = "Aborted";
     }
 }
 
@@ -457,11 +537,12 @@ public class HostTransaction : Transaction
 {
     private readonly HostTransactionManager m_manager;
 
-    internal HostTransaction(HostTransactionManager manager, _Document document, string displayName)
+    internal HostTransaction(HostTransactionManager manager, _Document document, string displayName, HostTransaction? enclosing)
     {
         m_manager = manager;
         Document = document;
         DisplayName = displayName;
+        Enclosing = enclosing;
     }
 
     public ObjectTypeEnum Type => HostErrors.Named<ObjectTypeEnum>("kTransactionObject");
@@ -470,21 +551,104 @@ public class HostTransaction : Transaction
 
     public string DisplayName { get; }
 
+    /// <summary>The transaction this one was started in, or null.</summary>
+    public HostTransaction? Enclosing { get; }
+
     /// <summary>"Open", "Ended" or "Aborted".</summary>
-    public string State { get; private set; } = "Open";
+    public string State { get; internal set; } = "Open";
 
-    public void End() => Close("Ended");
+    /// <summary>The undo steps kept while open (with those of ended transactions inside it).</summary>
+    internal List<(string What, Action Undo)> Steps { get; } = new();
 
-    public void Abort() => Close("Aborted");
+    /// <summary>What an Abort undid, last change first (e.g. "add Post:5").</summary>
+    public List<string> Undone { get; } = new();
 
-    private void Close(string state)
+    public void End()
+    {
+        CheckOpen();
+        m_manager.End(this);
+    }
+
+    public void Abort()
+    {
+        CheckOpen();
+        m_manager.Abort(this);
+    }
+
+    private void CheckOpen()
     {
         if (State != "Open")
         {
             throw HostErrors.Failed($"Transaction '{DisplayName}' is already {State.ToLowerInvariant()}.");
         }
-
-        State = state;
-        m_manager.Finish(this);
     }
+
+    public override string ToString() => $"{DisplayName} ({State})";
+}
+
+/// <summary>
+/// The B-rep modeller as far as the stand-in's box bodies go: Copy makes a transient body of a body's box (a proxy's
+/// in the assembly's coordinates), and a union makes the box around both.
+/// </summary>
+public class HostTransientBRep : TransientBRep
+{
+    public SurfaceBody Copy(object Entity) => Entity switch
+    {
+        HostSurfaceBody body => new HostTransientBody(Vec3.Of(body.RangeBox.MinPoint), Vec3.Of(body.RangeBox.MaxPoint)),
+        HostSurfaceBodyProxy proxy => HostTransientBody.Around(proxy.Native, BodyPlacement.Of(proxy.Occurrence)),
+        HostTransientBody transient => new HostTransientBody(transient.Min, transient.Max),
+        _ => throw HostErrors.InvalidArgument($"TransientBRep.Copy takes a body, not {Entity}."),
+    };
+
+    public void DoBoolean(SurfaceBody BlankBody, SurfaceBody ToolBody, BooleanTypeEnum BooleanType)
+    {
+        if (BlankBody is not HostTransientBody blank || ToolBody is not HostTransientBody tool)
+        {
+            throw HostErrors.InvalidArgument("DoBoolean works on transient bodies (TransientBRep.Copy).");
+        }
+
+        if (BooleanType != BooleanTypeEnum.kBooleanTypeUnion)
+        {
+            throw new NotSupportedException("The stand-in's B-rep does unions only.");
+        }
+
+        blank.Min = new Vec3(Math.Min(blank.Min.X, tool.Min.X), Math.Min(blank.Min.Y, tool.Min.Y), Math.Min(blank.Min.Z, tool.Min.Z));
+        blank.Max = new Vec3(Math.Max(blank.Max.X, tool.Max.X), Math.Max(blank.Max.Y, tool.Max.Y), Math.Max(blank.Max.Z, tool.Max.Z));
+    }
+}
+
+/// <summary>A transient solid: an axis-aligned box from Min to Max (cm). It has no faces.</summary>
+public class HostTransientBody : SurfaceBody
+{
+    public HostTransientBody(Vec3 min, Vec3 max)
+    {
+        Min = min;
+        Max = max;
+    }
+
+    internal static HostTransientBody Around(HostSurfaceBody body, BodyPlacement placement)
+    {
+        Vec3 size = body.Size;
+        var corners = (from x in new[] { 0, size.X } from y in new[] { 0, size.Y } from z in new[] { 0, size.Z }
+                       select placement.PointToOuter(new Vec3(x, y, z))).ToList();
+        return new HostTransientBody(
+            new Vec3(corners.Min(c => c.X), corners.Min(c => c.Y), corners.Min(c => c.Z)),
+            new Vec3(corners.Max(c => c.X), corners.Max(c => c.Y), corners.Max(c => c.Z)));
+    }
+
+    public Vec3 Min { get; internal set; }
+
+    public Vec3 Max { get; internal set; }
+
+    public Faces Faces => new HostFaces(Enumerable.Empty<Face>());
+
+    public bool IsSolid => true;
+
+    public object Parent => null!;
+
+    public OrientedBox OrientedMinimumRangeBox => new HostOrientedBox(Min.ToPoint(), Max - Min);
+
+    public void FindUsingRay(Point RayStartPoint, UnitVector RayDirection, double Radius, out ObjectsEnumerator FoundEntities,
+        out ObjectsEnumerator LocationPoints, bool FindFirstOnly = false) =>
+        throw new NotSupportedException("The stand-in's transient bodies take no ray casts.");
 }
