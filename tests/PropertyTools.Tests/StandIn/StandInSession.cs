@@ -42,6 +42,12 @@ internal sealed class StandInSession : IDisposable
     public void Dispose()
     {
         AddIn?.Deactivate();
+        // As the host closing: the floating windows it made for docked panels go with it.
+        foreach (HostDockableWindow window in ((HostUserInterfaceManager)Application.UserInterfaceManager).Windows)
+        {
+            window.Form?.Dispose();
+        }
+
         m_configuration.Dispose();
         Directory.Delete(SamplesFolder, recursive: true);
     }
