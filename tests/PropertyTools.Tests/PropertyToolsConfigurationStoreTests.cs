@@ -59,4 +59,30 @@ public sealed class PropertyToolsConfigurationStoreTests : IDisposable
         DocumentCategoryRule rule = Assert.Single(loadedCategory.Rules);
         Assert.Equal(("iProperty", "Vendor", "Exists"), (rule.SourceType, rule.PropertyName, rule.Operator));
     }
+
+    [Fact]
+    public void LegacyConfigurationBesideTheAddIn_MovesIntoAFolderThatDoesNotExistYet()
+    {
+        PropertyToolsConfigurationStore.Save(
+            m_configFolder, "Legacy Panel", "My Tab", null, false,
+            otherColor: null, assemblyColor: null, partColor: null, drawingColor: null,
+            showDebugPropertyPanelGroups: false, allowEditingReadOnlyFiles: true,
+            relaxMandatoryOnMultiSelect: MandatoryRelaxMode.Strict, relaxMandatoryOnSingleComponent: MandatoryRelaxMode.Strict,
+            massUnit: MassDisplayUnitOption.DocumentSettings, massPrecision: MassDisplayPrecisionOption.DocumentSettings,
+            propertyDefinitions: null!, listDefinitions: null!, documentCategories: null!, propertyPanelGroups: null!,
+            thicknessShowRay: true, thicknessRayLengthMm: 30, hoverShowThumbnail: true, hoverTooltipOpacityPercent: 100);
+        string addInDirectory = Path.GetDirectoryName(typeof(PropertyToolsConfigurationStore).Assembly.Location)!;
+        string legacyFile = Path.Combine(addInDirectory, "Property-tools.xml");
+        File.Move(PropertyToolsConfigurationStore.Load().ConfigurationFilePath, legacyFile);
+        string newFolder = Path.Combine(m_configFolder, "not-yet-there");
+        new XDocument(new XElement("FlowGlobal", new XElement("ConfigurationFolderPath", newFolder)))
+            .Save(Path.Combine(addInDirectory, "Flow_Global.xml"));
+        PropertyToolsConfigurationStore.InvalidateCache();
+
+        PropertyToolsConfigurationData loaded = PropertyToolsConfigurationStore.Load();
+
+        Assert.Equal("Legacy Panel", loaded.PropertyPanelTitle);
+        Assert.False(File.Exists(legacyFile));
+        Assert.StartsWith(newFolder, loaded.ConfigurationFilePath);
+    }
 }

@@ -7,7 +7,7 @@ namespace PropertyTools.Tests.StandIn;
 
 /// <summary>
 /// The configuration store's add-in folder is the folder of PropertyTools.dll (beside the test
-/// assembly), and it keeps Flow_Global.xml and Flow_Brand.xml there. This points Flow_Global.xml's
+/// assembly), and it keeps Flow_Global.xml and Flow_Brand.xml (and reads a legacy Property-tools.xml) there. This points Flow_Global.xml's
 /// ConfigurationFolderPath to a new temporary folder, and puts both files back as they were on Dispose.
 /// </summary>
 internal sealed class TemporaryConfiguration : IDisposable
@@ -18,7 +18,7 @@ internal sealed class TemporaryConfiguration : IDisposable
     {
         Folder = Path.Combine(Path.GetTempPath(), "pt-config-" + Guid.NewGuid().ToString("N"));
         string addInDirectory = Path.GetDirectoryName(typeof(PropertyToolsConfigurationStore).Assembly.Location)!;
-        foreach (string name in new[] { "Flow_Global.xml", "Flow_Brand.xml" })
+        foreach (string name in new[] { "Flow_Global.xml", "Flow_Brand.xml", "Property-tools.xml" })
         {
             string path = Path.Combine(addInDirectory, name);
             m_addInFilesBefore[path] = File.Exists(path) ? File.ReadAllBytes(path) : null;

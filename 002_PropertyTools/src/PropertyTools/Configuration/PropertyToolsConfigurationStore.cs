@@ -587,8 +587,8 @@ internal static class PropertyToolsConfigurationStore
             return;
         }
 
-        // File.Move throws if the target directory does not exist. Load catches that exception and
-        // returns defaults.
+        // The configuration folder may not exist yet (the default one is created on first save).
+        Directory.CreateDirectory(Path.GetDirectoryName(configurationFilePath)!);
         File.Move(legacyConfigurationFilePath, configurationFilePath);
     }
 
