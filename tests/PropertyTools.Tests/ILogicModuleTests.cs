@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using ILogicModule;
 using ILogicModule.UI;
 using Inventor;
+using PropertyTools.Configuration;
 using PropertyTools.Tests.StandIn;
 using StandInHost;
 
@@ -86,6 +87,26 @@ public sealed class ILogicModuleTests : IDisposable
         var run = Assert.Single(iLogic.ILogicAutomation.Runs);
         Assert.Equal(ruleFile, run.RuleFile);
         Assert.Same(cart, run.Document);
+    }
+
+    [Fact]
+    public void ARuleFilteredToACategory_IsEnabledOnlyOnDocumentsOfThatCategory()
+    {
+        var fileRule = new DocumentCategoryRule { Id = 1, SourceType = "File extension", Operator = "Is", Value = "ipt" };
+        PanelHarness.Store(m_session.ConfigurationFolder, categories: new[]
+        {
+            new DocumentCategoryDefinition { Id = 7, Name = "Parts", Rules = new() { fileRule } },
+        });
+        SaveRules(new ILogicRuleEntry
+        {
+            RuleId = "stamp", RulePath = WriteRuleFile("Stamp.iLogicVb"), EnableForPart = true, EnableForAssembly = true, CategoryFilterId = 7,
+        });
+
+        var loader = VerifiedModule.Load(m_session.Application, m_module, m_session.SamplesFolder);
+        Func<object?, bool> shouldEnable = loader.ModuleButtons.Single().Descriptor.ShouldEnable!;
+
+        Assert.True(shouldEnable(m_session.Open("Post.ipt")));
+        Assert.False(shouldEnable(m_session.Open("Cart.iam")));
     }
 
     private static T Control<T>(ILogicSettingsPage page, string field) =>

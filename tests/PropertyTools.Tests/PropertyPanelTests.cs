@@ -411,33 +411,30 @@ internal sealed class PanelHarness : IDisposable
     /// Stores these property definitions (and lists) in the session's configuration folder through the
     /// configuration store, then hands the saved configuration to the panel, as the configuration dialog does.
     /// </summary>
-    public void Configure(IReadOnlyList<PropertyPanelPropertyDefinition> definitions, IReadOnlyList<PropertyPanelListDefinition>? lists = null)
+    public void Configure(IReadOnlyList<PropertyPanelPropertyDefinition>? definitions, IReadOnlyList<PropertyPanelListDefinition>? lists = null, IReadOnlyList<DocumentCategoryDefinition>? categories = null)
     {
-        PropertyToolsConfigurationData c = PropertyToolsConfigurationStore.Load();
-        PropertyToolsConfigurationData updated = PropertyToolsConfigurationStore.Save(
-            Session.ConfigurationFolder, c.PropertyPanelTitle ?? "Flow Properties", c.RibbonTabName ?? "Flow", c.AboutDialogLogoPath,
-            c.LoggingEnabled, c.OtherColor, c.AssemblyColor, c.PartColor, c.DrawingColor, c.ShowDebugPropertyPanelGroups,
-            c.AllowEditingReadOnlyFiles, c.RelaxMandatoryOnMultiSelect, c.RelaxMandatoryOnSingleComponent, c.MassUnit, c.MassPrecision,
-            definitions, lists ?? c.ListDefinitions, c.DocumentCategories, c.PropertyPanelGroups,
-            c.ThicknessShowRay, c.ThicknessRayLengthMm, c.HoverShowThumbnail, c.HoverTooltipOpacityPercent);
-        Manager.ApplyConfiguration(updated);
+        Manager.ApplyConfiguration(Store(Session.ConfigurationFolder, definitions, lists, categories));
         System.Windows.Forms.Application.DoEvents();
         Check();
     }
 
     /// <summary>Stores these document categories through the configuration store and hands them to the panel.</summary>
-    public void ConfigureCategories(params DocumentCategoryDefinition[] categories)
+    public void ConfigureCategories(params DocumentCategoryDefinition[] categories) => Configure(null, null, categories);
+
+    /// <summary>Saves through the configuration store; what is passed as null stays as stored.</summary>
+    public static PropertyToolsConfigurationData Store(
+        string folder,
+        IReadOnlyList<PropertyPanelPropertyDefinition>? definitions = null,
+        IReadOnlyList<PropertyPanelListDefinition>? lists = null,
+        IReadOnlyList<DocumentCategoryDefinition>? categories = null)
     {
         PropertyToolsConfigurationData c = PropertyToolsConfigurationStore.Load();
-        PropertyToolsConfigurationData updated = PropertyToolsConfigurationStore.Save(
-            Session.ConfigurationFolder, c.PropertyPanelTitle ?? "Flow Properties", c.RibbonTabName ?? "Flow", c.AboutDialogLogoPath,
+        return PropertyToolsConfigurationStore.Save(
+            folder, c.PropertyPanelTitle ?? "Flow Properties", c.RibbonTabName ?? "Flow", c.AboutDialogLogoPath,
             c.LoggingEnabled, c.OtherColor, c.AssemblyColor, c.PartColor, c.DrawingColor, c.ShowDebugPropertyPanelGroups,
             c.AllowEditingReadOnlyFiles, c.RelaxMandatoryOnMultiSelect, c.RelaxMandatoryOnSingleComponent, c.MassUnit, c.MassPrecision,
-            c.PropertyDefinitions, c.ListDefinitions, categories, c.PropertyPanelGroups,
+            definitions ?? c.PropertyDefinitions, lists ?? c.ListDefinitions, categories ?? c.DocumentCategories, c.PropertyPanelGroups,
             c.ThicknessShowRay, c.ThicknessRayLengthMm, c.HoverShowThumbnail, c.HoverTooltipOpacityPercent);
-        Manager.ApplyConfiguration(updated);
-        System.Windows.Forms.Application.DoEvents();
-        Check();
     }
 
     public static PropertyPanelPropertyDefinition Text(int id, string name, bool custom = false, bool mandatory = false) => new()

@@ -4,6 +4,7 @@ using ILogicModule.UI;
 using Inventor;
 using PropertyTools.Configuration;
 using PropertyTools.Modules;
+using PropertyTools.UI;
 using PropertyTools.Utilities;
 using Path = System.IO.Path;
 
@@ -173,14 +174,44 @@ namespace ILogicModule
 
             IReadOnlyList<DocumentCategoryDefinition> categories = m_host?.GetDocumentCategories()
                 ?? Array.Empty<DocumentCategoryDefinition>();
-            DocumentCategoryDefinition wanted = DocumentCategoryMatcher.FindFilterCategory(categories, categoryFilterId, categoryFilterName);
+            DocumentCategoryDefinition wanted = FindFilterCategory(categories, categoryFilterId, categoryFilterName);
             // A filter naming a category that no longer exists limits nothing, as the settings page
             // shows it as "all categories".
             if (wanted == null)
                 return true;
 
-            DocumentCategoryDefinition matched = DocumentCategoryMatcher.Match(categories, document);
+            DocumentCategoryDefinition matched = PropertyPanelManager.TryMatchCategory(categories, document, null);
             return ReferenceEquals(matched, wanted);
+        }
+
+        /// <summary>
+        /// The category a rule's filter names: by id first, then by name without regard to case (as
+        /// the settings page selects it). Null when neither is set or neither is found.
+        /// </summary>
+        private static DocumentCategoryDefinition FindFilterCategory(
+            IReadOnlyList<DocumentCategoryDefinition> categories,
+            int categoryId,
+            string categoryName)
+        {
+            if (categoryId > 0)
+            {
+                foreach (DocumentCategoryDefinition category in categories)
+                {
+                    if (category != null && category.Id == categoryId)
+                        return category;
+                }
+            }
+
+            if (!string.IsNullOrWhiteSpace(categoryName))
+            {
+                foreach (DocumentCategoryDefinition category in categories)
+                {
+                    if (category != null && string.Equals(category.Name, categoryName, StringComparison.OrdinalIgnoreCase))
+                        return category;
+                }
+            }
+
+            return null;
         }
 
         private static DocumentTabFilter GetDocumentKind(Document document)

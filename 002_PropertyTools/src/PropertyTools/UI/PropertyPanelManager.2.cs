@@ -600,19 +600,27 @@ namespace PropertyTools.UI
             return TryMatchCategory(document, null);
         }
 
-        /// <summary>
-        /// Categories are tested in configured order and the first whose rules all pass is
-        /// returned, so order decides overlaps. A category with no rules never matches.
-        /// </summary>
         private DocumentCategoryDefinition TryMatchCategory(
             Document document,
             object virtualDefinition)
         {
-            if (m_categoryDefinitions == null) return null;
+            return TryMatchCategory(m_categoryDefinitions, document, virtualDefinition);
+        }
+
+        /// <summary>
+        /// Categories are tested in configured order and the first whose rules all pass is
+        /// returned, so order decides overlaps. A category with no rules never matches.
+        /// </summary>
+        internal static DocumentCategoryDefinition TryMatchCategory(
+            IReadOnlyList<DocumentCategoryDefinition> categoryDefinitions,
+            Document document,
+            object virtualDefinition)
+        {
+            if (categoryDefinitions == null) return null;
 
             bool isVirtual = virtualDefinition != null;
 
-            foreach (var category in m_categoryDefinitions)
+            foreach (var category in categoryDefinitions)
             {
                 if (category.Rules == null || category.Rules.Count == 0) continue;
                 // A category containing a "Virtual" sub-type rule is reserved for virtual
