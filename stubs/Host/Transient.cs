@@ -419,15 +419,13 @@ public class HostTransientObjects : TransientObjects
 }
 
 /// <summary>
-/// Transactions, nested or not. The stand-in's undoable changes (occurrences added, replaced or deleted; constraints
-/// and joints added or deleted) are recorded in the innermost open transaction; Abort undoes them (and aborts any
-/// transaction still open inside it); End hands them to the enclosing transaction, so aborting that one undoes them
-/// too. Changes inside a transaction are announced once, when the outermost one ends.
+/// Transactions, one open at a time. The stand-in's undoable changes (occurrences added, replaced or deleted;
+/// constraints and joints added or deleted) are recorded in the open transaction; Abort undoes them. Changes inside a
+/// transaction are announced once, when it ends.
 /// </summary>
 public class HostTransactionManager : TransactionManager
 {
     private readonly HostApplication m_application;
-    private readonly List<HostTransaction> m_open = new();
 
     internal HostTransactionManager(HostApplication application)
     {
@@ -439,8 +437,8 @@ public class HostTransactionManager : TransactionManager
     /// <summary>Every transaction started, in order, with its final state.</summary>
     public List<HostTransaction> Transactions { get; } = new();
 
-    /// <summary>The innermost open transaction, or null.</summary>
-    public HostTransaction? CurrentTransaction => m_open.LastOrDefault();
+    /// <summary>The open transaction, or null.</summary>
+    public HostTransaction? CurrentTransaction { get; private set; }
 
     /// <summary>
     /// Asked as a transaction ends: an exception it returns is thrown from End and the transaction stays open, as
@@ -450,15 +448,15 @@ public class HostTransactionManager : TransactionManager
 
     public Transaction StartTransaction(_Document Document, string DisplayName)
     {
-        var transaction = new HostTransaction(this, Document, DisplayName, CurrentTransaction);
+        var transaction = new HostTransaction(this, Document, DisplayName);
         Transactions.Add(transaction);
-        m_open.Add(transaction);
+        CurrentTransaction = transaction;
         return transaction;
     }
 
     private int m_suspended;
 
-    /// <summary>Keeps an undo step in the innermost open transaction; outside any transaction, or while a document is read, nothing is kept.</summary>
+    /// <summary>Keeps an undo step in the open transaction; outside any transaction, or while a document is read, nothing is kept.</summary>
     internal void Record(string what, Action undo)
     {
         if (m_suspended == 0)
@@ -492,20 +490,14 @@ public class HostTransactionManager : TransactionManager
 
     internal void End(HostTransaction transaction)
     {
-        if (!ReferenceEquals(transaction, CurrentTransaction))
-        {
-            throw HostErrors.Failed($"Transaction '{transaction.DisplayName}' cannot end while a transaction inside it is open.");
-        }
-
         if (EndCheck?.Invoke(transaction) is { } failure)
         {
             throw failure;
         }
 
-        m_open.Remove(transaction);
-        transaction.Enclosing?.Steps.AddRange(transaction.Steps);
+        CurrentTransaction = null;
         transaction.State = "Ended";
-        if (transaction.Document is HostDocument document && CurrentTransaction == null)
+        if (transaction.Document is HostDocument document)
         {
             var context = new HostNameValueMap();
             context.Add("DisplayName", transaction.DisplayName);
@@ -515,13 +507,7 @@ public class HostTransactionManager : TransactionManager
 
     internal void Abort(HostTransaction transaction)
     {
-        int index = m_open.IndexOf(transaction);
-        for (int inner = m_open.Count - 1; inner > index; inner--)
-        {
-            Abort(m_open[inner]);
-        }
-
-        m_open.Remove(transaction);
+        CurrentTransaction = null;
         for (int step = transaction.Steps.Count - 1; step >= 0; step--)
         {
             transaction.Steps[step].Undo();
@@ -537,12 +523,11 @@ public class HostTransaction : Transaction
 {
     private readonly HostTransactionManager m_manager;
 
-    internal HostTransaction(HostTransactionManager manager, _Document document, string displayName, HostTransaction? enclosing)
+    internal HostTransaction(HostTransactionManager manager, _Document document, string displayName)
     {
         m_manager = manager;
         Document = document;
         DisplayName = displayName;
-        Enclosing = enclosing;
     }
 
     public ObjectTypeEnum Type => HostErrors.Named<ObjectTypeEnum>("kTransactionObject");
@@ -551,13 +536,10 @@ public class HostTransaction : Transaction
 
     public string DisplayName { get; }
 
-    /// <summary>The transaction this one was started in, or null.</summary>
-    public HostTransaction? Enclosing { get; }
-
     /// <summary>"Open", "Ended" or "Aborted".</summary>
     public string State { get; internal set; } = "Open";
 
-    /// <summary>The undo steps kept while open (with those of ended transactions inside it).</summary>
+    /// <summary>The undo steps kept while open.</summary>
     internal List<(string What, Action Undo)> Steps { get; } = new();
 
     /// <summary>What an Abort undid, last change first (e.g. "add Post:5").</summary>

@@ -225,18 +225,17 @@ public sealed class ToolsModuleTests : IDisposable
         HostTransactionManager transactions = App.Transactions();
         int passes = 0;
         transactions.EndCheck = transaction =>
-            transaction.Enclosing != null && ++passes == 1 ? new System.Runtime.InteropServices.COMException("The model could not be recomputed.") : null;
+            ++passes == 1 ? new System.Runtime.InteropServices.COMException("The model could not be recomputed.") : null;
 
         Run("Tools:CopyWithMates");
 
         Assert.Equal(occurrencesBefore + 1, Occurrences(cart).Count);
         Assert.Equal(constraintsBefore + 4, cart.Definition.AllConstraints.Count);
         Assert.False(App.AssemblyOptions.DeferUpdate);
-        HostTransaction[] copyPasses = transactions.Transactions.Where(t => t.Enclosing != null).ToArray();
+        List<HostTransaction> copyPasses = transactions.Transactions;
         Assert.Equal(new[] { "Aborted", "Ended" }, copyPasses.Select(t => t.State).ToArray());
         Assert.Contains("add Post:5", copyPasses[0].Undone);
         Assert.Equal(5, copyPasses[0].Undone.Count);
-        Assert.Equal("Ended", transactions.Transactions.First().State);
     }
 
     [Fact]
@@ -259,7 +258,7 @@ public sealed class ToolsModuleTests : IDisposable
         Assert.Equal(new[] { "Copy with mates" }, errors.ToArray());
         Assert.Equal(occurrencesBefore, Occurrences(cart));
         Assert.Equal(constraintsBefore, cart.Definition.AllConstraints.Count);
-        Assert.Equal("Aborted", App.Transactions().Transactions.First().State);
+        Assert.All(App.Transactions().Transactions, t => Assert.Equal("Aborted", t.State));
     }
 
     [Theory]

@@ -142,9 +142,7 @@ internal static partial class CopyWithMatesService
         Application app = assemblyDocument.Parent;
         // Read once before any change, so the finally block can restore exactly what the user had.
         bool deferWasEnabled = app.AssemblyOptions.DeferUpdate;
-        // Each pass runs in a transaction of its own, nested in the caller's when one is supplied,
-        // so a failed pass is aborted without ending the caller's and a retry starts clean.
-        Transaction? passTransaction = null;
+        bool ownedTransaction = transaction == null;
         bool operationCommitted = false;
 
         try
@@ -157,9 +155,12 @@ internal static partial class CopyWithMatesService
                 app.AssemblyOptions.DeferUpdate = true;
             }
 
-            passTransaction = app.TransactionManager.StartTransaction(
-                assemblyDocument, "Copy with mates");
-            log?.Invoke($"CopyWithMates: transaction started in {sw.ElapsedMilliseconds} ms");
+            if (ownedTransaction)
+            {
+                transaction = app.TransactionManager.StartTransaction(
+                    assemblyDocument, "Copy with mates");
+                log?.Invoke($"CopyWithMates: transaction started in {sw.ElapsedMilliseconds} ms");
+            }
 
             sw.Restart();
             ComponentDefinition sourceDefinition = sourceOccurrence.Definition;
@@ -205,7 +206,10 @@ internal static partial class CopyWithMatesService
             // Park the caller's selection on the new copy.
             ReplaceWithSelectedService.SelectOccurrence(assemblyDocument, copy);
 
-            passTransaction.End();
+            if (ownedTransaction)
+            {
+                transaction!.End();
+            }
 
             // Set only after End() succeeds, so a failure in End still leads to an abort attempt.
             operationCommitted = true;
@@ -221,15 +225,14 @@ internal static partial class CopyWithMatesService
         }
         catch
         {
-            // Abort this pass's own transaction, which undoes its copy and constraints; a
-            // caller-supplied transaction is left for the caller to end or abort. The
-            // operationCommitted guard keeps a transaction that already ended from being aborted
-            // again.
-            if (!operationCommitted && passTransaction is not null)
+            // Abort only a transaction this method started; a caller-supplied transaction is left
+            // for the caller to end or abort. The operationCommitted guard keeps a transaction
+            // that already ended from being aborted again.
+            if (!operationCommitted && ownedTransaction && transaction is not null)
             {
                 try
                 {
-                    passTransaction.Abort();
+                    transaction.Abort();
                 }
                 catch
                 {

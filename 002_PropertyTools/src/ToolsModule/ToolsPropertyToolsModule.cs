@@ -285,10 +285,6 @@ public sealed class ToolsPropertyToolsModule : IPropertyToolsModule, IAutoSizeCa
         Log($"Create independent: '{occurrence.Name}' now uses '{newFilePath}'.");
     }
 
-    /// <summary>
-    /// The whole copy, its retries and a constraint-free fallback included, is one transaction,
-    /// so it is undone in one step and a failure leaves the assembly as it was.
-    /// </summary>
     private void ExecuteCopyWithMates()
     {
         if (!TryGetActiveAssembly(out Application app, out AssemblyDocument assemblyDocument))
@@ -305,25 +301,7 @@ public sealed class ToolsPropertyToolsModule : IPropertyToolsModule, IAutoSizeCa
         }
 
         CopyWithMatesOptions options = GetConfiguration().CopyWithMates;
-        Transaction transaction = app.TransactionManager.StartTransaction(assemblyDocument, "Copy with mates");
-        CopyWithMatesResult result;
-        try
-        {
-            result = CopyWithMatesService.CopyWithMates(assemblyDocument, sourceOccurrence, options, Log, transaction);
-            transaction.End();
-        }
-        catch
-        {
-            try
-            {
-                transaction.Abort();
-            }
-            catch
-            {
-            }
-
-            throw;
-        }
+        CopyWithMatesResult result = CopyWithMatesService.CopyWithMates(assemblyDocument, sourceOccurrence, options, Log);
 
         Log($"Copy with mates: '{result.NewOccurrence?.Name}' added; constraints {result.ConstraintsRecreated} re-created, {result.ConstraintsSkipped} skipped; joints {result.JointsRecreated} re-created, {result.JointsSkipped} skipped.");
         if (!string.IsNullOrWhiteSpace(result.Note))
