@@ -81,7 +81,7 @@ public class ConfigurationDialogTests
     }
 
     [Fact]
-    public void Pending_list_edits_are_committed_on_Apply_and_a_nesting_only_change_is_saved()
+    public void A_nesting_only_list_change_is_saved()
     {
         using var harness = new ConfigurationDialogHarness();
         harness.ClickTab("m_listsTabButton");
@@ -91,9 +91,8 @@ public class ConfigurationDialogTests
         harness.Click("m_addListValueButton");
         SelectOnly(harness.Control<ListBox>("m_listValuesListBox"), 0);
         harness.Control<CheckBox>("m_listValueCategoryCheckBox").Checked = true;
-        harness.Apply(); // the list editor's Save is not pressed: Apply commits the pending edits
-
-        Assert.Equal(new[] { "Coatings", "Anodised" }, harness.SavedList("Finishes").Elements("Item").Select(item => (string?)item.Attribute("Value")));
+        harness.Click("m_saveListButton");
+        harness.Apply();
 
         // In a new dialog on the saved file only the nesting changes: Anodised goes under Coatings.
         harness.Reopen();

@@ -54,10 +54,6 @@ namespace ToolsModule
                 if (IsActiveTopAssembly(assemblyDocument, occurrence))
                     return null;
 
-                // A component that was never saved has no file to replace; GetOccurrenceFileName
-                // throws for it and the catch below gives null, so it is not offered as target.
-                GetOccurrenceFileName(occurrence);
-
                 return occurrence;
             }
             catch

@@ -42,15 +42,9 @@ namespace PropertyTools.UI
                 return;
             }
 
-            // Pending edits in the property editor, then in the list editor, are committed before
-            // anything is collected. If either fails, the save stops with nothing written. The
-            // property editor goes first because committing a list reloads the open property.
+            // Pending edits in the property editor are committed before anything is collected. If
+            // that fails, the save stops with nothing written.
             if (!TryCommitPropertyEdits(false))
-            {
-                return;
-            }
-
-            if (HasPendingListChanges() && !TryCommitListEdits(false))
             {
                 return;
             }
