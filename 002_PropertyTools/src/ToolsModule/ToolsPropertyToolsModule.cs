@@ -36,9 +36,6 @@ public sealed class ToolsPropertyToolsModule : IPropertyToolsModule, IAutoSizeCa
     private const string AutoSizeCaption = "Auto size";
 
     private IModuleHost? m_host;
-    private ToolsModuleConfiguration? m_configuration;
-    private string? m_configurationPath;
-    private DateTime m_configurationWriteTimeUtc;
     private Bitmap? m_autoSizeSmallIcon;
 
     public string ModuleId => Id;
@@ -56,7 +53,6 @@ public sealed class ToolsPropertyToolsModule : IPropertyToolsModule, IAutoSizeCa
         }
 
         m_host = host;
-        m_configuration = null;
         host.DocumentSaving += OnDocumentSaving;
     }
 
@@ -527,33 +523,12 @@ public sealed class ToolsPropertyToolsModule : IPropertyToolsModule, IAutoSizeCa
     }
 
     /// <summary>
-    /// The file is read again only when its path or write time changes.
+    /// Read each time a command needs it, so a changed file or configuration folder counts at once.
     /// </summary>
     private ToolsModuleConfiguration GetConfiguration()
     {
-        string? path = null;
-        try
-        {
-            path = ToolsModuleConfigurationStore.GetConfigurationFilePath(m_host?.GetConfigDirectory());
-        }
-        catch (Exception ex)
-        {
-            Log("Tools configuration folder lookup failed.", ex);
-        }
-
-        DateTime writeTimeUtc = path is not null && System.IO.File.Exists(path)
-            ? System.IO.File.GetLastWriteTimeUtc(path)
-            : DateTime.MinValue;
-        if (m_configuration is null
-            || !string.Equals(path, m_configurationPath, StringComparison.OrdinalIgnoreCase)
-            || writeTimeUtc != m_configurationWriteTimeUtc)
-        {
-            m_configuration = ToolsModuleConfigurationStore.Load(path, Log);
-            m_configurationPath = path;
-            m_configurationWriteTimeUtc = writeTimeUtc;
-        }
-
-        return m_configuration;
+        return ToolsModuleConfigurationStore.Load(
+            ToolsModuleConfigurationStore.GetConfigurationFilePath(m_host?.GetConfigDirectory()), Log);
     }
 
     /// <summary>
