@@ -32,10 +32,6 @@ namespace NSec.Cryptography
 
         public static SignatureAlgorithm Ed25519 { get; } = new SignatureAlgorithm();
 
-        public int PublicKeySizeInBytes => PublicKeySize;
-
-        public int SignatureSizeInBytes => SignatureSize;
-
         /// <summary>
         /// True only when <paramref name="signature"/> is a valid Ed25519 signature of
         /// <paramref name="data"/> under <paramref name="publicKey"/>. A signature of the wrong length gives false.

@@ -1,6 +1,6 @@
 // Polyfills: framework types and members newer than net48 that the code calls. Each does what the newer
 // framework's member does; C# 14 extension members add the static ones without touching the callers.
-// Compiled (internal) into every project whose code calls them.
+// Compiled (internal) into PropertyTools.dll; the modules and the tests, its friend assemblies, use that copy.
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
@@ -45,36 +45,24 @@ namespace System.Collections.Generic
 
 namespace System
 {
-    /// <summary>An index from the start or from the end of a sequence (C# ^i).</summary>
+    /// <summary>An index from the start of a sequence (the code uses no ^i).</summary>
     internal readonly struct Index
     {
         private readonly int m_value;
 
-        public Index(int value, bool fromEnd = false)
+        public Index(int value)
         {
             if (value < 0)
             {
                 throw new ArgumentOutOfRangeException(nameof(value));
             }
 
-            m_value = fromEnd ? ~value : value;
+            m_value = value;
         }
 
-        public static Index Start => new(0);
+        public int GetOffset(int length) => m_value;
 
-        public static Index End => new(0, fromEnd: true);
-
-        public bool IsFromEnd => m_value < 0;
-
-        public int Value => m_value < 0 ? ~m_value : m_value;
-
-        public static Index FromStart(int value) => new(value);
-
-        public static Index FromEnd(int value) => new(value, fromEnd: true);
-
-        public int GetOffset(int length) => IsFromEnd ? length - Value : Value;
-
-        public static implicit operator Index(int value) => FromStart(value);
+        public static implicit operator Index(int value) => new(value);
     }
 
     /// <summary>A range of a sequence (C# a..b).</summary>
@@ -89,24 +77,6 @@ namespace System
         public Index Start { get; }
 
         public Index End { get; }
-
-        public static Range All => new(Index.Start, Index.End);
-
-        public static Range StartAt(Index start) => new(start, Index.End);
-
-        public static Range EndAt(Index end) => new(Index.Start, end);
-
-        public (int Offset, int Length) GetOffsetAndLength(int length)
-        {
-            int start = Start.GetOffset(length);
-            int end = End.GetOffset(length);
-            if ((uint)end > (uint)length || (uint)start > (uint)end)
-            {
-                throw new ArgumentOutOfRangeException(nameof(length));
-            }
-
-            return (start, end - start);
-        }
     }
 
     /// <summary>A calendar date without a time (only what the code calls).</summary>
@@ -223,8 +193,6 @@ namespace System
         {
             public bool StartsWith(char value) => text.Length > 0 && text[0] == value;
 
-            public bool EndsWith(char value) => text.Length > 0 && text[text.Length - 1] == value;
-
             public string[] Split(char separator, StringSplitOptions options)
             {
                 bool trim = ((int)options & 2) != 0;
@@ -242,11 +210,7 @@ namespace System
                 return parts.ToArray();
             }
 
-            public bool Contains(char value) => text.IndexOf(value) >= 0;
-
             public bool Contains(char value, StringComparison comparisonType) => text.IndexOf(value.ToString(), comparisonType) >= 0;
-
-            public bool Contains(string value, StringComparison comparisonType) => text.IndexOf(value, comparisonType) >= 0;
 
             public string Replace(string oldValue, string? newValue, StringComparison comparisonType)
             {
@@ -296,12 +260,6 @@ namespace System
                 int read = await stream.ReadAsync(array, 0, array.Length, cancellationToken).ConfigureAwait(false);
                 array.AsSpan(0, read).CopyTo(buffer.Span);
                 return read;
-            }
-
-            public ValueTask DisposeAsync()
-            {
-                stream.Dispose();
-                return default;
             }
         }
     }

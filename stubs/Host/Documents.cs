@@ -268,7 +268,7 @@ public abstract class HostDocument : _Document, IPropertyOwner
         }
     }
 
-    /// <summary>Writes the document (and any changed document it uses) to its file, with OnSaveDocument before and after.</summary>
+    /// <summary>Writes the document (and any changed document it uses, at any depth) to its file, with OnSaveDocument before and after.</summary>
     public void Save()
     {
         if (FullFileName.Length == 0)
@@ -276,10 +276,7 @@ public abstract class HostDocument : _Document, IPropertyOwner
             throw HostErrors.Failed($"{DisplayName} has no file name yet: use SaveAs.");
         }
 
-        foreach (HostDocument referenced in DirectReferences().OfType<HostDocument>().Distinct().Where(d => d.Dirty && d.FullFileName.Length > 0))
-        {
-            referenced.Save();
-        }
+        SaveChangedReferences();
 
         if (Application.Events.RaiseSaveDocument(this, EventTimingEnum.kBefore) == HandlingCodeEnum.kEventCanceled)
         {
@@ -289,6 +286,21 @@ public abstract class HostDocument : _Document, IPropertyOwner
         Write(FullFileName);
         Dirty = false;
         Application.Events.RaiseSaveDocument(this, EventTimingEnum.kAfter);
+    }
+
+    private void SaveChangedReferences()
+    {
+        foreach (HostDocument referenced in DirectReferences().OfType<HostDocument>().Distinct().Where(d => d.FullFileName.Length > 0))
+        {
+            if (referenced.Dirty)
+            {
+                referenced.Save();
+            }
+            else
+            {
+                referenced.SaveChangedReferences();
+            }
+        }
     }
 
     /// <summary>SaveCopyAs writes a copy and keeps this document's name; otherwise the document takes the new name.</summary>
