@@ -23,9 +23,7 @@ internal sealed partial class PropertyPanelManager : IDisposable
             return false;
         }
 
-        return !(m_currentScope == PropertyEditScope.SelectedComponent &&
-                 target.TargetKey != null &&
-                 target.TargetKey.StartsWith("Multi|", StringComparison.Ordinal));
+        return target.TargetKey == null || !target.TargetKey.StartsWith("Multi|", StringComparison.Ordinal);
     }
 
     internal void ExecutePropertyCopy()
@@ -86,15 +84,7 @@ internal sealed partial class PropertyPanelManager : IDisposable
                 selectedIndices = dialog.SelectedIndices;
             }
 
-            var selected = new List<PropertyPanelPropertyValue>(selectedIndices.Count);
-            foreach (int index in selectedIndices)
-            {
-                if (index >= 0 && index < cached.Count)
-                {
-                    selected.Add(cached[index]);
-                }
-            }
-
+            List<PropertyPanelPropertyValue> selected = selectedIndices.Select(index => cached[index]).ToList();
             if (selected.Count == 0)
             {
                 return;

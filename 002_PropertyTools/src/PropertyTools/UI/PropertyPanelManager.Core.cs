@@ -538,20 +538,20 @@ internal sealed partial class PropertyPanelManager : IDisposable
                 return ModelStateInfo.None;
             }
 
-            object modelStates = TryReadComMember(definition, "ModelStates");
-            int count = modelStates == null ? 0 : Convert.ToInt32(TryReadComMember(modelStates, "Count") ?? 0);
+            object modelStates = TryReadComProperty(definition, "ModelStates");
+            int count = modelStates == null ? 0 : Convert.ToInt32(TryReadComProperty(modelStates, "Count") ?? 0);
             if (count < 2)
             {
                 return ModelStateInfo.None;
             }
 
-            string activeName = TryReadStringProperty(TryReadComMember(modelStates, "ActiveModelState"), "Name") ?? string.Empty;
-            if (TryReadComMember(definition, "IsModelStateMember") is bool isMember && isMember)
+            string activeName = TryReadStringProperty(TryReadComProperty(modelStates, "ActiveModelState"), "Name") ?? string.Empty;
+            if (TryReadComProperty(definition, "IsModelStateMember") is bool isMember && isMember)
             {
                 return new ModelStateInfo(ModelStateScope.Member, new[] { activeName });
             }
 
-            string editScope = TryReadComMember(modelStates, "MemberEditScope")?.ToString() ?? string.Empty;
+            string editScope = TryReadComProperty(modelStates, "MemberEditScope")?.ToString() ?? string.Empty;
             if (editScope.IndexOf("AllMembers", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 var names = new List<string>(count);
@@ -594,30 +594,12 @@ internal sealed partial class PropertyPanelManager : IDisposable
 
     #region Document helpers
 
-    private static object TryReadComMember(object instance, string memberName)
-    {
-        if (instance == null)
-        {
-            return null;
-        }
-
-        try
-        {
-            return instance.GetType().InvokeMember(memberName, BindingFlags.GetProperty, null, instance, null);
-        }
-        catch
-        {
-            return null;
-        }
-    }
-
     /// <summary>
     /// Reads a member late-bound as text; null when it is missing, throws or is null.
     /// </summary>
     private static string TryReadStringProperty(object instance, string propertyName)
     {
-        object value = TryReadComMember(instance, propertyName);
-        return value as string ?? value?.ToString();
+        return TryReadComProperty(instance, propertyName)?.ToString();
     }
 
     private static bool TryReadDocumentDirty(Document document)
@@ -739,23 +721,10 @@ internal sealed partial class PropertyPanelManager : IDisposable
         if (SpecialPropertyCatalog.TryGet(propertyName, out SpecialPropertyDefinition special) &&
             string.Equals(special.Name, "¤ BOM Structure", StringComparison.OrdinalIgnoreCase))
         {
-            string bom = null;
-            if (document is PartDocument part)
-            {
-                bom = BomStructureToDisplayText(part.ComponentDefinition.BOMStructure);
-            }
-            else if (document is AssemblyDocument assembly)
-            {
-                bom = BomStructureToDisplayText(assembly.ComponentDefinition.BOMStructure);
-            }
-
-            return bom;
+            return TryReadBomStructure(document, out string bom) ? bom : null;
         }
 
-        IReadOnlyDictionary<string, string> values = readContext != null
-            ? readContext.GetDocumentPropertyValues(document)
-            : new PropertyPanelReadContext(null, null).GetDocumentPropertyValues(document);
-        return values.TryGetValue(propertyName, out string value) ? value : null;
+        return readContext.GetDocumentPropertyValues(document).TryGetValue(propertyName, out string value) ? value : null;
     }
 
     /// <summary>
@@ -806,7 +775,6 @@ internal sealed partial class PropertyPanelManager : IDisposable
 
         string ruleProperty = definition.HideIfPropertyName;
         if (definition.HideIfPropertyId is int ruleId &&
-            readContext != null &&
             readContext.PropertyDefinitionsById.TryGetValue(ruleId, out PropertyPanelPropertyDefinition ruleDefinition))
         {
             ruleProperty = ruleDefinition.Name;
@@ -927,9 +895,7 @@ internal sealed partial class PropertyPanelManager : IDisposable
             for (int assetIndex = 1; assets != null && assetIndex <= assets.Count; assetIndex++)
             {
                 Asset asset = assets[assetIndex];
-                if (asset != null &&
-                    (string.Equals(asset.DisplayName, materialName, StringComparison.OrdinalIgnoreCase) ||
-                     string.Equals(asset.Name, materialName, StringComparison.OrdinalIgnoreCase)))
+                if (MaterialAssetMatches(asset, materialName, materialName))
                 {
                     material = asset;
                     break;

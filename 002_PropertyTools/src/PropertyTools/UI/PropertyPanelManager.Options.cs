@@ -60,14 +60,7 @@ internal sealed partial class PropertyPanelManager : IDisposable
         m_panelControl.AllowScrollWheelInLists = m_allowScrollWheelInLists;
         m_panelControl.UseScopePill = m_useScopePill;
         m_panelControl.UseCategoryColorsForScopePill = m_useCategoryColorsForScopePill;
-        if (state.PreviewSize.HasValue)
-        {
-            m_panelControl.PreviewSize = state.PreviewSize;
-        }
-        else
-        {
-            m_panelControl.ShowPreview = state.ShowPreview;
-        }
+        m_panelControl.PreviewSize = state.PreviewSize;
 
         if (state.LabelColumnWidth > 0)
         {
@@ -101,7 +94,7 @@ internal sealed partial class PropertyPanelManager : IDisposable
 
     private void OnShowDocumentCategoryChanged(object sender, EventArgs e)
     {
-        if (m_panelControl != null && !m_isApplyingPanelOptions)
+        if (m_panelControl != null)
         {
             PropertyToolsConfigurationStore.SaveShowDocumentCategory(m_panelControl.ShowDocumentCategory);
         }
@@ -135,9 +128,7 @@ internal sealed partial class PropertyPanelManager : IDisposable
             }
 
             state.LabelColumnWidth = ReadInt(root, "LabelColumnWidth") ?? 0;
-            state.ShowDocumentCategory = ReadBool(root, "ShowDocumentCategory") ?? false;
             state.ApplyPropertiesAutomatically = ReadBool(root, "ApplyPropertiesAutomatically") ?? false;
-            state.ShowPreview = ReadBool(root, "ShowPreview") ?? false;
             state.PreviewSize = ReadInt(root, "PreviewSize");
             state.UserClosed = ReadBool(root, "UserClosed") ?? false;
             state.Visible = ReadBool(root, "Visible") ?? true;
@@ -174,9 +165,7 @@ internal sealed partial class PropertyPanelManager : IDisposable
         var state = new PropertyPanelLayoutState
         {
             LabelColumnWidth = m_panelControl.PersistedLabelColumnWidth,
-            ShowDocumentCategory = m_panelControl.ShowDocumentCategory,
             ApplyPropertiesAutomatically = m_panelControl.ApplyPropertiesAutomatically,
-            ShowPreview = m_panelControl.ShowPreview,
             PreviewSize = m_panelControl.PreviewSize,
             UserClosed = m_preferredUserClosed,
             Visible = m_preferredVisible || !m_hasPersistedLayoutState,
@@ -194,10 +183,8 @@ internal sealed partial class PropertyPanelManager : IDisposable
             new XDocument(
                 new XElement("PropertyPanelLayout",
                     new XElement("LabelColumnWidth", state.LabelColumnWidth),
-                    new XElement("ShowDocumentCategory", state.ShowDocumentCategory),
                     new XElement("ApplyPropertiesAutomatically", state.ApplyPropertiesAutomatically),
-                    new XElement("ShowPreview", state.ShowPreview),
-                    state.PreviewSize.HasValue ? new XElement("PreviewSize", state.PreviewSize.Value) : null,
+                    new XElement("PreviewSize", state.PreviewSize),
                     new XElement("UserClosed", state.UserClosed),
                     new XElement("Visible", state.Visible),
                     new XElement("HideScrollbar", state.HideScrollbar),
