@@ -26,8 +26,6 @@ namespace ILogicModule
             AllowTrailingCommas = true
         };
 
-        private static readonly UTF8Encoding s_utf8NoBom = new UTF8Encoding(false);
-
         /// <summary>
         /// The configuration file inside the given configuration folder.
         /// </summary>
@@ -68,8 +66,7 @@ namespace ILogicModule
         }
 
         /// <summary>
-        /// Writes the whole configuration, creating the folder if needed. The file is written to a
-        /// temporary file beside it first and then moved into place.
+        /// Writes the whole configuration, creating the folder if needed.
         /// </summary>
         public static void Save(ILogicModuleConfiguration configuration, string path)
         {
@@ -77,16 +74,8 @@ namespace ILogicModule
             ArgumentException.ThrowIfNullOrWhiteSpace(path);
 
             string fullPath = Path.GetFullPath(path);
-            string directory = Path.GetDirectoryName(fullPath);
-            if (!string.IsNullOrEmpty(directory))
-                Directory.CreateDirectory(directory);
-
-            string json = JsonSerializer.Serialize(Normalize(configuration), s_jsonOptions);
-            string tempPath = fullPath + ".tmp";
-            File.WriteAllText(tempPath, json, s_utf8NoBom);
-            if (File.Exists(fullPath))
-                File.Delete(fullPath);
-            File.Move(tempPath, fullPath);
+            Directory.CreateDirectory(Path.GetDirectoryName(fullPath));
+            File.WriteAllText(fullPath, JsonSerializer.Serialize(configuration, s_jsonOptions));
         }
 
         private static ILogicModuleConfiguration Normalize(ILogicModuleConfiguration configuration)

@@ -144,12 +144,6 @@ namespace PropertyTools
         /// </summary>
         private void DocumentActivityRefreshTimer_Tick(object sender, EventArgs e)
         {
-            if (!this.m_documentActivityRefreshPending)
-            {
-                this.m_documentActivityRefreshTimer?.Stop();
-                return;
-            }
-
             if (DateTime.UtcNow - this.m_lastDocumentActivityUtc < s_documentActivityQuietPeriod)
             {
                 return;

@@ -12,8 +12,7 @@ namespace ToolsModule;
 internal static class ToolsModuleConfigurationStore
 {
     /// <summary>
-    /// Named like the add-in's other files in the configuration folder (Flow_config.xml,
-    /// Flow_Brand.xml, Flow_Global.xml).
+    /// Named like the add-in's other files (Flow_config.xml, Flow_Brand.xml, Flow_Global.xml).
     /// </summary>
     internal const string ConfigurationFileName = "Flow_Tools.xml";
 

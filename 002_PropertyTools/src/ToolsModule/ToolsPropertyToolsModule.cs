@@ -15,7 +15,7 @@ namespace ToolsModule;
 /// with mates, Auto size) on a Tools panel of the add-in's tab, Auto Size for the expression
 /// picker and the property panel, and Auto size on save. Options come from
 /// <see cref="ToolsModuleConfigurationStore.ConfigurationFileName"/> in the host's configuration
-/// folder and are read again whenever that file changes.
+/// folder and are read each time they are needed.
 /// </summary>
 public sealed class ToolsPropertyToolsModule : IPropertyToolsModule, IAutoSizeCapable
 {
@@ -30,8 +30,6 @@ public sealed class ToolsPropertyToolsModule : IPropertyToolsModule, IAutoSizeCa
     private const string PanelInternalName = "PropertyTools:PropertyTools:ToolsPanel";
     private const string PanelDisplayName = "Tools";
 
-    private const string ReplaceWithSelectedCaption = "Replace selected";
-    private const string CreateIndependentCaption = "Create independent";
     private const string CopyWithMatesCaption = "Copy with mates";
     private const string AutoSizeCaption = "Auto size";
 
@@ -45,13 +43,6 @@ public sealed class ToolsPropertyToolsModule : IPropertyToolsModule, IAutoSizeCa
     public void Initialize(IModuleHost host)
     {
         ArgumentNullException.ThrowIfNull(host);
-
-        // A second Initialize moves the save handler to the new host instead of adding another.
-        if (m_host is not null)
-        {
-            m_host.DocumentSaving -= OnDocumentSaving;
-        }
-
         m_host = host;
         host.DocumentSaving += OnDocumentSaving;
     }
@@ -72,7 +63,6 @@ public sealed class ToolsPropertyToolsModule : IPropertyToolsModule, IAutoSizeCa
                 "Replaces one or every first-level instance of a target component in the active assembly with a picked source component.",
                 "ReplaceSelected.png",
                 DocumentTabFilter.Assembly,
-                ReplaceWithSelectedCaption,
                 ExecuteReplaceWithSelected),
             CreateButton(
                 CreateIndependentButtonName,
@@ -81,7 +71,6 @@ public sealed class ToolsPropertyToolsModule : IPropertyToolsModule, IAutoSizeCa
                 "Saves a copy of the selected or picked first-level component under a new name and replaces that instance with it. A drawing beside the component is copied and relinked to the copy.",
                 "CreateIndependent.png",
                 DocumentTabFilter.Assembly,
-                CreateIndependentCaption,
                 ExecuteCreateIndependent)
         };
 
@@ -94,7 +83,6 @@ public sealed class ToolsPropertyToolsModule : IPropertyToolsModule, IAutoSizeCa
                 "Inserts a copy of the selected or picked first-level component and re-creates its assembly constraints and joints against the same partners.",
                 "CopyWithMates.png",
                 DocumentTabFilter.Assembly,
-                CopyWithMatesCaption,
                 ExecuteCopyWithMates));
         }
 
@@ -108,7 +96,6 @@ public sealed class ToolsPropertyToolsModule : IPropertyToolsModule, IAutoSizeCa
                 $"Activates Auto size on the active part or assembly and writes its extents into the user parameters {autoSize.ParameterNameX}, {autoSize.ParameterNameY} and {autoSize.ParameterNameZ}.",
                 "AutoSize.png",
                 DocumentTabFilter.Part | DocumentTabFilter.SheetMetal | DocumentTabFilter.Assembly,
-                AutoSizeCaption,
                 ExecuteAutoSize));
         }
 
@@ -142,7 +129,7 @@ public sealed class ToolsPropertyToolsModule : IPropertyToolsModule, IAutoSizeCa
     {
         if (m_autoSizeSmallIcon is null)
         {
-            string imagePath = ResolveImagePath("AutoSize.png");
+            string? imagePath = UI.ReplaceWithSelectedDialog.ResolveImagePath("AutoSize.png");
             if (System.IO.File.Exists(imagePath))
             {
                 using var source = new Bitmap(imagePath);
@@ -370,7 +357,6 @@ public sealed class ToolsPropertyToolsModule : IPropertyToolsModule, IAutoSizeCa
         string description,
         string iconFileName,
         DocumentTabFilter documentTypes,
-        string caption,
         Action execute)
     {
         return new ModuleButtonDescriptor
@@ -379,12 +365,11 @@ public sealed class ToolsPropertyToolsModule : IPropertyToolsModule, IAutoSizeCa
             Label = label,
             Tooltip = tooltip,
             Description = description,
-            IconFilePath = ResolveImagePath(iconFileName),
+            IconFilePath = UI.ReplaceWithSelectedDialog.ResolveImagePath(iconFileName),
             RibbonPanelName = PanelDisplayName,
             RibbonPanelInternalName = PanelInternalName,
-            EnvironmentTabFilter = documentTypes,
             ShouldEnable = document => MatchesDocumentTypes(document, documentTypes),
-            Execute = () => RunCommand(caption, execute)
+            Execute = () => RunCommand(label, execute)
         };
     }
 
@@ -478,8 +463,6 @@ public sealed class ToolsPropertyToolsModule : IPropertyToolsModule, IAutoSizeCa
         assemblyDocument = null!;
         Document? document = GetActiveDocument();
         if (app is null
-            || document is null
-            || GetDocumentTypes(document) != DocumentTabFilter.Assembly
             || document is not AssemblyDocument activeAssembly)
         {
             Log("A Tools command needs an active assembly.");
@@ -529,33 +512,6 @@ public sealed class ToolsPropertyToolsModule : IPropertyToolsModule, IAutoSizeCa
     {
         return ToolsModuleConfigurationStore.Load(
             ToolsModuleConfigurationStore.GetConfigurationFilePath(m_host?.GetConfigDirectory()), Log);
-    }
-
-    /// <summary>
-    /// Images sit beside the module DLL (Modules\Tools under the add-in). The host's folder for
-    /// the module is tried first, then the DLL's own folder; a missing file gives the host's
-    /// default button icon.
-    /// </summary>
-    private string ResolveImagePath(string imageFileName)
-    {
-        try
-        {
-            string? moduleDirectory = m_host?.GetModuleDirectory(Id);
-            if (!string.IsNullOrWhiteSpace(moduleDirectory))
-            {
-                string modulePath = Path.Combine(moduleDirectory, imageFileName);
-                if (System.IO.File.Exists(modulePath))
-                {
-                    return modulePath;
-                }
-            }
-        }
-        catch
-        {
-        }
-
-        string assemblyDirectory = Path.GetDirectoryName(typeof(ToolsPropertyToolsModule).Assembly.Location) ?? AppContext.BaseDirectory;
-        return Path.Combine(assemblyDirectory, imageFileName);
     }
 
     private void Log(string message)

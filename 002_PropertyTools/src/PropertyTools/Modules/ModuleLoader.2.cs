@@ -12,7 +12,7 @@ internal sealed partial class ModuleLoader
     /// </summary>
     private ButtonDefinition? TryCreateButtonDefinition(ModuleButtonDescriptor descriptor)
     {
-        if (descriptor is null || string.IsNullOrWhiteSpace(descriptor.InternalName))
+        if (string.IsNullOrWhiteSpace(descriptor.InternalName))
         {
             return null;
         }

@@ -8,7 +8,7 @@ internal sealed partial class ConfigurationDialog : Form
 {
     /// <summary>
     /// Builds every control the partial files declare. Each page is a plain panel in
-    /// m_tabContentPanel; ShowTab makes one of them visible. The combo boxes are filled here,
+    /// m_tabContentPanel; ShowTab makes one of them visible. The fixed-choice combo boxes are filled here,
     /// before LoadConfiguration selects in them. Reports five progress steps, which together with
     /// the constructor's three steps and one step per module make the count ConfigurationButton
     /// gives its loading screen.
@@ -361,7 +361,6 @@ internal sealed partial class ConfigurationDialog : Form
         m_linkedListMappingsListView.Columns.Add("Property value", 200);
         m_linkedListMappingsListView.Columns.Add("List", 200);
         m_linkedListMappingsListView.Dock = DockStyle.Fill;
-        m_linkedListMappingsListView.Height = 96;
         m_linkedListMappingsListView.Margin = new Padding(0, 0, 8, 0);
         m_linkedListMappingsListView.AccessibleName = "Linked list mappings";
         m_linkedListMappingsListView.SelectedIndexChanged += LinkedListMappingsListView_SelectedIndexChanged;
@@ -715,7 +714,6 @@ internal sealed partial class ConfigurationDialog : Form
         button.Size = new Size(28, 28);
         button.FlatStyle = FlatStyle.Flat;
         button.FlatAppearance.BorderSize = 1;
-        button.Margin = new Padding(0, 0, 0, 4);
         button.AccessibleName = accessibleName;
         button.Enabled = false;
         button.Click += click;

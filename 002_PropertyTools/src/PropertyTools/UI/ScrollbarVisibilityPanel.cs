@@ -11,7 +11,8 @@ internal class ScrollbarVisibilityPanel : Panel
     private const int WM_NCCALCSIZE = 0x0083;
     private const int SB_VERT = 1;
 
-    private bool m_hideScrollbar;
+    /// <summary>Hidden by default, as the panel control's own HideScrollbar is.</summary>
+    private bool m_hideScrollbar = true;
 
     [DllImport("user32.dll")]
     private static extern bool ShowScrollBar(IntPtr hWnd, int wBar, bool bShow);
@@ -35,8 +36,6 @@ internal class ScrollbarVisibilityPanel : Panel
                 {
                     ShowScrollBar(Handle, SB_VERT, false);
                 }
-                PerformLayout();
-                Invalidate();
             }
         }
     }

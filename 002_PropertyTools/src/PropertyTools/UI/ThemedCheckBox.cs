@@ -1,9 +1,9 @@
 namespace PropertyTools.UI;
 
 /// <summary>
-/// Flat check box for the property panel. The box is drawn with the FlatAppearance colours the
-/// panel's theme sets (border, checked background, hover background) and the control's ForeColor
-/// for the tick, so it follows light and dark themes alike.
+/// Flat check box without text for the property panel. The box is drawn with the FlatAppearance
+/// colours the panel's theme sets (border, checked background, hover background) and a tick that
+/// contrasts with the box, so it follows light and dark themes alike.
 /// </summary>
 internal class ThemedCheckBox : CheckBox
 {
@@ -38,15 +38,7 @@ internal class ThemedCheckBox : CheckBox
         base.OnEnabledChanged(e);
     }
 
-    public override Size GetPreferredSize(Size proposedSize)
-    {
-        Size textSize = string.IsNullOrEmpty(Text)
-            ? Size.Empty
-            : TextRenderer.MeasureText(Text, Font);
-        int width = BoxSize + 2 + (textSize.Width > 0 ? textSize.Width + 4 : 0);
-        int height = Math.Max(BoxSize + 2, textSize.Height);
-        return new Size(width, height);
-    }
+    public override Size GetPreferredSize(Size proposedSize) => new Size(BoxSize + 2, BoxSize + 2);
 
     protected override void OnPaint(PaintEventArgs pevent)
     {
@@ -97,13 +89,6 @@ internal class ThemedCheckBox : CheckBox
                 new PointF(box.Left + BoxSize / 2f - 1f, box.Bottom - 3f),
                 new PointF(box.Right - 2.5f, box.Top + 3f)
             });
-        }
-
-        if (!string.IsNullOrEmpty(Text))
-        {
-            var textBounds = new Rectangle(box.Right + 4, 0, Math.Max(0, Width - box.Right - 4), Height);
-            TextRenderer.DrawText(g, Text, Font, textBounds, Enabled ? ForeColor : SystemColors.GrayText,
-                TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
         }
 
         if (Focused && ShowFocusCues)

@@ -72,13 +72,12 @@ internal static class PropertyToolsLog
         }
 
         DateTime now = DateTime.UtcNow;
-        string rateKey = key ?? source + "|" + message;
-        if (s_lastRateLimitedWriteUtc.TryGetValue(rateKey, out DateTime last) && now - last < s_rateLimitInterval)
+        if (s_lastRateLimitedWriteUtc.TryGetValue(key, out DateTime last) && now - last < s_rateLimitInterval)
         {
             return;
         }
 
-        s_lastRateLimitedWriteUtc[rateKey] = now;
+        s_lastRateLimitedWriteUtc[key] = now;
         Append(source, message, exception);
     }
 

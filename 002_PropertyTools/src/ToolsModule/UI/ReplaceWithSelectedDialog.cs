@@ -650,7 +650,7 @@ internal sealed class ReplaceWithSelectedDialog : Form
     /// Lookup order is the base directory, then Modules\Tools under it, then the folder of this
     /// assembly. Null means none of them holds the file.
     /// </summary>
-    private static string? ResolveImagePath(string imageFileName)
+    internal static string? ResolveImagePath(string imageFileName)
     {
         var imagePath = Path.Combine(AppContext.BaseDirectory, imageFileName);
         if (!File.Exists(imagePath))
