@@ -163,7 +163,7 @@ namespace Inventor
     public interface BOM
     {
         BOMViews BOMViews { get; }
-        bool PartsOnlyViewEnabled { get; set; }
+        bool PartsOnlyViewEnabled { get; }
         bool StructuredViewEnabled { get; set; }
     }
 
@@ -339,7 +339,7 @@ namespace Inventor
         void Replace(string FileName, bool ReplaceAll);
         ComponentOccurrencesEnumerator SubOccurrences { get; }
         bool Suppressed { get; }
-        Matrix Transformation { get; set; }
+        Matrix Transformation { get; }
         bool Visible { get; set; }
     }
 

@@ -63,7 +63,7 @@ public class HostAssemblyDocument : HostDocument, AssemblyDocument
                 continue;
             }
 
-            occurrence.SetSuppressed((bool?)element.Attribute("suppressed") ?? false);
+            occurrence.m_suppressed = (bool?)element.Attribute("suppressed") ?? false;
             occurrence.Visible = (bool?)element.Attribute("visible") ?? true;
         }
 
@@ -310,10 +310,6 @@ public class HostOccurrences : ComponentOccurrences
     /// <summary>By name; throws when missing.</summary>
     public ComponentOccurrence ItemByName(string Name) => HostErrors.Find(Items, Name, occurrence => occurrence.Name, "Occurrences");
 
-    /// <summary>Every part occurrence at any depth, seen from this assembly.</summary>
-    public HostList<ComponentOccurrence> AllLeafOccurrences =>
-        new(Items.SelectMany(occurrence => occurrence.Leaves()).Cast<ComponentOccurrence>());
-
     /// <summary>Places another instance of a part, assembly or virtual definition; named "&lt;base name&gt;:&lt;n&gt;".</summary>
     public ComponentOccurrence AddByComponentDefinition(ComponentDefinition CompDef, Matrix Position)
     {
@@ -324,17 +320,6 @@ public class HostOccurrences : ComponentOccurrences
         m_definition.AssemblyDocument.MarkChanged(requiresUpdate: true);
         return occurrence;
     }
-
-    /// <summary>Opens the file (not visibly) and places it.</summary>
-    public ComponentOccurrence Add(string FullDocumentName, Matrix Position)
-    {
-        var document = (HostDocument)m_definition.AssemblyDocument.Application.Documents.Open(FullDocumentName, OpenVisible: false);
-        return AddByComponentDefinition(SampleFormat.DefinitionOf(document), Position);
-    }
-
-    /// <summary>Adds a virtual component (no file; its properties live in the assembly).</summary>
-    public ComponentOccurrence AddVirtual(string DisplayName, Matrix Position) =>
-        AddByComponentDefinition(new HostVirtualComponentDefinition(m_definition.AssemblyDocument, DisplayName), Position);
 
     internal string NextName(string baseName)
     {
@@ -362,7 +347,7 @@ public class HostOccurrence : ComponentOccurrence
     private ComponentDefinition m_definition = null!;
     private string m_name = string.Empty;
     private HostMatrix m_transformation = new();
-    private bool m_suppressed;
+    internal bool m_suppressed;
     private bool m_visible = true;
 
     internal HostOccurrence(HostAssemblyComponentDefinition owner, string name, ComponentDefinition definition, HostMatrix transformation)
@@ -424,19 +409,6 @@ public class HostOccurrence : ComponentOccurrence
 
     public bool Suppressed => Native.m_suppressed || (Parent?.Suppressed ?? false);
 
-    public void Suppress() => Native.SetSuppressed(true, notify: true);
-
-    public void Unsuppress() => Native.SetSuppressed(false, notify: true);
-
-    internal void SetSuppressed(bool suppressed, bool notify = false)
-    {
-        m_suppressed = suppressed;
-        if (notify)
-        {
-            OwnerDocument.MarkChanged(requiresUpdate: true);
-        }
-    }
-
     public bool Visible
     {
         get => Native.m_visible && (Parent?.Visible ?? true);
@@ -459,19 +431,6 @@ public class HostOccurrence : ComponentOccurrence
             }
 
             return matrix;
-        }
-        set
-        {
-            var matrix = new HostMatrix(HostMatrix.Cells(value));
-            if (Parent != null)
-            {
-                var inverse = (HostMatrix)Parent.Transformation.Copy();
-                inverse.Invert();
-                matrix.TransformBy(inverse);
-            }
-
-            Native.m_transformation = matrix;
-            OwnerDocument.MarkChanged(requiresUpdate: true);
         }
     }
 
@@ -537,11 +496,6 @@ public class HostOccurrence : ComponentOccurrence
         }
     }
 
-    internal IEnumerable<HostOccurrence> Leaves() =>
-        Definition is HostAssemblyComponentDefinition
-            ? SubOccurrences.Cast<HostOccurrence>().SelectMany(sub => sub.Leaves())
-            : Definition is HostPartComponentDefinition ? new[] { this } : Enumerable.Empty<HostOccurrence>();
-
     public DocumentDescriptor ReferencedDocumentDescriptor => Definition is HostVirtualComponentDefinition
         ? null!
         : new HostDocumentDescriptor((HostDocument)Definition.Document, path => Replace(path, ReplaceAll: false));
@@ -574,40 +528,6 @@ public class HostOccurrence : ComponentOccurrence
 
         owner.AssemblyDocument.MarkChanged(requiresUpdate: true);
     }
-
-    /// <summary>Removes a first-level component from its assembly.</summary>
-    public void Delete()
-    {
-        if (IsProxy)
-        {
-            throw HostErrors.Failed("A component inside a sub-assembly is deleted in that sub-assembly.");
-        }
-
-        HostAssemblyComponentDefinition owner = m_owner!;
-        foreach (HostAssemblyConstraint constraint in owner.AllConstraints.Items.Cast<HostAssemblyConstraint>().ToList()
-            .Where(c => Uses(c.EntityOne) || Uses(c.EntityTwo)))
-        {
-            constraint.Delete();
-        }
-
-        foreach (HostAssemblyJoint joint in owner.AllJoints.Items.Cast<HostAssemblyJoint>().ToList()
-            .Where(j => Uses(j.Definition.OriginOne.Geometry) || Uses(j.Definition.OriginTwo.Geometry)))
-        {
-            joint.Delete();
-        }
-
-        int index = owner.Natives.IndexOf(this);
-        owner.Natives.Remove(this);
-        owner.Transactions.Record($"delete {Name}", () => owner.Natives.Insert(Math.Min(index, owner.Natives.Count), this));
-        owner.AssemblyDocument.MarkChanged(requiresUpdate: true);
-    }
-
-    private bool Uses(object entity) => entity switch
-    {
-        HostFaceProxy face => ReferenceEquals(face.Occurrence, this),
-        HostWorkPlaneProxy plane => ReferenceEquals(plane.Occurrence, this),
-        _ => false,
-    };
 
     /// <summary>A part's face, body or work plane seen through this occurrence (in the top assembly's coordinates).</summary>
     public void CreateGeometryProxy(object Geometry, out object Result)

@@ -177,10 +177,8 @@ public class HostControlDefinitions : ControlDefinitions
 
     internal HostButtonDefinition AddHostDefinition(string internalName, string displayName, string description)
     {
-        var definition = (HostButtonDefinition)AddButtonDefinition(displayName, internalName, CommandTypesEnum.kQueryOnlyCmdType,
+        return (HostButtonDefinition)AddButtonDefinition(displayName, internalName, CommandTypesEnum.kQueryOnlyCmdType,
             "StandInHost", description, description);
-        definition.IsHostCommand = true;
-        return definition;
     }
 
     internal void Remove(ControlDefinition definition) => m_definitions.Remove(definition);
@@ -222,13 +220,7 @@ public class HostButtonDefinition : ButtonDefinition
     public stdole.IPictureDisp StandardIcon { get; set; }
     public stdole.IPictureDisp LargeIcon { get; set; }
 
-    /// <summary>True for the host's own commands (e.g. AppiPropertiesWrapperCmd), false for add-in buttons.</summary>
-    public bool IsHostCommand { get; internal set; }
-
     public bool IsDeleted { get; private set; }
-
-    /// <summary>How many times the command ran (Execute or a click).</summary>
-    public int ExecuteCount { get; private set; }
 
     public bool Enabled
     {
@@ -253,7 +245,6 @@ public class HostButtonDefinition : ButtonDefinition
             throw HostErrors.Failed($"Control definition '{InternalName}' was deleted.");
         }
 
-        ExecuteCount++;
         var context = new HostNameValueMap();
         EventRaiser.Raise(m_application, OnExecute, handler => handler(context));
     }

@@ -626,8 +626,6 @@ public class HostAssemblyJoint : AssemblyJoint
 
     public void GetReferenceKey(ref byte[] ReferenceKey, int KeyContext = 0) => ReferenceKey = AssemblyGeometry.Key("J", Id);
 
-    public void Delete() => Owner.AllJoints.Remove(this);
-
     public override string ToString() => $"{Name} ({Definition.OriginOne} - {Definition.OriginTwo})";
 }
 
@@ -657,19 +655,6 @@ public class HostAssemblyJoints : HostList<AssemblyJoint>, AssemblyJoints
         m_owner.AssemblyDocument.MarkChanged(requiresUpdate: true);
         m_owner.Transactions.Record($"add {joint.Name}", () => Items.Remove(joint));
         return joint;
-    }
-
-    internal void Remove(HostAssemblyJoint joint)
-    {
-        int index = Items.IndexOf(joint);
-        if (index < 0)
-        {
-            throw HostErrors.Failed($"{joint.Name} was deleted.");
-        }
-
-        Items.RemoveAt(index);
-        m_owner.AssemblyDocument.MarkChanged(requiresUpdate: true);
-        m_owner.Transactions.Record($"delete {joint.Name}", () => Items.Insert(Math.Min(index, Items.Count), joint));
     }
 
     private static GeometryIntent Intent(object origin) => origin as GeometryIntent ?? new HostGeometryIntent(origin, null);

@@ -413,14 +413,6 @@ public class HostSelectSet : SelectSet
         }
     }
 
-    public void SelectMultiple(ObjectCollection Entities)
-    {
-        foreach (object entity in Entities)
-        {
-            Select(entity);
-        }
-    }
-
     public void Remove(object Entity)
     {
         if (m_items.Remove(Entity))
@@ -450,8 +442,6 @@ public class HostHighlightSets : HighlightSets
 {
     internal readonly List<HostHighlightSet> Items = new();
 
-    public int Count => Items.Count;
-
     public HighlightSet Add()
     {
         var set = new HostHighlightSet(this);
@@ -474,10 +464,6 @@ public class HostHighlightSet : HighlightSet
         m_owner = owner;
     }
 
-    public int Count => m_items.Count;
-
-    public object this[int Index] => m_items[Index - 1];
-
     /// <summary>The highlight colour (the host's default is a light blue until set).</summary>
     public Inventor.Color Color { get; set; } = new HostColor(80, 160, 255);
 
@@ -495,8 +481,6 @@ public class HostHighlightSet : HighlightSet
             m_items.Add(Entity);
         }
     }
-
-    public void Remove(object Entity) => m_items.Remove(Entity);
 
     public void Clear() => m_items.Clear();
 

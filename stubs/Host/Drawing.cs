@@ -123,8 +123,6 @@ public class HostSheet : Sheet
 
     public DrawingViews DrawingViews => Views;
 
-    public void Activate() => Drawing.CurrentSheet = this;
-
     public override string ToString() => Name;
 }
 
@@ -151,8 +149,6 @@ public class HostDrawingViews : HostList<DrawingView>, DrawingViews
         m_sheet.Drawing.MarkChanged();
         return view;
     }
-
-    internal void Remove(HostDrawingView view) => Items.Remove(view);
 }
 
 public class HostDrawingView : DrawingView
@@ -177,12 +173,6 @@ public class HostDrawingView : DrawingView
     /// <summary>Read late-bound by the add-in (ReferencedDocumentDescriptor.ReferencedDocument).</summary>
     public DocumentDescriptor ReferencedDocumentDescriptor =>
         new HostDocumentDescriptor(Model, path => Sheet.Drawing.ReplaceModel(Model, path));
-
-    public void Delete()
-    {
-        Sheet.Views.Remove(this);
-        Sheet.Drawing.MarkChanged();
-    }
 
     public override string ToString() => Name;
 }

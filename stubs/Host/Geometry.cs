@@ -279,7 +279,7 @@ public class HostSurfaceBody : SurfaceBody
 
     public Box RangeBox => new HostBox(new HostPoint(), Size.ToPoint());
 
-    public OrientedBox OrientedMinimumRangeBox => new HostOrientedBox(new HostPoint(), Size);
+    public OrientedBox OrientedMinimumRangeBox => new HostOrientedBox(Size);
 
     internal HostFace FaceAt(int index) => m_faces[index];
 
@@ -343,7 +343,6 @@ public class HostFace : Face
     }
 
     /// <summary>A point on the face (its centre), in the part's coordinates.</summary>
-    public Point PointOnFace => LocalCenter.ToPoint();
 
     public override string ToString() => Body + " face " + Name;
 }
@@ -377,7 +376,6 @@ public class HostFaceProxy : Face
 
     public ObjectTypeEnum Type => ObjectTypeEnum.kFaceProxyObject;
 
-    public Point PointOnFace => m_placement.PointToOuter(Native.LocalCenter).ToPoint();
 
     public override bool Equals(object? obj) =>
         obj is HostFaceProxy other && ReferenceEquals(other.Native, Native) && ReferenceEquals(other.Occurrence, Occurrence);
@@ -425,7 +423,7 @@ public class HostSurfaceBodyProxy : SurfaceBody
         {
             var placement = BodyPlacement.Of(Occurrence);
             Vec3 size = Native.Size;
-            return new HostOrientedBox(placement.PointToOuter(default).ToPoint(),
+            return new HostOrientedBox(
                 placement.DirectionToOuter(Vec3.Axis(0, size.X)), placement.DirectionToOuter(Vec3.Axis(1, size.Y)),
                 placement.DirectionToOuter(Vec3.Axis(2, size.Z)));
         }
@@ -528,23 +526,6 @@ public class HostSurfaceEvaluator : SurfaceEvaluator
         Normals = normals;
     }
 
-    /// <summary>Points at (u, v) parameter pairs, in the face's coordinates.</summary>
-    public void GetPointAtParam(ref double[] Params, ref double[] Points)
-    {
-        int count = Params.Length / 2;
-        var points = new double[count * 3];
-        int u = (m_face.Axis + 1) % 3, v = (m_face.Axis + 2) % 3;
-        for (int i = 0; i < count; i++)
-        {
-            Vec3 point = m_placement.PointToOuter(Vec3.Axis(m_face.Axis, PlaneCoordinate) + Vec3.Axis(u, Params[i * 2]) + Vec3.Axis(v, Params[i * 2 + 1]));
-            points[i * 3] = point.X;
-            points[i * 3 + 1] = point.Y;
-            points[i * 3 + 2] = point.Z;
-        }
-
-        Points = points;
-    }
-
     private double PlaneCoordinate => m_face.Side < 0 ? 0 : m_face.Body.Size[m_face.Axis];
 
     private static int Triples(double[] points, string what)
@@ -576,23 +557,21 @@ public class HostSurfaceBodies : HostList<SurfaceBody>, SurfaceBodies
     }
 }
 
-/// <summary>A box along three directions from a corner; each direction's length is the box's size along it.</summary>
+/// <summary>A box along three directions; each direction's length is the box's size along it.</summary>
 public class HostOrientedBox : OrientedBox
 {
-    public HostOrientedBox(Point corner, Vec3 size)
-        : this(corner, Vec3.Axis(0, size.X), Vec3.Axis(1, size.Y), Vec3.Axis(2, size.Z))
+    public HostOrientedBox(Vec3 size)
+        : this(Vec3.Axis(0, size.X), Vec3.Axis(1, size.Y), Vec3.Axis(2, size.Z))
     {
     }
 
-    public HostOrientedBox(Point corner, Vec3 one, Vec3 two, Vec3 three)
+    public HostOrientedBox(Vec3 one, Vec3 two, Vec3 three)
     {
-        CornerPoint = corner;
         DirectionOne = new HostVector(one.X, one.Y, one.Z);
         DirectionTwo = new HostVector(two.X, two.Y, two.Z);
         DirectionThree = new HostVector(three.X, three.Y, three.Z);
     }
 
-    public Point CornerPoint { get; }
     public Vector DirectionOne { get; }
     public Vector DirectionTwo { get; }
     public Vector DirectionThree { get; }

@@ -8,7 +8,6 @@ namespace StandInHost;
 public class HostApplication : Inventor.Application
 {
     private string m_statusBarText = string.Empty;
-    private _Document? m_editDocument;
 
     public HostApplication()
     {
@@ -63,8 +62,8 @@ public class HostApplication : Inventor.Application
 
     public _Document ActiveDocument => Documents.Active!;
 
-    /// <summary>The document being edited in place (a component opened for edit inside an assembly), else the active one.</summary>
-    public _Document ActiveEditDocument => m_editDocument ?? ActiveDocument;
+    /// <summary>The stand-in has no in-place editing, so this is the active document.</summary>
+    public _Document ActiveEditDocument => ActiveDocument;
 
     /// <summary>The active document's view (camera, frame; see View.cs); null when no document is open.</summary>
     public View ActiveView => Documents.Active is { } active ? HostView.Of(active) : null!;
@@ -115,12 +114,6 @@ public class HostApplication : Inventor.Application
         HandlerErrors.Add((handler, exception));
         Console.Error.WriteLine($"[stand-in host] event handler {handler} threw: {exception}");
     }
-
-    /// <summary>Edits a component in place: ActiveEditDocument becomes its document until ExitEdit.</summary>
-    public void EditInPlace(ComponentOccurrence occurrence) =>
-        m_editDocument = (_Document)occurrence.Definition.Document;
-
-    public void ExitEdit() => m_editDocument = null;
 }
 
 /// <summary>The declarations give GeneralOptions no members; the add-in reads UserName late-bound.</summary>
@@ -134,36 +127,13 @@ public class HostAssemblyOptions : AssemblyOptions
     public bool DeferUpdate { get; set; }
 }
 
-/// <summary>The declarations give SoftwareVersion no members; these are the stand-in's own.</summary>
 public class HostSoftwareVersion : SoftwareVersion
 {
-    public string ProductName => "Stand-in host";
     public string DisplayVersion => "2025";
-    public int Major => 2025;
-    public int Minor => 0;
-    public int ServicePack => 0;
     public int BuildIdentifier => 0;
-    public bool Is64BitVersion => System.Environment.Is64BitProcess;
-    public override string ToString() => ProductName + " " + DisplayVersion;
 }
 
-public class HostApplicationAddIn : ApplicationAddIn
-{
-    public HostApplicationAddIn(string classIdString, string displayName, object? automation, bool activated = true)
-    {
-        ClassIdString = classIdString;
-        DisplayName = displayName;
-        Automation = automation!;
-        Activated = activated;
-    }
-
-    public string ClassIdString { get; }
-    public string DisplayName { get; }
-    public bool Activated { get; set; }
-    public object Automation { get; set; }
-}
-
-/// <summary>The add-ins known to the stand-in (none unless someone registers one); the indexer throws for an unknown id.</summary>
+/// <summary>The add-ins known to the stand-in (its iLogic add-in); the indexer throws for an unknown id.</summary>
 public class HostApplicationAddIns : HostList<ApplicationAddIn>, ApplicationAddIns
 {
     /// <summary>The host comes with its iLogic add-in loaded.</summary>
@@ -175,8 +145,6 @@ public class HostApplicationAddIns : HostList<ApplicationAddIn>, ApplicationAddI
     public ApplicationAddIn this[string ClientId] =>
         Items.FirstOrDefault(addIn => SameClassId(addIn.ClassIdString, ClientId))
         ?? throw HostErrors.InvalidArgument($"No add-in with client id {ClientId}.");
-
-    public void Add(ApplicationAddIn addIn) => Items.Add(addIn);
 
     private static bool SameClassId(string a, string b) =>
         string.Equals(a?.Trim('{', '}'), b?.Trim('{', '}'), StringComparison.OrdinalIgnoreCase);
@@ -198,16 +166,12 @@ public class HostFileDialog : FileDialog
     public string Filter { get; set; } = string.Empty;
     public string InitialDirectory { get; set; } = string.Empty;
 
-    /// <summary>"Save" or "Open" while the dialog is asked.</summary>
-    public string Mode { get; private set; } = string.Empty;
-
     public void ShowSave() => Show("Save");
 
     public void ShowOpen() => Show("Open");
 
     private void Show(string mode)
     {
-        Mode = mode;
         string? chosen;
         if (m_application.FileDialogHandler != null)
         {

@@ -159,15 +159,9 @@ public class HostPropertySet : PropertySet
 
     internal HostProperty AddProperty(string name, object value, bool isStandard)
     {
-        var property = new HostProperty(this, name, value, isStandard, Items.Count + 2);
+        var property = new HostProperty(this, name, value, isStandard);
         Items.Add(property);
         return property;
-    }
-
-    internal void Remove(HostProperty property)
-    {
-        Items.Remove(property);
-        Owner.OnPropertyChanged(property);
     }
 
     public IEnumerator GetEnumerator() => Items.ToList().GetEnumerator();
@@ -182,13 +176,12 @@ public class HostProperty : Property
     private string? m_expression;
     private int m_evaluating;
 
-    internal HostProperty(HostPropertySet set, string name, object value, bool isStandard, int propId)
+    internal HostProperty(HostPropertySet set, string name, object value, bool isStandard)
     {
         Set = set;
         Name = name;
         m_value = value;
         IsStandard = isStandard;
-        PropId = propId;
     }
 
     public HostPropertySet Set { get; }
@@ -196,8 +189,6 @@ public class HostProperty : Property
     public string Name { get; }
 
     public string DisplayName => Name;
-
-    public int PropId { get; }
 
     /// <summary>True for the properties every document has in a standard set.</summary>
     public bool IsStandard { get; }
@@ -243,17 +234,6 @@ public class HostProperty : Property
     internal string? StoredExpression => m_expression;
 
     public string ValueText => Convert.ToString(Value, CultureInfo.CurrentCulture) ?? string.Empty;
-
-    /// <summary>Deletes a custom property; the standard ones can't be deleted.</summary>
-    public void Delete()
-    {
-        if (IsStandard)
-        {
-            throw HostErrors.Failed($"The built-in property '{Name}' cannot be deleted.");
-        }
-
-        Set.Remove(this);
-    }
 
     internal void Load(object value, string? expression)
     {

@@ -51,9 +51,6 @@ public class HostRibbonBar : Panel
         Rebuild();
     }
 
-    /// <summary>The buttons shown now.</summary>
-    public IReadOnlyList<HostRibbonButton> Buttons => m_buttons;
-
     public void ApplyTheme(Color back, Color fore, Color accent)
     {
         BackColor = back;

@@ -84,18 +84,6 @@ public class HostVector : Vector
         Z *= Scale;
     }
 
-    public void AddVector(Vector Vector)
-    {
-        X += Vector.X;
-        Y += Vector.Y;
-        Z += Vector.Z;
-    }
-
-    public double DotProduct(Vector Vector) => X * Vector.X + Y * Vector.Y + Z * Vector.Z;
-
-    public Vector CrossProduct(Vector Vector) =>
-        new HostVector(Y * Vector.Z - Z * Vector.Y, Z * Vector.X - X * Vector.Z, X * Vector.Y - Y * Vector.X);
-
     /// <summary>Applies the matrix's rotation (a vector has no position).</summary>
     public void TransformBy(Matrix Matrix)
     {
@@ -129,12 +117,6 @@ public class HostUnitVector : UnitVector
     public void GetUnitVectorData(ref double[] Coords) => Coords = new[] { X, Y, Z };
 
     public Vector AsVector() => new HostVector(X, Y, Z);
-
-    public double DotProduct(UnitVector Vector)
-    {
-        Vector other = Vector.AsVector();
-        return X * other.X + Y * other.Y + Z * other.Z;
-    }
 }
 
 /// <summary>A 4x4 transformation matrix, row-major cells; the translation is the fourth column.</summary>
@@ -196,13 +178,6 @@ public class HostMatrix : Matrix
     }
 
     public Matrix Copy() => new HostMatrix(m_cells);
-
-    /// <summary>1-based row and column, like the host.</summary>
-    public double get_Cell(int Row, int Column) => m_cells[(Row - 1) * 4 + Column - 1];
-
-    public void set_Cell(int Row, int Column, double Value) => m_cells[(Row - 1) * 4 + Column - 1] = Value;
-
-    public void SetToIdentity() => m_cells = Identity();
 
     public bool IsIdentity => m_cells.Zip(Identity(), (a, b) => Math.Abs(a - b) < 1e-12).All(same => same);
 
@@ -268,11 +243,6 @@ public class HostBox : Box
         MaxPoint = new HostPoint(Math.Max(MaxPoint.X, Point.X), Math.Max(MaxPoint.Y, Point.Y), Math.Max(MaxPoint.Z, Point.Z));
     }
 
-    public bool Contains(Point Point) =>
-        Point.X >= MinPoint.X && Point.X <= MaxPoint.X &&
-        Point.Y >= MinPoint.Y && Point.Y <= MaxPoint.Y &&
-        Point.Z >= MinPoint.Z && Point.Z <= MaxPoint.Z;
-
     public Box Copy() => new HostBox(MinPoint.Copy(), MaxPoint.Copy());
 }
 
@@ -297,64 +267,9 @@ public class HostColor : Inventor.Color
     public override string ToString() => $"RGB({Red}, {Green}, {Blue})";
 }
 
-/// <summary>The host's NameValueMap: ordered name/value pairs; Item by 1-based number or by name.</summary>
-public class HostNameValueMap : NameValueMap, IEnumerable
+/// <summary>The host's NameValueMap, handed to event handlers as their context; none of them reads it.</summary>
+public class HostNameValueMap : NameValueMap
 {
-    private readonly List<KeyValuePair<string, object?>> m_pairs = new();
-
-    public int Count => m_pairs.Count;
-
-    public void Add(string Name, object? Value)
-    {
-        if (m_pairs.Any(pair => string.Equals(pair.Key, Name, StringComparison.OrdinalIgnoreCase)))
-        {
-            throw HostErrors.InvalidArgument($"The map already holds '{Name}'.");
-        }
-
-        m_pairs.Add(new KeyValuePair<string, object?>(Name, Value));
-    }
-
-    public object? this[object Index]
-    {
-        get => m_pairs[IndexOf(Index, true)].Value;
-        set
-        {
-            int index = IndexOf(Index, false);
-            if (index < 0)
-            {
-                m_pairs.Add(new KeyValuePair<string, object?>(Index.ToString(), value));
-            }
-            else
-            {
-                m_pairs[index] = new KeyValuePair<string, object?>(m_pairs[index].Key, value);
-            }
-        }
-    }
-
-    public string Name(int Index) => m_pairs[IndexOf(Index, true)].Key;
-
-    public object? Value(string Name) => this[Name];
-
-    public bool Contains(string Name) => IndexOf(Name, false) >= 0;
-
-    public void Remove(object Index) => m_pairs.RemoveAt(IndexOf(Index, true));
-
-    public void Clear() => m_pairs.Clear();
-
-    public IEnumerator GetEnumerator() => m_pairs.ToList().GetEnumerator();
-
-    private int IndexOf(object index, bool mustExist)
-    {
-        int found = index is int number
-            ? (number >= 1 && number <= m_pairs.Count ? number - 1 : -1)
-            : m_pairs.FindIndex(pair => string.Equals(pair.Key, index?.ToString(), StringComparison.OrdinalIgnoreCase));
-        if (found < 0 && mustExist)
-        {
-            throw HostErrors.InvalidArgument($"The map holds no item '{index}'.");
-        }
-
-        return found;
-    }
 }
 
 public class HostObjectCollection : ObjectCollection
@@ -363,13 +278,7 @@ public class HostObjectCollection : ObjectCollection
 
     public int Count => m_items.Count;
 
-    public object this[int Index] => m_items[Index - 1];
-
     public void Add(object Entity) => m_items.Add(Entity);
-
-    public void Remove(int Index) => m_items.RemoveAt(Index - 1);
-
-    public void Clear() => m_items.Clear();
 
     public IEnumerator GetEnumerator() => m_items.ToList().GetEnumerator();
 }
@@ -385,16 +294,6 @@ public class HostObjectsEnumerator : HostList<object>, ObjectsEnumerator
 public class HostTransientGeometry : TransientGeometry
 {
     public Vector CreateVector(double XCoord = 0, double YCoord = 0, double ZCoord = 0) => new HostVector(XCoord, YCoord, ZCoord);
-
-    public Point CreatePoint(double XCoord = 0, double YCoord = 0, double ZCoord = 0) => new HostPoint(XCoord, YCoord, ZCoord);
-
-    public Point2d CreatePoint2d(double XCoord = 0, double YCoord = 0) => new HostPoint2d(XCoord, YCoord);
-
-    public UnitVector CreateUnitVector(double XCoord = 1, double YCoord = 0, double ZCoord = 0) => new HostUnitVector(XCoord, YCoord, ZCoord);
-
-    public Matrix CreateMatrix() => new HostMatrix();
-
-    public Box CreateBox() => new HostBox(new HostPoint(), new HostPoint());
 }
 
 public class HostTransientObjects : TransientObjects
@@ -414,13 +313,11 @@ public class HostTransientObjects : TransientObjects
     }
 
     public Inventor.Color CreateColor(byte Red, byte Green, byte Blue, double Opacity = 1) => new HostColor(Red, Green, Blue, Opacity);
-
-    public NameValueMap CreateNameValueMap() => new HostNameValueMap();
 }
 
 /// <summary>
-/// Transactions, one open at a time. The stand-in's undoable changes (occurrences added, replaced or deleted;
-/// constraints and joints added or deleted) are recorded in the open transaction; Abort undoes them. Changes inside a
+/// Transactions, one open at a time. The stand-in's undoable changes (occurrences added or replaced, constraints
+/// added or deleted, joints added) are recorded in the open transaction; Abort undoes them. Changes inside a
 /// transaction are announced once, when it ends.
 /// </summary>
 public class HostTransactionManager : TransactionManager
@@ -499,9 +396,7 @@ public class HostTransactionManager : TransactionManager
         transaction.State = "Ended";
         if (transaction.Document is HostDocument document)
         {
-            var context = new HostNameValueMap();
-            context.Add("DisplayName", transaction.DisplayName);
-            m_application.Events.RaiseDocumentChange(document, EventTimingEnum.kAfter, CommandTypesEnum.kShapeEditCmdType, context);
+            m_application.Events.RaiseDocumentChange(document, EventTimingEnum.kAfter, CommandTypesEnum.kShapeEditCmdType, new HostNameValueMap());
         }
     }
 
@@ -628,7 +523,7 @@ public class HostTransientBody : SurfaceBody
 
     public object Parent => null!;
 
-    public OrientedBox OrientedMinimumRangeBox => new HostOrientedBox(Min.ToPoint(), Max - Min);
+    public OrientedBox OrientedMinimumRangeBox => new HostOrientedBox(Max - Min);
 
     public void FindUsingRay(Point RayStartPoint, UnitVector RayDirection, double Radius, out ObjectsEnumerator FoundEntities,
         out ObjectsEnumerator LocationPoints, bool FindFirstOnly = false) =>

@@ -81,22 +81,14 @@ public class HostUnitsOfMeasure : UnitsOfMeasure
         {
             if (HostUnit.Find(value.ToString()) is { Kind: "length" } unit)
             {
-                LengthUnit = unit;
+                Change(ref m_length, unit);
             }
         }
     }
 
-    public HostUnit LengthUnit
-    {
-        get => m_length;
-        set => Change(ref m_length, value);
-    }
+    public HostUnit LengthUnit => m_length;
 
-    public HostUnit MassUnit
-    {
-        get => m_mass;
-        set => Change(ref m_mass, value);
-    }
+    public HostUnit MassUnit => m_mass;
 
     /// <summary>Read late-bound by the add-in (its text names the unit, e.g. kKilogramMassUnits).</summary>
     public object MassUnits => Enum.TryParse(m_mass.EnumName, out UnitsTypeEnum named) ? named : m_mass.EnumName;
@@ -104,19 +96,9 @@ public class HostUnitsOfMeasure : UnitsOfMeasure
     /// <summary>Read late-bound by the add-in (its text names the digits, e.g. kThreeDecimalPlacesPrecision).</summary>
     public object MassDisplayPrecision => (CustomPropertyPrecisionEnum)m_massPrecision;
 
-    public int LengthDisplayPrecision
-    {
-        get => m_lengthPrecision;
-        set => Change(ref m_lengthPrecision, Math.Max(0, Math.Min(8, value)));
-    }
+    public int LengthDisplayPrecision => m_lengthPrecision;
 
-    public int MassPrecision
-    {
-        get => m_massPrecision;
-        set => Change(ref m_massPrecision, Math.Max(0, Math.Min(8, value)));
-    }
-
-    public int AngleDisplayPrecision { get; set; } = 2;
+    public int MassPrecision => m_massPrecision;
 
     /// <summary>The unit a specifier names: a UnitsTypeEnum (the kDefaultDisplay* ones mean this document's units) or a unit text.</summary>
     public HostUnit ResolveUnit(object UnitsSpecifier)
@@ -138,18 +120,11 @@ public class HostUnitsOfMeasure : UnitsOfMeasure
         int digits = unit.Kind switch
         {
             "mass" => m_massPrecision,
-            "angle" => AngleDisplayPrecision,
+            "angle" => 2,
             _ => m_lengthPrecision,
         };
         string number = (Value / unit.Factor).ToString("F" + digits, CultureInfo.CurrentCulture);
         return unit.Kind == "unitless" ? number : number + " " + unit.Symbol;
-    }
-
-    /// <summary>Parses "12.5 mm" (or a plain number in the given units) into a database value.</summary>
-    public double GetValueFromExpression(string Expression, object UnitsSpecifier)
-    {
-        HostUnit unit = ResolveUnit(UnitsSpecifier);
-        return ExpressionEvaluator.Evaluate(Expression, unit, _ => null);
     }
 
     internal void Load(string? length, string? mass, int? lengthPrecision, int? massPrecision)

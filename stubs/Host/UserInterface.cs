@@ -186,7 +186,7 @@ public class HostRibbonTabs : RibbonTabs
         bool InsertBeforeTargetTab = false, bool Contextual = false)
     {
         Placement.EnsureUnique(Items, tab => tab.InternalName, InternalName, "ribbon tab");
-        var tab = new HostRibbonTab(m_manager, this, DisplayName, InternalName, ClientId, Contextual);
+        var tab = new HostRibbonTab(m_manager, this, DisplayName, InternalName, ClientId);
         Placement.Insert(Items, tab, t => t.InternalName, TargetTabInternalName, InsertBeforeTargetTab);
         m_manager.OnRibbonChanged();
         return tab;
@@ -207,20 +207,18 @@ public class HostRibbonTab : RibbonTab
 {
     private readonly HostRibbonTabs m_owner;
 
-    internal HostRibbonTab(HostUserInterfaceManager manager, HostRibbonTabs owner, string displayName, string internalName, string clientId, bool contextual)
+    internal HostRibbonTab(HostUserInterfaceManager manager, HostRibbonTabs owner, string displayName, string internalName, string clientId)
     {
         m_owner = owner;
         DisplayName = displayName;
         InternalName = internalName;
         ClientId = clientId;
-        Contextual = contextual;
         Panels = new HostRibbonPanels(manager);
     }
 
     public string DisplayName { get; set; }
     public string InternalName { get; }
     public string ClientId { get; }
-    public bool Contextual { get; }
     public bool Visible { get; set; } = true;
     public HostRibbonPanels Panels { get; }
     public RibbonPanels RibbonPanels => Panels;

@@ -57,13 +57,6 @@ public class HostView : View
     /// <summary>Redraws the view (the graphics window, when this is the view it shows).</summary>
     public void Update() => Application.RedrawView();
 
-    /// <summary>Fits the camera to the model and redraws.</summary>
-    public void Fit()
-    {
-        Cam.Fit();
-        Update();
-    }
-
     /// <summary>The part bodies the view shows: each visible, unsuppressed part occurrence (or the part itself), placed in the document's coordinates.</summary>
     public IEnumerable<(HostOccurrence? Occurrence, HostSurfaceBody Body, BodyPlacement Placement)> Bodies() => Document switch
     {
@@ -137,29 +130,12 @@ public class HostCamera : Camera
     }
 
     /// <summary>The up direction (made square to the view direction when used).</summary>
-    public UnitVector UpVector
-    {
-        get => new HostUnitVector(m_up.X, m_up.Y, m_up.Z);
-        set => m_up = Vec3.Of(value).Normalized();
-    }
+    public UnitVector UpVector => new HostUnitVector(m_up.X, m_up.Y, m_up.Z);
 
     public bool Perspective { get; set; }
 
     /// <summary>The model height (cm) the view shows, at the target's distance.</summary>
     public double Extent { get; set; } = 100;
-
-    /// <summary>Width and height (cm) the view shows at the target's distance.</summary>
-    public void GetExtents(out double Width, out double Height)
-    {
-        Height = Extent;
-        Width = Extent * m_view.Size.Width / m_view.Size.Height;
-    }
-
-    public void SetExtents(double Width, double Height) =>
-        Extent = Math.Max(Height, Width * m_view.Size.Height / m_view.Size.Width);
-
-    /// <summary>The host applies camera changes on Apply; the stand-in applies them at once and redraws.</summary>
-    public void Apply() => m_view.Update();
 
     /// <summary>Looks at the middle of the model from the current direction, far enough to see all of it.</summary>
     public void Fit()
