@@ -163,7 +163,7 @@ namespace Inventor
     public interface BOM
     {
         BOMViews BOMViews { get; }
-        bool PartsOnlyViewEnabled { get; }
+        bool PartsOnlyViewEnabled { get; set; }
         bool StructuredViewEnabled { get; set; }
     }
 

@@ -1,8 +1,8 @@
 // Part of the stand-in for the CAD host (which can't be had here). Stands in for an assembly's bill of materials: the
-// structured BOM view (off until enabled, as in the host; there is no parts-only view), its rows with real quantities
+// structured and parts-only BOM views (each off until enabled, as in the host), their rows with real quantities
 // counted from the assembly's occurrences, child rows, and the occurrences and definitions behind each row.
 // Rules: suppressed components and Reference components are left out; a Phantom component's children take its place;
-// a Purchased assembly is one item (no child rows); virtual components are items.
+// a Purchased assembly is one item (no child rows; one row in the parts-only view); virtual components are items.
 using Inventor;
 
 namespace StandInHost;
@@ -11,6 +11,7 @@ public class HostBOM : BOM
 {
     private readonly HostAssemblyComponentDefinition m_definition;
     private bool m_structuredViewEnabled;
+    private bool m_partsOnlyViewEnabled;
 
     internal HostBOM(HostAssemblyComponentDefinition definition)
     {
@@ -27,8 +28,15 @@ public class HostBOM : BOM
         }
     }
 
-    /// <summary>The stand-in has no parts-only view.</summary>
-    public bool PartsOnlyViewEnabled => false;
+    public bool PartsOnlyViewEnabled
+    {
+        get => m_partsOnlyViewEnabled;
+        set
+        {
+            m_partsOnlyViewEnabled = value;
+            m_definition.AssemblyDocument.MarkChanged();
+        }
+    }
 
     /// <summary>The enabled views (structured first), with rows counted from the occurrences as they are now.</summary>
     public BOMViews BOMViews
@@ -39,6 +47,11 @@ public class HostBOM : BOM
             if (StructuredViewEnabled)
             {
                 views.Items.Add(new HostBOMView("Structured", BOMViewTypeEnum.kStructuredBOMViewType, StructuredRows(m_definition.AllOccurrences.Items, 1, 1, string.Empty)));
+            }
+
+            if (PartsOnlyViewEnabled)
+            {
+                views.Items.Add(new HostBOMView("Parts Only", BOMViewTypeEnum.kPartsOnlyBOMViewType, PartsOnlyRows()));
             }
 
             return views;
@@ -105,11 +118,41 @@ public class HostBOM : BOM
 
         return rows;
     }
+
+    /// <summary>One row per part (or purchased assembly, or virtual component) anywhere in the assembly, with its total count.</summary>
+    private HostBOMRowsEnumerator PartsOnlyRows()
+    {
+        var leaves = new List<HostOccurrence>();
+        void Collect(IEnumerable<HostOccurrence> occurrences)
+        {
+            foreach (HostOccurrence occurrence in Items(occurrences))
+            {
+                if (Expands(occurrence.Definition))
+                {
+                    Collect(occurrence.SubOccurrences.Cast<HostOccurrence>());
+                }
+                else
+                {
+                    leaves.Add(occurrence);
+                }
+            }
+        }
+
+        Collect(m_definition.AllOccurrences.Items);
+        var rows = new HostBOMRowsEnumerator();
+        foreach (var group in leaves.GroupBy(o => o.Definition))
+        {
+            List<HostOccurrence> members = group.ToList();
+            rows.Items.Add(new HostBOMRow((rows.Count + 1).ToString(), group.Key, members, members.Count, members.Count, new HostBOMRowsEnumerator()));
+        }
+
+        return rows;
+    }
 }
 
 public class HostBOMViews : HostList<BOMView>, BOMViews
 {
-    /// <summary>By 1-based number or by name ("Structured"); throws when missing, like the host.</summary>
+    /// <summary>By 1-based number or by name ("Structured", "Parts Only"); throws when missing, like the host.</summary>
     public BOMView this[object Index] => HostErrors.Find(Items, Index, view => ((HostBOMView)view).Name, "BOMViews");
 }
 

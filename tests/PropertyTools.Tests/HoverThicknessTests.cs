@@ -53,6 +53,17 @@ public sealed class HoverThicknessTests : IDisposable
     }
 
     [Fact]
+    public void Hover_InPartPriority_ShowsThePartsOnlyQuantity()
+    {
+        ((AssemblyDocument)m_cart).ComponentDefinition.BOM.PartsOnlyViewEnabled = true;
+        m_cart.SelectionPriority = SelectionPriorityEnum.kPartSelectionPriority;
+        Execute(HoverCommand);
+        MoveOver("Wheel Set:1/Wheel:2", "-Y");
+
+        Assert.Equal("Part QTY: 4\nPart Number: WH-125", TooltipTexts().Single());
+    }
+
+    [Fact]
     public void Hover_Click_PinsATooltip()
     {
         Execute(HoverCommand);
