@@ -375,7 +375,7 @@ namespace stdole
     [ComImport()]
     [GuidAttribute("7BF80981-BF32-101A-8BBB-00AA00300CAB")]
     [TypeIdentifierAttribute()]
-    [InterfaceTypeAttribute(ComInterfaceType.InterfaceIsDual)]
+    [InterfaceTypeAttribute(ComInterfaceType.InterfaceIsIDispatch)]
     [DefaultMemberAttribute("Handle")]
     public interface IPictureDisp
     {
