@@ -592,9 +592,9 @@ namespace PropertyTools.Commands
                     if (resolved is null) continue;
                     if (points[i] is not Point ip) continue;
 
-                    // The hit nearest the unprojected cursor point is chosen, which gives the
+                    // The hit nearest the ray origin is chosen, which gives the
                     // front-most visible face rather than one hidden behind it.
-                    double d = ip.DistanceTo(modelPos);
+                    double d = ip.DistanceTo(rayOrigin);
                     if (d < minDist) { minDist = d; bestFace = resolved; bestPoint = ip; }
                 }
 
