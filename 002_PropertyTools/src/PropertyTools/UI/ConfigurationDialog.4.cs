@@ -472,6 +472,11 @@ namespace PropertyTools.UI
             {
                 if (selected is PropertyPanelListItemDefinition item)
                 {
+                    if (parentId.HasValue && (item.Id == parentId.Value || WouldCreateCategoryCycle(item, parentId.Value)))
+                    {
+                        continue;
+                    }
+
                     item.ParentCategoryId = parentId;
                 }
             }
