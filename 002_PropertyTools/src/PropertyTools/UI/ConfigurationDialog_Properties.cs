@@ -439,6 +439,7 @@ namespace PropertyTools.UI
                 }
             }
 
+            bool isNewDefinition = definition == null;
             if (definition == null)
             {
                 // SortOrder equal to the current count appends the new definition at the end. The
@@ -453,12 +454,11 @@ namespace PropertyTools.UI
                 {
                     m_nextPropertyId++;
                 }
-                m_propertyDefinitions.Add(definition);
             }
 
             // These assignments happen before the linked-list validation below. A failed
-            // validation returns false with the definition already updated and, for a new
-            // property, already added to m_propertyDefinitions.
+            // validation returns false with the definition already updated. A new property is
+            // added to m_propertyDefinitions only after the validation passes.
             definition.Name = propertyName;
             definition.DisplayName = displayName;
             definition.IsCustom = isCustomProperty;
@@ -518,6 +518,11 @@ namespace PropertyTools.UI
                 {
                     definition.ListId = selectedList.Id;
                 }
+            }
+
+            if (isNewDefinition)
+            {
+                m_propertyDefinitions.Add(definition);
             }
 
             RefreshPropertyList();
