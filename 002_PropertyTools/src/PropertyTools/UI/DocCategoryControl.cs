@@ -844,17 +844,17 @@ internal sealed class DocCategoryControl : UserControl
     }
     /// <summary>
     /// Sets the top pane to 230 only if the rest of the container still leaves more than 230 after
-    /// a 200 reserve and the splitter. For example, a width of 440 with a 4-pixel splitter gives
+    /// a 200 reserve and the splitter. For example, a height of 440 with a 4-pixel splitter gives
     /// 440 - 200 - 4 = 236, so 230 is applied; a smaller control keeps its current distance.
     /// </summary>
     private void ApplySplitterDistances()
     {
         if (m_categorySplitContainer is not null &&
-            m_categorySplitContainer.Width - 200 - m_categorySplitContainer.SplitterWidth > 230)
+            m_categorySplitContainer.Height - 200 - m_categorySplitContainer.SplitterWidth > 230)
             m_categorySplitContainer.SplitterDistance = 230;
 
         if (m_groupSplitContainer is not null &&
-            m_groupSplitContainer.Width - 200 - m_groupSplitContainer.SplitterWidth > 230)
+            m_groupSplitContainer.Height - 200 - m_groupSplitContainer.SplitterWidth > 230)
             m_groupSplitContainer.SplitterDistance = 230;
     }
     /// <summary>
