@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using PropertyTools.Utilities;
 
@@ -65,6 +66,11 @@ namespace PropertyTools.UI
         private readonly Action m_refreshCallback;
         private readonly Action m_deactivateCallback;
         private readonly PanelColors m_colors;
+        private Icon m_formIcon;
+
+        [DllImport("user32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        private static extern bool DestroyIcon(IntPtr hIcon);
 
         /// <summary>
         /// Constructs the dialog.
@@ -442,8 +448,20 @@ namespace PropertyTools.UI
                 try
                 {
                     // Setting the form icon is best-effort, and any failure leaves the previous
-                    // icon in place. The handle from GetHicon is not released here.
-                    Icon = Icon.FromHandle(data.Icon.GetHicon());
+                    // icon in place. The handle from GetHicon is released once the form holds its own copy.
+                    IntPtr hIcon = data.Icon.GetHicon();
+                    try
+                    {
+                        using Icon handleIcon = Icon.FromHandle(hIcon);
+                        Icon newIcon = (Icon)handleIcon.Clone();
+                        Icon = newIcon;
+                        m_formIcon?.Dispose();
+                        m_formIcon = newIcon;
+                    }
+                    finally
+                    {
+                        DestroyIcon(hIcon);
+                    }
                 }
                 catch
                 {
@@ -596,6 +614,11 @@ namespace PropertyTools.UI
                 m_toolTip?.Dispose();
             }
             base.Dispose(disposing);
+            if (disposing)
+            {
+                m_formIcon?.Dispose();
+                m_formIcon = null;
+            }
         }
     }
 }
