@@ -813,7 +813,7 @@ namespace PropertyTools.UI
                         // Auto-complete appends a selected suffix at the end of the typed text.
                         // That suffix is cut off so only what the user typed is committed. For
                         // example, the text "Steel" with start 2 and length 3 gives "St".
-                        string typedText = SelectionLength > 0 && SelectionStart + SelectionLength == rawText.Length
+                        string typedText = SelectionStart > 0 && SelectionLength > 0 && SelectionStart + SelectionLength == rawText.Length
                             ? rawText.Substring(0, SelectionStart)
                             : rawText;
                         PropertyToolsLog.WriteAlways(nameof(ApplyShortcutComboBox), $"ENTER: rawText='{rawText}'  selStart={SelectionStart}  selLen={SelectionLength}  => typedText='{typedText}'  droppedDown={DroppedDown}", null);
