@@ -184,7 +184,10 @@ namespace PropertyTools.UI
             {
                 // Reads m_targetFileBaseName before it is overwritten on the next line, so the
                 // order of these assignments matters.
-                m_targetFileMsSuffix = m_targetFileBaseName.Length > 0 ? " " + m_targetFileBaseName : string.Empty;
+                if (!m_isMultiSelectLabel)
+                {
+                    m_targetFileMsSuffix = m_targetFileBaseName.Length > 0 ? " " + m_targetFileBaseName : string.Empty;
+                }
                 m_targetFileMsSuffixLong = string.Empty;
                 m_targetFileBaseName = "Selected components:";
                 m_isMultiSelectLabel = true;
