@@ -140,7 +140,12 @@ internal sealed partial class PropertyPanelControl : UserControl
                     textValue = row.TextBox.Text;
             }
             else if (row.TreeDropDown is not null)
-                textValue = row.TreeDropDown.SelectedValue;
+            {
+                if (row.IsExpressionEditMode)
+                    expressionText = row.TreeDropDown.SelectedValue ?? string.Empty;
+                else
+                    textValue = row.TreeDropDown.SelectedValue;
+            }
             else if (row.ComboBox is not null)
             {
                 if (row.IsExpressionEditMode)
