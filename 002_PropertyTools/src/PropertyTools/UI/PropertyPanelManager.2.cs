@@ -641,13 +641,15 @@ namespace PropertyTools.UI
                     bool ruleMatched = false;
 
                     // This check comes before the sub-type branch below, so "Virtual" is judged
-                    // here whatever its operator. A category using "Is not Virtual" was already
-                    // skipped for real documents, and here it passes for virtual ones.
+                    // here with its operator. A category using "Is not Virtual" was already
+                    // skipped for virtual components, and here it passes for real documents.
                     if ((rule.SourceType == "Special" ||
                          rule.SourceType == "Document sub-type") &&
                         string.Equals(rule.Value, "Virtual", StringComparison.OrdinalIgnoreCase))
                     {
-                        ruleMatched = isVirtual;
+                        ruleMatched = string.Equals(rule.Operator, "Is", StringComparison.OrdinalIgnoreCase)
+                            ? isVirtual
+                            : !isVirtual;
                     }
                     else if (rule.SourceType == "File extension")
                     {
