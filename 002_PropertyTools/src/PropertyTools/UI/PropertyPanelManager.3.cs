@@ -470,9 +470,22 @@ namespace PropertyTools.UI
             // Current culture is tried first so local input such as "1,5" in a comma-decimal
             // culture parses as 1.5; invariant is the fallback, so "1.5" is also accepted there.
             // AllowThousands means a string like "1,500" can parse as 1500 in cultures using a
-            // comma group separator.
-            return double.TryParse(text, numberStyles, CultureInfo.CurrentCulture, out value)
-                || double.TryParse(text, numberStyles, CultureInfo.InvariantCulture, out value);
+            // comma group separator; a culture is only tried when the group before its decimal
+            // separator holds three digits.
+            value = 0;
+            return (HasWellFormedGroups(text, CultureInfo.CurrentCulture.NumberFormat)
+                    && double.TryParse(text, numberStyles, CultureInfo.CurrentCulture, out value))
+                || (HasWellFormedGroups(text, CultureInfo.InvariantCulture.NumberFormat)
+                    && double.TryParse(text, numberStyles, CultureInfo.InvariantCulture, out value));
+        }
+
+        private static bool HasWellFormedGroups(string text, NumberFormatInfo format)
+        {
+            // Only the last group of the integer part is checked, as cultures such as en-IN use
+            // other sizes for the groups before it.
+            string integerPart = (text ?? string.Empty).Split(new[] { format.NumberDecimalSeparator }, StringSplitOptions.None)[0];
+            string[] groups = integerPart.Split(new[] { format.NumberGroupSeparator }, StringSplitOptions.None);
+            return groups.Length == 1 || groups[groups.Length - 1].TakeWhile(char.IsDigit).Count() == 3;
         }
 
         private static void WriteConfiguredPropertyValue(
