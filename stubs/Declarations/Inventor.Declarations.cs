@@ -838,6 +838,7 @@ namespace Inventor
         kCylinderSurface = 2,
         kEllipticalCylinderSurface = 3,
         kTorusSurface = 4,
+        kSphereSurface = 5,
     }
 
     public interface TangentConstraint : AssemblyConstraint

@@ -85,7 +85,7 @@ namespace ToolsModule
                            (IsFace(type) && IsLineInferringFace(entity));
 
                 case InferredTypeEnum.kInferredPoint:
-                    // A point can come from a point, a B-spline or elliptical cylinder face, or
+                    // A point can come from a point, a B-spline or sphere face, or
                     // the centre of a circle or arc edge.
                     return IsPoint(type) ||
                            (IsFace(type) && IsPointInferringFace(entity)) ||
@@ -104,7 +104,7 @@ namespace ToolsModule
                 dynamic face = entity;
                 SurfaceTypeEnum surface = face.SurfaceType;
                 return surface == SurfaceTypeEnum.kBSplineSurface ||
-                       surface == SurfaceTypeEnum.kEllipticalCylinderSurface;
+                       surface == SurfaceTypeEnum.kSphereSurface;
             }
             catch
             {
