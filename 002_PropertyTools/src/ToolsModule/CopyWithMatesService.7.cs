@@ -308,6 +308,7 @@ namespace ToolsModule
 
                 ConstraintReaddSpec spec;
                 object capturedOffset;
+                object? originalOtherEntity;
                 // Everything needed to recreate the constraint is read before Delete, because
                 // after Delete the constraint object can no longer be queried.
                 try
@@ -315,6 +316,7 @@ namespace ToolsModule
                     capturedOffset = ConstraintValueOrExpression(offset, log);
                     originalType = constraint.Type;
                     spec = CaptureConstraintSpec(constraint, capturedOffset);
+                    originalOtherEntity = TryGetConstraintEntity(constraint, sideTwo: !oneIsOther, log);
                 }
                 catch (Exception setspecEx)
                 {
@@ -323,7 +325,7 @@ namespace ToolsModule
                 }
 
                 // The constraint is deleted before the new one is added. If adding later fails,
-                // the original is already gone and this method returns false without restoring it.
+                // the original is recreated from its captured entities and this method returns false.
                 try
                 {
                     constraint.Delete();
@@ -347,6 +349,15 @@ namespace ToolsModule
                     if (newConstraint is null)
                     {
                         log?.Invoke($"SetOtherSideEntity: recreation returned null for '{originalName}'.");
+                        RestoreOriginalConstraint(
+                            row,
+                            assemblyDocument,
+                            spec,
+                            oneIsOther ? originalOtherEntity : copiedSideEntity,
+                            oneIsOther ? copiedSideEntity : originalOtherEntity,
+                            originalType,
+                            originalName,
+                            log);
                         return false;
                     }
 
@@ -392,6 +403,44 @@ namespace ToolsModule
             }
 
             return false;
+        }
+
+        private static void RestoreOriginalConstraint(
+            CopyWithMatesRow row,
+            Inventor.AssemblyDocument assemblyDocument,
+            ConstraintReaddSpec spec,
+            object? entityOne,
+            object? entityTwo,
+            Inventor.ObjectTypeEnum constraintType,
+            string originalName,
+            Action<string>? log)
+        {
+            if (entityOne is null || entityTwo is null)
+            {
+                log?.Invoke($"SetOtherSideEntity: could not restore original constraint '{originalName}'.");
+                return;
+            }
+            Inventor.AssemblyConstraint? restored = AddConstraintFromSpec(
+                assemblyDocument, spec, entityOne, entityTwo, constraintType, log);
+            if (restored is null)
+            {
+                log?.Invoke($"SetOtherSideEntity: could not restore original constraint '{originalName}'.");
+                return;
+            }
+            try
+            {
+                restored.Name = originalName;
+            }
+            catch (Exception renameEx)
+            {
+                log?.Invoke($"SetOtherSideEntity: could not restore name '{originalName}': {renameEx.Message}");
+            }
+            row.Constraint = restored;
+            Inventor.Parameter? restoredOffset = GetConstraintOffsetParameter(restored);
+            if (restoredOffset is not null)
+                row.OffsetParameter = restoredOffset;
+            row.ReferenceKey = CaptureReferenceKey(assemblyDocument, restored, log);
+            log?.Invoke($"SetOtherSideEntity: restored original constraint '{originalName}'.");
         }
 
         // Captures the state needed to reconstruct a constraint after Delete().
