@@ -538,8 +538,10 @@ internal static class CreateIndependentService
         foreach (ComponentOccurrence candidate in assemblyDocument.ComponentDefinition.Occurrences)
         {
             // An occurrence counts as first level when it is the same object as a top-level entry
-            // or has the same name as one.
-            if (ReferenceEquals(candidate, occurrence) || string.Equals(candidate.Name, occurrence.Name, StringComparison.Ordinal))
+            // or has no parent occurrence and the same name as one.
+            if (ReferenceEquals(candidate, occurrence)
+                || (occurrence.ParentOccurrence is null
+                    && string.Equals(candidate.Name, occurrence.Name, StringComparison.Ordinal)))
                 return true;
         }
 
