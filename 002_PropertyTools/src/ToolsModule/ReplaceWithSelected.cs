@@ -359,9 +359,10 @@ namespace ToolsModule
             foreach (ComponentOccurrence occ in root.Occurrences)
             {
                 // Matching by Name as well as by reference lets an occurrence obtained through a
-                // different COM wrapper still count as first-level; this relies on occurrence
-                // names being unique within one assembly.
-                if (ReferenceEquals(occ, occurrence) || string.Equals(occ.Name, occurrence.Name, StringComparison.Ordinal))
+                // different COM wrapper still count as first-level; the name match applies only to
+                // occurrences without a parent occurrence, as names are unique only within one level.
+                if (ReferenceEquals(occ, occurrence)
+                    || (occurrence.ParentOccurrence == null && string.Equals(occ.Name, occurrence.Name, StringComparison.Ordinal)))
                     return true;
             }
 
