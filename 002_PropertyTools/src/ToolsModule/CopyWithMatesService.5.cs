@@ -84,9 +84,8 @@ namespace ToolsModule
             return value == null ? "<null>" : value.GetType().Name ?? "<null>";
         }
 
-        // Analysis-only predicate: does the FIRST-LEVEL occurrence list
-        // (ComponentDefinition.Occurrences) contain this occurrence?
-        // Name-matching fallback covers any occurrence-proxy identity
+        // Does the FIRST-LEVEL occurrence list (ComponentDefinition.Occurrences) contain this
+        // occurrence? Name-matching fallback covers any occurrence-proxy identity
         // difference.
         private static bool IsFirstLevelOccurrence(AssemblyDocument assemblyDocument, ComponentOccurrence occurrence)
         {
@@ -94,10 +93,11 @@ namespace ToolsModule
             // visited.
             foreach (ComponentOccurrence candidate in assemblyDocument.ComponentDefinition.Occurrences)
             {
-                // Name equality is ordinal and case-sensitive; a first-level occurrence sharing a
-                // name with a nested one would also match, acceptable because this predicate is
-                // analysis-only.
-                if (ReferenceEquals(candidate, occurrence) || string.Equals(candidate.Name, occurrence.Name, StringComparison.Ordinal))
+                // Name equality is ordinal and case-sensitive. It applies only to an occurrence
+                // without a parent occurrence, as a nested one may share a first-level name.
+                if (ReferenceEquals(candidate, occurrence)
+                    || (occurrence.ParentOccurrence is null
+                        && string.Equals(candidate.Name, occurrence.Name, StringComparison.Ordinal)))
                     return true;
             }
             return false;
