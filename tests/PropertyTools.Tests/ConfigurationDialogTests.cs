@@ -53,6 +53,25 @@ public class ConfigurationDialogTests
     }
 
     [Fact]
+    public void New_property_refused_by_the_linked_list_check_is_added_once_when_saved_again()
+    {
+        using var harness = new ConfigurationDialogHarness();
+
+        harness.ClickTab("m_propertiesTabButton");
+        harness.Click("m_addPropertyButton");
+        harness.Control<TextBox>("m_propertyNameTextBox").Text = "Stock Number";
+        harness.Control<TextBox>("m_propertyDisplayNameTextBox").Text = "Stock";
+        harness.Control<ComboBox>("m_propertyListComboBox").SelectedIndex = 1; // linked lists, with no iProperty named
+        harness.Click("m_savePropertyButton");
+        Assert.Contains(harness.Modals.Messages, message => message.Contains("Linked list based on iProperty"));
+        harness.Control<ComboBox>("m_propertyListComboBox").SelectedIndex = 0;
+        harness.Click("m_savePropertyButton");
+        harness.Apply();
+
+        Assert.Single(harness.ConfigurationXml().Descendants("Property"), element => (string?)element.Attribute("Name") == "Stock Number");
+    }
+
+    [Fact]
     public void List_with_values_and_nesting_is_saved()
     {
         using var harness = new ConfigurationDialogHarness();
@@ -78,6 +97,28 @@ public class ConfigurationDialogTests
             Parent: (int?)item.Attribute("SubItemTo"))).ToList();
         int coatingsId = (int)list.Elements("Item").First().Attribute("Id")!;
         Assert.Equal(new[] { ("Coatings", true, (int?)null), ("Anodised", false, coatingsId), ("Powder coat", false, coatingsId), ("Raw", false, (int?)null) }, items);
+    }
+
+    [Fact]
+    public void Two_selected_categories_given_the_second_as_parent_leave_it_without_one()
+    {
+        using var harness = new ConfigurationDialogHarness();
+
+        harness.ClickTab("m_listsTabButton");
+        harness.Click("m_addListButton");
+        harness.Control<TextBox>("m_listNameTextBox").Text = "Finishes";
+        harness.Modals.TypeIntoNextTextDialog("Coatings\r\nPaints");
+        harness.Click("m_addListValueButton");
+        ListBox values = harness.Control<ListBox>("m_listValuesListBox");
+        SelectOnly(values, 0, 1);
+        harness.Control<CheckBox>("m_listValueCategoryCheckBox").Checked = true;
+        ComboBox parent = harness.Control<ComboBox>("m_listValueSubItemToComboBox");
+        parent.SelectedIndex = parent.FindStringExact("[Category] Paints");
+        harness.Click("m_saveListButton");
+        harness.Apply();
+
+        List<XElement> items = harness.SavedList("Finishes").Elements("Item").ToList();
+        Assert.Equal(new[] { (int?)items[1].Attribute("Id"), null }, items.Select(item => (int?)item.Attribute("SubItemTo")));
     }
 
     [Fact]

@@ -25,6 +25,7 @@ public sealed class DocumentCategoriesTests
     [InlineData("iProperty", "Weight Class", "Exists", "", "Post.ipt", false)]
     [InlineData("iProperty", "Weight Class", "Do not exist", "", "Post.ipt", true)]
     [InlineData("iProperty", "Weight Class", "Do not exist", "", "Base Plate.ipt", false)]
+    [InlineData("Document sub-type", "", "Is not", "Virtual", "Post.ipt", true)]
     public void Rule_MatchesDocument(string sourceType, string propertyName, string op, string value, string sample, bool expected)
     {
         using var panel = new PanelHarness();

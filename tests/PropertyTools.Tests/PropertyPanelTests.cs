@@ -155,6 +155,30 @@ public class PropertyPanelTests
     }
 
     [Fact]
+    public void Number_typed_with_the_other_cultures_decimal_mark_is_written_as_that_number()
+    {
+        System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            using var panel = new PanelHarness();
+            HostDocument post = panel.Open("Post.ipt");
+            PropertyPanelPropertyDefinition factor = PanelHarness.Text(2, "Weight Factor", custom: true);
+            factor.Type = PropertyPanelPropertyType.Number;
+            panel.Configure(new[] { PanelHarness.Text(1, "Description"), factor });
+
+            panel.Edit("Weight Factor", "1.5");
+            panel.ClickApply();
+
+            Assert.Equal(1.5, ((HostPropertySet)post.PropertySets[HostPropertySets.UserDefined]).Find("Weight Factor")!.Value);
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
     public void Value_not_in_a_list_only_list_blocks_apply_until_a_listed_value_is_chosen()
     {
         using var panel = new PanelHarness();

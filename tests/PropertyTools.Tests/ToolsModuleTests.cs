@@ -151,6 +151,29 @@ public sealed class ToolsModuleTests : IDisposable
     }
 
     [Fact]
+    public void CreateIndependent_RefusesAComponentInASubassemblyThatSharesATopLevelName()
+    {
+        HostAssemblyDocument cart = OpenCart();
+        ComponentOccurrence nestedWheel = Occurrence(cart, "Wheel Set:1").SubOccurrences.Cast<ComponentOccurrence>().First(o => o.Name == "Wheel:1");
+        Assert.Equal("Wheel:1", cart.Definition.Occurrences.AddByComponentDefinition(nestedWheel.Definition, new HostMatrix()).Name);
+        cart.SelectionSet.Clear();
+        cart.SelectionSet.Select(nestedWheel);
+        Load();
+        var prompts = new List<string>();
+        App.Commands.PickHandler = (filter, prompt) =>
+        {
+            prompts.Add(prompt);
+            return null;
+        };
+        App.FileDialogHandler = dialog => throw new InvalidOperationException("No copy is asked for.");
+
+        Run("Tools:CreateIndependent");
+
+        Assert.Equal(new[] { "Select the component to make independent" }, prompts);
+        Assert.Equal("Wheel.ipt", FileOf(nestedWheel));
+    }
+
+    [Fact]
     public void CopyWithMates_AddsAnOccurrenceWithItsConstraintsRemade()
     {
         HostAssemblyDocument cart = OpenCart();
