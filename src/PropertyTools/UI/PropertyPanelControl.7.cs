@@ -126,7 +126,7 @@ namespace PropertyTools.UI
             return null;
         }
 
-        private static (int ButtonTop, int ButtonHeight, int FieldHeight, int FieldTopOffset) GetReleaseComboLayoutMetrics()
+        private static (int RowHeight, int HostHeight, int TopInset, int ComboHeight) GetReleaseComboLayoutMetrics()
         {
             return (32, 26, 2, 17);
         }
@@ -155,7 +155,7 @@ namespace PropertyTools.UI
             }
         }
 
-        private (int ButtonTop, int ButtonHeight, int FieldHeight, int FieldTopOffset) GetComboLayoutMetrics()
+        private (int RowHeight, int HostHeight, int TopInset, int ComboHeight) GetComboLayoutMetrics()
         {
             return GetReleaseComboLayoutMetrics();
         }

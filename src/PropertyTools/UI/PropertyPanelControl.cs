@@ -229,11 +229,7 @@ namespace PropertyTools.UI
 
         private void ApplyComboLayoutProfile()
         {
-            var metrics = GetComboLayoutMetrics();
-            int hostHeight = metrics.Item1;
-            int topInset = metrics.Item2;
-            int comboBoxHeight = metrics.Item3;
-            int dropDownButtonWidth = metrics.Item4;
+            (int rowHeight, int hostHeight, int topInset, int comboHeight) = GetComboLayoutMetrics();
 
             foreach (ConfiguredPropertyRow row in m_configuredPropertyRows)
             {
@@ -241,21 +237,21 @@ namespace PropertyTools.UI
                 {
                     // A row whose label is hidden gets a height of zero, which hides it without
                     // taking it out of the table.
-                    ApplyComboRowHeight(row.RowIndex, row.Label.Visible ? hostHeight : 0);
-                    ApplyComboLayout(row.EditorHost, row.TreeDropDown, topInset, comboBoxHeight, dropDownButtonWidth);
+                    ApplyComboRowHeight(row.RowIndex, row.Label.Visible ? rowHeight : 0);
+                    ApplyComboLayout(row.EditorHost, row.TreeDropDown, hostHeight, topInset, comboHeight);
                 }
                 else if (row.ComboBox != null)
                 {
-                    ApplyComboRowHeight(row.RowIndex, row.Label.Visible ? hostHeight : 0);
-                    ApplyComboLayout(row.EditorHost, row.ComboBox, topInset, comboBoxHeight, dropDownButtonWidth);
+                    ApplyComboRowHeight(row.RowIndex, row.Label.Visible ? rowHeight : 0);
+                    ApplyComboLayout(row.EditorHost, row.ComboBox, hostHeight, topInset, comboHeight);
                     // Only plain combo boxes get their drop-down width recalculated. Tree
                     // drop-downs are only laid out.
                     UpdateComboDropDownWidth(row.ComboBox);
                 }
             }
 
-            UpdateComboDropDownWidth((ComboBox)m_testListComboBox);
-            UpdateComboDropDownWidth((ComboBox)m_testComboComboBox);
+            UpdateComboDropDownWidth(m_testListComboBox);
+            UpdateComboDropDownWidth(m_testComboComboBox);
         }
 
         private void ApplyComboRowHeight(int rowIndex, int rowHeight)
