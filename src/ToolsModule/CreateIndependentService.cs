@@ -5,8 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Inventor;
-using Msg = System.Windows.Forms.MessageBox;
-using MsgIcon = System.Windows.Forms.MessageBoxIcon;
 using Application = Inventor.Application;
 using Environment = System.Environment;
 using FileDialog = Inventor.FileDialog;
@@ -86,10 +84,10 @@ internal static class CreateIndependentService
 
         if (!IsFirstLevelOccurrence(assemblyDocument, pickedOccurrence))
         {
-            Msg.Show("Only first-level assembly components can be selected.",
-                     "Create independent",
-                     System.Windows.Forms.MessageBoxButtons.OK,
-                     MsgIcon.Information);
+            MessageBox.Show("Only first-level assembly components can be selected.",
+                            "Create independent",
+                            System.Windows.Forms.MessageBoxButtons.OK,
+                            MessageBoxIcon.Information);
             return null;
         }
 
