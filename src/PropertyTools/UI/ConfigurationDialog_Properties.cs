@@ -386,7 +386,7 @@ namespace PropertyTools.UI
 
             bool isCustomProperty = m_isCustomPropertyCheckBox.Checked;
             // The special-property branch runs before the catalog checks. A special definition's
-            // name would otherwise be rejected by the non-custom check at 352.
+            // name would otherwise be rejected by the non-custom check below.
             if (m_selectedPropertyId != null
                 && TryGetPropertyDefinitionById(m_selectedPropertyId.Value, out PropertyPanelPropertyDefinition? selectedSpecialProperty)
                 && selectedSpecialProperty != null
