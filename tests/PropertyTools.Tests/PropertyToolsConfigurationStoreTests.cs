@@ -85,4 +85,28 @@ public sealed class PropertyToolsConfigurationStoreTests : IDisposable
         Assert.False(File.Exists(legacyFile));
         Assert.StartsWith(newFolder, loaded.ConfigurationFilePath);
     }
+
+    [Fact]
+    public void GlobalFileThatCannotBeWritten_StillLoadsTheDefaultFoldersConfiguration()
+    {
+        string addInDirectory = Path.GetDirectoryName(typeof(PropertyToolsConfigurationStore).Assembly.Location)!;
+        string globalFile = Path.Combine(addInDirectory, "Flow_Global.xml");
+        string defaultFolder = Path.Combine(addInDirectory, "Config");
+        Directory.CreateDirectory(defaultFolder);
+        new XDocument(new XElement("PropertyTools", new XElement("PropertyPanel", new XElement("Title", "Shop Panel"))))
+            .Save(Path.Combine(defaultFolder, "Flow_config.xml"));
+        // A folder in the global file's place makes its write fail, as a read-only add-in directory does.
+        File.Delete(globalFile);
+        Directory.CreateDirectory(globalFile);
+        PropertyToolsConfigurationStore.InvalidateCache();
+        try
+        {
+            Assert.Equal("Shop Panel", PropertyToolsConfigurationStore.Load().PropertyPanelTitle);
+        }
+        finally
+        {
+            Directory.Delete(globalFile);
+            Directory.Delete(defaultFolder, recursive: true);
+        }
+    }
 }

@@ -127,10 +127,18 @@ internal static class PropertyToolsConfigurationStore
             // parsable bool.
             bool loggingEnabled = ReadLoggingEnabled(globalConfigurationFilePath, configurationDocument);
             // The first load writes the global file so later loads find a stored folder path. The
-            // path is stored relative to the add-in directory when it lies inside it.
+            // path is stored relative to the add-in directory when it lies inside it. A failed write,
+            // such as in a read-only add-in directory, leaves the configuration read above in use.
             if (!File.Exists(globalConfigurationFilePath))
             {
-                SaveGlobalConfiguration(globalConfigurationFilePath, ConvertToStoredConfigurationFolderPath(addInDirectory, configurationFolderPath), loggingEnabled);
+                try
+                {
+                    SaveGlobalConfiguration(globalConfigurationFilePath, ConvertToStoredConfigurationFolderPath(addInDirectory, configurationFolderPath), loggingEnabled);
+                }
+                catch (Exception ex)
+                {
+                    PropertyTools.Utilities.PropertyToolsLog.Write("PropertyToolsConfigurationStore", $"Failed to write the global configuration. {ex.Message}", ex);
+                }
             }
 
             // The write time is captured after the migration and any global-file write, so a move
