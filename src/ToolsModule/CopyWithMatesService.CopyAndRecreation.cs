@@ -32,7 +32,7 @@ internal static partial class CopyWithMatesService
             assemblyDocument, sourceOccurrence, options, useDeferredUpdate: false, log, transaction);
 
         // Null means the first pass failed and its own transaction was aborted, so a retry starts
-        // from an unchanged model.
+        // from an unchanged model. A pass in the caller's transaction throws instead.
         if (result == null)
         {
             log?.Invoke("CopyWithMates: fast path incomplete; retrying under DeferUpdate.");
@@ -240,9 +240,16 @@ internal static partial class CopyWithMatesService
                 }
             }
 
+            // A caller's transaction still holds this pass's copy and constraints, so the failure
+            // goes to the caller to abort it; a retry would add a second copy beside the first.
+            if (!ownedTransaction)
+            {
+                throw;
+            }
+
             // Returning null instead of rethrowing is the signal CopyWithMates uses to try the
-            // deferred-update pass and then the constraint-free copy, so every failure here has to
-            // land on this line.
+            // deferred-update pass and then the constraint-free copy, so every failure of a pass
+            // with its own transaction has to land on this line.
             return null;
         }
         finally

@@ -262,6 +262,36 @@ public sealed class ToolsModuleTests : IDisposable
     }
 
     [Fact]
+    public void CopyWithMates_APassThatFailsInTheCallersTransactionLeavesItOneCopyToAbort()
+    {
+        HostAssemblyDocument cart = OpenCart();
+        int occurrencesBefore = Occurrences(cart).Count;
+        int constraintsBefore = cart.Definition.AllConstraints.Count;
+        Transaction transaction = App.TransactionManager.StartTransaction(cart, "Caller's edit");
+        // The first pass fails partway: its log throws once the constraints are remade.
+        bool failed = false;
+        Action<string> log = message =>
+        {
+            if (!failed && message.StartsWith("CopyWithMates: recreated ", StringComparison.Ordinal))
+            {
+                failed = true;
+                throw new System.Runtime.InteropServices.COMException("The model could not be recomputed.");
+            }
+        };
+        System.Reflection.MethodInfo copyWithMates = typeof(ToolsPropertyToolsModule).Assembly
+            .GetType("ToolsModule.CopyWithMatesService")!.GetMethod("CopyWithMates", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!;
+
+        var error = Assert.Throws<System.Reflection.TargetInvocationException>(() => copyWithMates.Invoke(null,
+            new object[] { cart, Occurrence(cart, "Post:1"), new ToolsModuleConfiguration().CopyWithMates, log, transaction }));
+
+        Assert.IsType<System.Runtime.InteropServices.COMException>(error.InnerException);
+        Assert.Equal(occurrencesBefore + 1, Occurrences(cart).Count);
+        transaction.Abort();
+        Assert.Equal(occurrencesBefore, Occurrences(cart).Count);
+        Assert.Equal(constraintsBefore, cart.Definition.AllConstraints.Count);
+    }
+
+    [Fact]
     public void CopyWithMates_WhenNothingCanBeAddedTheAssemblyStaysAsItWas()
     {
         HostAssemblyDocument cart = OpenCart();
