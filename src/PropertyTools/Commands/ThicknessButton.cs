@@ -609,8 +609,9 @@ namespace PropertyTools.Commands
 
         private static Face TryResolveFace(object entity)
         {
-            // Assembly hits can come back as proxies. Their NativeObject is used as the face, and
-            // anything else resolves to null.
+            // An assembly hit is a face proxy, which is itself a Face and is kept, so it is evaluated
+            // in the assembly's coordinates. Only a hit that is not a Face is resolved through its
+            // NativeObject, and anything else resolves to null.
             if (entity is Face face) return face;
             try
             {
