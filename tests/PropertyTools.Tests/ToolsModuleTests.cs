@@ -268,15 +268,11 @@ public sealed class ToolsModuleTests : IDisposable
         int occurrencesBefore = Occurrences(cart).Count;
         int constraintsBefore = cart.Definition.AllConstraints.Count;
         Transaction transaction = App.TransactionManager.StartTransaction(cart, "Caller's edit");
-        // The first pass fails partway: its log throws once the constraints are remade.
-        bool failed = false;
+        // A pass fails partway: its log throws once the constraints are remade.
         Action<string> log = message =>
         {
-            if (!failed && message.StartsWith("CopyWithMates: recreated ", StringComparison.Ordinal))
-            {
-                failed = true;
+            if (message.StartsWith("CopyWithMates: recreated ", StringComparison.Ordinal))
                 throw new System.Runtime.InteropServices.COMException("The model could not be recomputed.");
-            }
         };
         System.Reflection.MethodInfo copyWithMates = typeof(ToolsPropertyToolsModule).Assembly
             .GetType("ToolsModule.CopyWithMatesService")!.GetMethod("CopyWithMates", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!;
